@@ -133,11 +133,11 @@ namespace Quik.Models
     /// Recomputes the price first, then the profit, because the profit reads CurrentPrice. A null
     /// quote throws here.
     /// </summary>
-    internal void Revalue(Quote quote) {
+    internal void Revalue(SecurityInfo quote) {
       // The quote fields are passed positionally as bid, ask and last.
-      CurrentPrice = SelectPrice(quote.adr, quote.adv, quote.aef);
+      CurrentPrice = SelectPrice(quote.BidPrice, quote.AskPrice, quote.LastPrice);
       if (FutPosition) {
-        UnrealizedPnl = CalcFuturesPnl(quote.aes, quote.aet);
+        UnrealizedPnl = CalcFuturesPnl(quote.AuxiliaryValue2, quote.AuxiliaryValue1);
         return;
       }
       UnrealizedPnl = CalcPnl();

@@ -79,6 +79,74 @@ namespace Quik.Models
         readonly HashSet<StringPair> m_pairs = new HashSet<StringPair>();
     }
 
+    /// <summary>
+    /// The platform's end of the pipe: every operation but Ping is one-way.
+    /// </summary>
+    [ServiceContract(CallbackContract = typeof(QuikCallbackBase))]
+    internal interface IQuikService
+    {
+        [OperationContract]
+        bool Ping();
+        [OperationContract(IsOneWay = true)]
+        void Start(string terminalPath);
+        [OperationContract(IsOneWay = true)]
+        void Stop();
+        [OperationContract(IsOneWay = true)]
+        void OnConnected();
+        [OperationContract(IsOneWay = true)]
+        void OnDisconnected();
+        [OperationContract(IsOneWay = true)]
+        void OnSymbols(SymbolInfo[] symbols);
+        [OperationContract(IsOneWay = true)]
+        void OnAccounts(AccountInfo[] accounts);
+        [OperationContract(IsOneWay = true)]
+        void OnTick(MarketTick tick);
+        [OperationContract(IsOneWay = true)]
+        void OnDom(DomData dom);
+        [OperationContract(IsOneWay = true)]
+        void OnSecurity(SecurityInfo security);
+        [OperationContract(IsOneWay = true)]
+        void OnTrade(Trade trade);
+        [OperationContract(IsOneWay = true)]
+        void OnOrder(Order order);
+        [OperationContract(IsOneWay = true)]
+        void OnPosition(Position position);
+        [OperationContract(IsOneWay = true)]
+        void OnPortfolio(Portfolio portfolio);
+        [OperationContract(IsOneWay = true)]
+        void OnTransReply(TransReply reply);
+        [OperationContract(IsOneWay = true)]
+        void OnRequestDataFinish();
+        [OperationContract(IsOneWay = true)]
+        void OnTicks(string symbolId, byte[] ticks);
+    }
+
+    /// <summary>
+    /// The callback contract: the requests the platform sends to the plug-in, all one-way.
+    /// </summary>
+    [ServiceContract]
+    internal interface QuikCallbackBase
+    {
+        [OperationContract(IsOneWay = true)]
+        void RequestData();
+        [OperationContract(IsOneWay = true)]
+        void RequestTicks(string symbolId);
+        [OperationContract(IsOneWay = true)]
+        void SendTrans(QuikTransaction transaction);
+        [OperationContract(IsOneWay = true)]
+        void RegisterSecurity(string symbolId);
+        [OperationContract(IsOneWay = true)]
+        void UnRegisterSecurity(string symbolId);
+        [OperationContract(IsOneWay = true)]
+        void RegisterTicks(string symbolId);
+        [OperationContract(IsOneWay = true)]
+        void UnRegisterTicks(string symbolId);
+        [OperationContract(IsOneWay = true)]
+        void RegisterQuotes(string symbolId);
+        [OperationContract(IsOneWay = true)]
+        void UnRegisterQuotes(string symbolId);
+    }
+
     internal sealed class TradeClient : QuikCallbackBase, IDisposable
     {
         /// <summary>
@@ -825,6 +893,22 @@ namespace Quik.Models
         {
             Quotes = new List<QuoteLevel>();
         }
+    }
+
+    /// <summary>
+    /// One level of an order book: Side 0 is a bid, 1 an offer.
+    /// </summary>
+    [DataContract(Name = "QuikQuote", Namespace = "http://schemas.datacontract.org/2004/07/SelreNia.Quik")]
+    internal sealed class QuoteLevel
+    {
+        [DataMember(Name = "Price")]
+        public double Price { get; set; }
+
+        [DataMember(Name = "Size")]
+        public int Size { get; set; }
+
+        [DataMember(Name = "Side")]
+        public int Side { get; set; }
     }
 
     /// <summary>

@@ -101,7 +101,7 @@ namespace Quik.Models
             // every nonzero field.
             var flags = (ChangeFlags)0;
 
-            var ticks = tick.adi.Ticks;
+            var ticks = tick.Time.Ticks;
             // Ticks older than the last time are rejected, keeping time deltas non-negative.
             if (ticks < _lastTicks)
                 return false;
@@ -111,17 +111,17 @@ namespace Quik.Models
 
             // Price is stored as a whole count of tick sizes. Example: 101.25 at tick size 0.05
             // becomes 2025.
-            var price = (int)Math.Round(tick.adj / _tickSize);
+            var price = (int)Math.Round(tick.Price / _tickSize);
             if (_lastPrice != price)
                 flags |= ChangeFlags.PriceChanged;
 
-            if (_lastQuantity != tick.adk)
+            if (_lastQuantity != tick.Size)
                 flags |= ChangeFlags.QuantityChanged;
 
-			if (_lastSpread != tick.adm)
+			if (_lastSpread != tick.OpenInterest)
                 flags |= ChangeFlags.SpreadChanged;
 
-	        var side = tick.adl == 0 ? "B" : "S";
+	        var side = tick.Side == 0 ? "B" : "S";
 			if (_lastSide != side)
 			    flags |= ChangeFlags.SideChanged;
 
@@ -144,14 +144,14 @@ namespace Quik.Models
             {
                 // Quantity is written as an absolute value, unlike time, price and spread, which
                 // are deltas.
-                WriteVarLong(tick.adk);
-                _lastQuantity = tick.adk;
+                WriteVarLong(tick.Size);
+                _lastQuantity = tick.Size;
             }
 
             if ((flags & ChangeFlags.SpreadChanged) != 0)
             {
-                WriteVarLong(tick.adm - _lastSpread);
-                _lastSpread = tick.adm;
+                WriteVarLong(tick.OpenInterest - _lastSpread);
+                _lastSpread = tick.OpenInterest;
             }
 
             if ((flags & ChangeFlags.SideChanged) != 0)
