@@ -4,13 +4,15 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using System.Threading;
+using fgW;
+using Quik.Models;
 
 namespace ZM9
 {
     internal static class QuikBridge
     {
-        private static Zfl _mainLua;
-        private static Zfl _callbackLua;
+        private static LuaContext _mainLua;
+        private static LuaContext _callbackLua;
 
         private static readonly CultureInfo Culture;
 
@@ -24,41 +26,41 @@ namespace ZM9
 
         private static bool _isVersion8;
 
-        private static readonly ConcurrentDictionary<string, List<ZMK>> DepoPositions;
+        private static readonly ConcurrentDictionary<string, List<Position>> DepoPositions;
 
-        private static readonly ConcurrentDictionary<string, List<ZMK>> FuturesPositions;
+        private static readonly ConcurrentDictionary<string, List<Position>> FuturesPositions;
 
-        private static Zfj.ZfM _mainCallback;
+        private static LuaApi.LuaFunction _mainCallback;
 
-        private static Zfj.ZfM _onInitCallback;
+        private static LuaApi.LuaFunction _onInitCallback;
 
-        private static Zfj.ZfM _onStopCallback;
+        private static LuaApi.LuaFunction _onStopCallback;
 
-        private static Zfj.ZfM _onConnectedCallback;
+        private static LuaApi.LuaFunction _onConnectedCallback;
 
-        private static Zfj.ZfM _onDisconnectedCallback;
+        private static LuaApi.LuaFunction _onDisconnectedCallback;
 
-        private static Zfj.ZfM _onFuturesClientHoldingCallback;
+        private static LuaApi.LuaFunction _onFuturesClientHoldingCallback;
 
-        private static Zfj.ZfM _onFuturesLimitChangeCallback;
+        private static LuaApi.LuaFunction _onFuturesLimitChangeCallback;
 
-        private static Zfj.ZfM _onMoneyLimitCallback;
+        private static LuaApi.LuaFunction _onMoneyLimitCallback;
 
-        private static Zfj.ZfM _onDepoLimitCallback;
+        private static LuaApi.LuaFunction _onDepoLimitCallback;
 
-        private static Zfj.ZfM _onAllTradeCallback;
+        private static LuaApi.LuaFunction _onAllTradeCallback;
 
-        private static Zfj.ZfM _onQuoteCallback;
+        private static LuaApi.LuaFunction _onQuoteCallback;
 
-        private static Zfj.ZfM _onParamCallback;
+        private static LuaApi.LuaFunction _onParamCallback;
 
-        private static Zfj.ZfM _onTradeCallback;
+        private static LuaApi.LuaFunction _onTradeCallback;
 
-        private static Zfj.ZfM _onOrderCallback;
+        private static LuaApi.LuaFunction _onOrderCallback;
 
-        private static Zfj.ZfM _onStopOrderCallback;
+        private static LuaApi.LuaFunction _onStopOrderCallback;
 
-        private static Zfj.ZfM _onTransReplyCallback;
+        private static LuaApi.LuaFunction _onTransReplyCallback;
 
         static QuikBridge()
         {
@@ -66,14 +68,14 @@ namespace ZM9
             // formatting prices, whatever the machine's locale.
             Culture = new CultureInfo("en-us");
             SyncRoot = new object();
-            DepoPositions = new ConcurrentDictionary<string, List<ZMK>>();
-            FuturesPositions = new ConcurrentDictionary<string, List<ZMK>>();
-            ZMw.ZM9();
+            DepoPositions = new ConcurrentDictionary<string, List<Position>>();
+            FuturesPositions = new ConcurrentDictionary<string, List<Position>>();
+            TradeClient.EnsureInstance();
         }
 
-        private static void UpdatePosition(ConcurrentDictionary<string, List<ZMK>> positions, ZMK position)
+        private static void UpdatePosition(ConcurrentDictionary<string, List<Position>> positions, Position position)
         {
-            int? limitKind = position.Zfu;
+            int? limitKind = position.Register;
             int minLimitKind = 0;
             // Skips positions whose limit kind is present and negative. A null kind, as futures
             // positions carry, always passes. The non-short-circuit '&' evaluates both sides, but
@@ -84,24 +86,24 @@ namespace ZM9
             }
             // A bucket is created only for a non-zero quantity. So a zero-quantity update for an
             // unknown security changes nothing, and no empty list is left behind.
-            if (!positions.ContainsKey(position.ZM6) && position.Zfx != 0)
+            if (!positions.ContainsKey(position.Symbol) && position.Quantity != 0)
             {
-                positions.TryAdd(position.ZM6, new List<ZMK>());
+                positions.TryAdd(position.Symbol, new List<Position>());
             }
-            if (positions.TryGetValue(position.ZM6, out var list))
+            if (positions.TryGetValue(position.Symbol, out var list))
             {
-                // Positions in one bucket are matched by their ZM1 id. A non-zero quantity adds or
+                // Positions in one bucket are matched by their PositionId. A non-zero quantity adds or
                 // replaces the entry, and zero removes it. This keeps each list limited to open
                 // positions.
-                int index = list.FindIndex((ZMK i) => i.ZM1 == position.ZM1);
+                int index = list.FindIndex((Position i) => i.PositionId == position.PositionId);
                 if (index == -1)
                 {
-                    if (position.Zfx != 0)
+                    if (position.Quantity != 0)
                     {
                         list.Add(position);
                     }
                 }
-                else if (position.Zfx != 0)
+                else if (position.Quantity != 0)
                 {
                     list[index] = position;
                 }
@@ -116,21 +118,21 @@ namespace ZM9
         /// Pushes fresh security data into every cached position of that code and republishes each
         /// one. Codes without a bucket are ignored.
         /// </summary>
-        private static void UpdatePositionPrices(ConcurrentDictionary<string, List<ZMK>> positions, string securityCode, ZMA security)
+        private static void UpdatePositionPrices(ConcurrentDictionary<string, List<Position>> positions, string securityCode, SecurityInfo security)
         {
             if (positions.TryGetValue(securityCode, out var list))
             {
-                foreach (ZMK position in list)
+                foreach (Position position in list)
                 {
-                    position.ZM9(security);
-                    ZMw.ZfY.Zfi(position);
+                    position.Revalue(security);
+                    TradeClient.Instance.PushPosition(position);
                 }
             }
         }
 
         private static void LogError(Exception exception)
         {
-            Zfx.ZMq(exception);
+            Logger.LogError(exception);
         }
 
         /// <summary>
@@ -140,14 +142,14 @@ namespace ZM9
         /// </summary>
         private static int OnInit(nint luaState)
         {
-            _callbackLua = new Zfl(luaState);
+            _callbackLua = new LuaContext(luaState);
             _stopped = false;
             _isVersion8 = false;
             string path = "";
             bool isConnected = false;
             try
             {
-                _callbackLua.ZM9("quik_path = getWorkingFolder()", false);
+                _callbackLua.DoString("quik_path = getWorkingFolder()");
                 path = (string)_callbackLua["quik_path"];
             }
             catch (Exception ex)
@@ -156,7 +158,7 @@ namespace ZM9
             }
             try
             {
-                _callbackLua.ZM9("quik_connected = isConnected()", false);
+                _callbackLua.DoString("quik_connected = isConnected()");
                 isConnected = (int)(double)_callbackLua["quik_connected"] == 1;
             }
             catch (Exception ex)
@@ -165,7 +167,7 @@ namespace ZM9
             }
             try
             {
-                _callbackLua.ZM9("quik_version = getInfoParam(\"VERSION\")", false);
+                _callbackLua.DoString("quik_version = getInfoParam(\"VERSION\")");
                 // Only the first character of the version string is checked. Any version starting
                 // with '8' sets the flag. An empty or null string throws, and the exception is
                 // only logged.
@@ -175,7 +177,7 @@ namespace ZM9
             {
                 LogError(ex);
             }
-            ZMw.ZfY.ZMy(path, isConnected);
+            TradeClient.Instance.Connect(path, isConnected);
             return 0;
         }
 
@@ -185,7 +187,7 @@ namespace ZM9
         /// </summary>
         private static int OnStop(nint luaState)
         {
-            ZMw.ZfY.ZM4();
+            TradeClient.Instance.Disconnect();
             _stopped = true;
             _callbackLua.Dispose();
             return 0;
@@ -193,13 +195,13 @@ namespace ZM9
 
         private static int OnConnected(nint luaState)
         {
-            ZMw.ZfY.ZM1();
+            TradeClient.Instance.NotifyConnected();
             return 0;
         }
 
         private static int OnDisconnected(nint luaState)
         {
-            ZMw.ZfY.ZMC();
+            TradeClient.Instance.NotifyDisconnected();
             return 0;
         }
 
@@ -209,7 +211,7 @@ namespace ZM9
             {
                 try
                 {
-                    using Zff table = new Zff(Zfj.ZMm(luaState, 1), _callbackLua);
+                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
                     // Only limit_type 0 rows are published, and other limit types are ignored.
                     if ((int)(double)table["limit_type"] != 0)
                     {
@@ -226,19 +228,19 @@ namespace ZM9
                     double used = (double)table["cbplused"];
                     // Free funds are limit minus used. For example, a limit of 100000 with 30000
                     // used gives 70000.
-                    ZM6 balance = new ZM6
+                    Portfolio balance = new Portfolio
                     {
-                        ZMw = account,
-                        ZM4 = account,
-                        ZMe = currency,
-                        ZMK = limit,
-                        Zfc = used,
-                        ZfG = limit - used,
-                        Zff = (double)table["varmargin"],
-                        ZfT = (double)table["ts_comission"],
-                        ZfH = account
+                        PortfolioId = account,
+                        Name = account,
+                        Currency = currency,
+                        Balance = limit,
+                        UsedMargin = used,
+                        FreeMargin = limit - used,
+                        UnrealizedPnl = (double)table["varmargin"],
+                        Commission = (double)table["ts_comission"],
+                        ClientCode = account
                     };
-                    ZMw.ZfY.Zfc(balance);
+                    TradeClient.Instance.PushPortfolio(balance);
                 }
                 catch (Exception ex)
                 {
@@ -254,39 +256,39 @@ namespace ZM9
             {
                 try
                 {
-                    using Zff table = new Zff(Zfj.ZMm(luaState, 1), _callbackLua);
+                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
                     string securityCode = (string)table["sec_code"];
                     string account = (string)table["trdaccid"];
                     int totalNet = (int)(double)table["totalnet"];
                     double averagePrice = (double)table["avrposnprice"];
-                    ZMK position = new ZMK
+                    Position position = new Position
                     {
-                        ZM1 = $"{securityCode}_{account}",
-                        ZM6 = securityCode,
-                        ZMA = account,
-                        Zfx = totalNet,
-                        Zfl = averagePrice,
-                        Zf0 = true,
-                        ZfR = account
+                        PositionId = $"{securityCode}_{account}",
+                        Symbol = securityCode,
+                        Account = account,
+                        Quantity = totalNet,
+                        AvgPrice = averagePrice,
+                        FutPosition = true,
+                        ClientCode = account
                     };
                     // Market parameters are fetched only for open positions, which saves five
                     // terminal calls for each flat update.
                     if (totalNet != 0)
                     {
-                        _callbackLua.ZM9("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"SEC_PRICE_STEP\").param_value", false);
+                        _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"SEC_PRICE_STEP\").param_value");
                         double priceStep = Convert.ToDouble(_callbackLua["param"], Culture);
-                        _callbackLua.ZM9("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"STEPPRICE\").param_value", false);
+                        _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"STEPPRICE\").param_value");
                         double stepPrice = Convert.ToDouble(_callbackLua["param"], Culture);
-                        _callbackLua.ZM9("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"BID\").param_value", false);
+                        _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"BID\").param_value");
                         double bid = Convert.ToDouble(_callbackLua["param"], Culture);
-                        _callbackLua.ZM9("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"OFFER\").param_value", false);
+                        _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"OFFER\").param_value");
                         double offer = Convert.ToDouble(_callbackLua["param"], Culture);
-                        _callbackLua.ZM9("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"PREVPRICE\").param_value", false);
+                        _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"PREVPRICE\").param_value");
                         double previousPrice = Convert.ToDouble(_callbackLua["param"], Culture);
-                        position.ZMq(bid, offer, previousPrice, priceStep, stepPrice);
+                        position.RevalueManual(bid, offer, previousPrice, priceStep, stepPrice);
                     }
                     UpdatePosition(FuturesPositions, position);
-                    ZMw.ZfY.Zfi(position);
+                    TradeClient.Instance.PushPosition(position);
                 }
                 catch (Exception ex)
                 {
@@ -302,7 +304,7 @@ namespace ZM9
             {
                 try
                 {
-                    using Zff table = new Zff(Zfj.ZMm(luaState, 1), _callbackLua);
+                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
                     int limitKind = (int)(double)table["limit_kind"];
                     if (limitKind < 0)
                     {
@@ -320,19 +322,19 @@ namespace ZM9
                     int leverage = (int)(double)table["leverage"];
                     double currentBalance = (double)table["currentbal"];
                     double locked = (double)table["locked"];
-                    ZM6 balance = new ZM6
+                    Portfolio balance = new Portfolio
                     {
-                        ZMw = balanceId,
-                        ZM4 = clientCode,
-                        ZMe = currency,
-                        ZMK = currentBalance,
-                        Zfc = locked,
-                        ZfG = currentBalance - locked,
-                        ZfL = limitKind,
-                        Zfn = leverage,
-                        ZfH = clientCode
+                        PortfolioId = balanceId,
+                        Name = clientCode,
+                        Currency = currency,
+                        Balance = currentBalance,
+                        UsedMargin = locked,
+                        FreeMargin = currentBalance - locked,
+                        Register = limitKind,
+                        Leverage = leverage,
+                        ClientCode = clientCode
                     };
-                    ZMw.ZfY.Zfc(balance);
+                    TradeClient.Instance.PushPortfolio(balance);
                 }
                 catch (Exception ex)
                 {
@@ -348,7 +350,7 @@ namespace ZM9
             {
                 try
                 {
-                    using Zff table = new Zff(Zfj.ZMm(luaState, 1), _callbackLua);
+                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
                     int limitKind = (int)(double)table["limit_kind"];
                     if (limitKind < 0)
                     {
@@ -357,18 +359,18 @@ namespace ZM9
                     string securityCode = (string)table["sec_code"];
                     string account = (string)table["trdaccid"];
                     string clientCode = (string)table["client_code"];
-                    ZMK position = new ZMK
+                    Position position = new Position
                     {
-                        ZM1 = $"{securityCode}_{account}_{clientCode}_{limitKind}",
-                        ZM6 = securityCode,
-                        ZMA = account,
-                        Zfu = limitKind,
-                        Zfx = (int)(double)table["currentbal"],
-                        Zfl = (double)table["awg_position_price"],
-                        ZfR = clientCode
+                        PositionId = $"{securityCode}_{account}_{clientCode}_{limitKind}",
+                        Symbol = securityCode,
+                        Account = account,
+                        Register = limitKind,
+                        Quantity = (int)(double)table["currentbal"],
+                        AvgPrice = (double)table["awg_position_price"],
+                        ClientCode = clientCode
                     };
                     UpdatePosition(DepoPositions, position);
-                    ZMw.ZfY.Zfi(position);
+                    TradeClient.Instance.PushPosition(position);
                 }
                 catch (Exception ex)
                 {
@@ -384,20 +386,20 @@ namespace ZM9
             {
                 try
                 {
-                    using Zff table = new Zff(Zfj.ZMm(luaState, 1), _callbackLua);
+                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
                     int flags = (int)(double)table["flags"];
                     string tempInstrumentCode = (string)table["sec_code"];
                     string tempClassCode = (string)table["class_code"];
-                    ZMN tick = new ZMN
+                    MarketTick tick = new MarketTick
                     {
-                        ZMw = tempInstrumentCode + "_" + tempClassCode,
-                        ZMe = (double)table["price"],
-                        ZMK = (int)(double)table["qty"],
-                        Zfc = ((flags & 2) == 2) ? 0 : 1,
-                        ZfG = (int)(double)table["open_interest"]
+                        SymbolId = tempInstrumentCode + "_" + tempClassCode,
+                        Price = (double)table["price"],
+                        Size = (int)(double)table["qty"],
+                        Side = ((flags & 2) == 2) ? 0 : 1,
+                        OpenInterest = (int)(double)table["open_interest"]
                     };
                     // The nested datetime table is disposed separately from the outer table.
-                    using (Zff dateTable = (Zff)table["datetime"])
+                    using (fxo dateTable = (fxo)table["datetime"])
                     {
                         int year = (int)(double)dateTable["year"];
                         int month = (int)(double)dateTable["month"];
@@ -409,9 +411,10 @@ namespace ZM9
                         // The DateTime carries only whole seconds, so microseconds are added as
                         // ticks. One tick is 100 ns, so 1 µs is 10 ticks. For example, mcs = 250
                         // gives 2500 ticks, which is 0.25 ms.
-                        tick.ZM4 = new DateTime(year, month, day, hour, minute, second).AddTicks(mcs * 10);
+                        tick.Time = new DateTime(year, month, day, hour, minute, second).AddTicks(mcs * 10);
                     }
-                    ZMw.ZfY.ZMA(tick);
+                    TradeClient.Instance.PushTick(tick);
+                    TradeClient.Instance.CacheTick(tick);
                 }
                 catch (Exception ex)
                 {
@@ -428,60 +431,60 @@ namespace ZM9
                 try
                 {
                     // Class and security come as plain string arguments, not as a table.
-                    string classCode = Zfj.Zfc(luaState, 1);
-                    string securityCode = Zfj.Zfc(luaState, 2);
+                    string classCode = LuaApi.ToString(luaState, 1);
+                    string securityCode = LuaApi.ToString(luaState, 2);
                     string symbolId = securityCode + "_" + classCode;
                     // Symbols the consumer has not asked for are dropped before the order book is
                     // read.
-                    if (!ZMw.ZfY.Zfj(symbolId))
+                    if (!TradeClient.Instance.IsQuotesRegistered(symbolId))
                     {
                         return 0;
                     }
-                    _callbackLua.ZM9("quotes = getQuoteLevel2(\"" + classCode + "\", \"" + securityCode + "\")", false);
+                    _callbackLua.DoString("quotes = getQuoteLevel2(\"" + classCode + "\", \"" + securityCode + "\")");
                     object quotes = _callbackLua["quotes"];
                     // getQuoteLevel2 may return nothing, and then no depth update is sent.
                     if (quotes == null)
                     {
                         return 0;
                     }
-                    ZMe depth = new ZMe
+                    DomData depth = new DomData
                     {
-                        ZMw = symbolId
+                        SymbolId = symbolId
                     };
-                    using (Zff quotesTable = (Zff)quotes)
+                    using (fxo quotesTable = (fxo)quotes)
                     {
                         // Counts may arrive as strings, hence the culture-fixed conversion. Lua
                         // arrays are 1-based, so the loops run from 1 to the count inclusive.
                         int bidCount = (int)Convert.ToDouble(quotesTable["bid_count"], Culture);
                         int offerCount = (int)Convert.ToDouble(quotesTable["offer_count"], Culture);
-                        using (Zff bids = (Zff)quotesTable["bid"])
+                        using (fxo bids = (fxo)quotesTable["bid"])
                         {
                             for (int i = 1; i <= bidCount; i++)
                             {
-                                using Zff level = (Zff)bids.ZMC(i);
+                                using fxo level = (fxo)bids.GetValue(i);
                                 // Bids are tagged side 0 and offers side 1, all in one list with
                                 // bids first.
-                                depth.ZM4.Add(new Zfo
+                                depth.Quotes.Add(new QuoteLevel
                                 {
-                                    ZMw = Convert.ToDouble(level["price"], Culture),
-                                    ZM4 = (int)Convert.ToDouble(level["quantity"], Culture),
-                                    ZMe = 0
+                                    Price = Convert.ToDouble(level["price"], Culture),
+                                    Size = (int)Convert.ToDouble(level["quantity"], Culture),
+                                    Side = 0
                                 });
                             }
                         }
-                        using Zff offers = (Zff)quotesTable["offer"];
+                        using fxo offers = (fxo)quotesTable["offer"];
                         for (int j = 1; j <= offerCount; j++)
                         {
-                            using Zff level = (Zff)offers.ZMC(j);
-                            depth.ZM4.Add(new Zfo
+                            using fxo level = (fxo)offers.GetValue(j);
+                            depth.Quotes.Add(new QuoteLevel
                             {
-                                ZMw = Convert.ToDouble(level["price"], Culture),
-                                ZM4 = (int)Convert.ToDouble(level["quantity"], Culture),
-                                ZMe = 1
+                                Price = Convert.ToDouble(level["price"], Culture),
+                                Size = (int)Convert.ToDouble(level["quantity"], Culture),
+                                Side = 1
                             });
                         }
                     }
-                    ZMw.ZfY.ZM3(depth);
+                    TradeClient.Instance.PushDom(depth);
                 }
                 catch (Exception ex)
                 {
@@ -497,8 +500,8 @@ namespace ZM9
             {
                 try
                 {
-                    string classCode = Zfj.Zfc(luaState, 1);
-                    string securityCode = Zfj.Zfc(luaState, 2);
+                    string classCode = LuaApi.ToString(luaState, 1);
+                    string securityCode = LuaApi.ToString(luaState, 2);
                     UpdateSecurityParams(_callbackLua, classCode, securityCode);
                 }
                 catch (Exception ex)
@@ -513,7 +516,7 @@ namespace ZM9
         /// Also called from OnParam, which already holds SyncRoot. Monitor locks are reentrant, so
         /// the nested lock does not deadlock.
         /// </summary>
-        private static int UpdateSecurityParams(Zfl lua, string classCode, string securityCode)
+        private static int UpdateSecurityParams(LuaContext lua, string classCode, string securityCode)
         {
             lock (SyncRoot)
             {
@@ -521,108 +524,108 @@ namespace ZM9
                 {
                     string symbolId = securityCode + "_" + classCode;
                     // Securities the consumer does not track are skipped entirely.
-                    if (!ZMw.ZfY.ZfG(symbolId))
+                    if (!TradeClient.Instance.IsSecurityRegistered(symbolId))
                     {
                         return 0;
                     }
-                    ZMA security = new ZMA
+                    SecurityInfo security = new SecurityInfo
                     {
-                        ZMw = symbolId
+                        SymbolId = symbolId
                     };
                     // Margin, price limits and open interest exist only for derivative classes.
                     if (classCode == "SPBFUT" || classCode == "SPBOPT" || classCode == "OPTW")
                     {
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"BUYDEPO\").param_value", false);
-                        security.ZoY = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"SELLDEPO\").param_value", false);
-                        security.Zop = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"PRICEMAX\").param_value", false);
-                        security.Zoj = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"PRICEMIN\").param_value", false);
-                        security.ZoO = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"NUMCONTRACTS\").param_value", false);
-                        security.Zo2 = (long)Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"BUYDEPO\").param_value");
+                        security.BuyGo = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"SELLDEPO\").param_value");
+                        security.SellGo = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"PRICEMAX\").param_value");
+                        security.PriceMax = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"PRICEMIN\").param_value");
+                        security.PriceMin = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"NUMCONTRACTS\").param_value");
+                        security.OpenInterest = (long)Convert.ToDouble(lua["param"], Culture);
                     }
                     if (classCode == "SPBFUT" || classCode == "SPBOPT" || classCode == "OPTW" || classCode == "TQBR" || classCode == "TQDE" || classCode == "TQPI" || classCode == "FQBR" || classCode == "FQDE" || classCode == "CETS" || classCode == "SPBXM" || classCode == "SPBRU_USD" || classCode == "SPBRU")
                     {
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"BID\").param_value", false);
-                        security.ZMe = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"BIDDEPTH\").param_value", false);
-                        security.ZMK = (int)Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"BidDepthT\").param_value", false);
-                        security.Zfc = (int)Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"NumBids\").param_value", false);
-                        security.ZfG = (int)Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"OFFER\").param_value", false);
-                        security.Zff = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"OFFERDEPTH\").param_value", false);
-                        security.ZfL = (int)Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"OfferDepthT\").param_value", false);
-                        security.Zfn = (int)Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"NumOffers\").param_value", false);
-                        security.ZfT = (int)Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"QTY\").param_value", false);
-                        security.Zft = (int)Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"VOLTODAY\").param_value", false);
-                        security.ZfC = (long)Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"NUMTRADES\").param_value", false);
-                        security.Zf3 = (long)Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"BID\").param_value");
+                        security.BidPrice = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"BIDDEPTH\").param_value");
+                        security.BidSize = (int)Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"BidDepthT\").param_value");
+                        security.BidDepthTotal = (int)Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"NumBids\").param_value");
+                        security.NumBids = (int)Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"OFFER\").param_value");
+                        security.AskPrice = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"OFFERDEPTH\").param_value");
+                        security.AskSize = (int)Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"OfferDepthT\").param_value");
+                        security.OfferDepthTotal = (int)Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"NumOffers\").param_value");
+                        security.NumOffers = (int)Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"QTY\").param_value");
+                        security.LastSize = (int)Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"VOLTODAY\").param_value");
+                        security.Volume = (long)Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"NUMTRADES\").param_value");
+                        security.Trades = (long)Convert.ToDouble(lua["param"], Culture);
                     }
                     // Index classes report value fields (CURRENTVALUE and so on) instead of trade
                     // prices.
                     if (classCode == "INDX" || classCode == "RTSIDX")
                     {
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"CURRENTVALUE\").param_value", false);
-                        security.ZfH = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"MAX\").param_value", false);
-                        security.Zfr = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"MIN\").param_value", false);
-                        security.ZfV = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"OPENVALUE\").param_value", false);
-                        security.Zf9 = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"LASTVALUE\").param_value", false);
-                        security.ZfP = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"CURRENTVALUE\").param_value");
+                        security.LastPrice = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"MAX\").param_value");
+                        security.HighPrice = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"MIN\").param_value");
+                        security.LowPrice = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"OPENVALUE\").param_value");
+                        security.OpenPrice = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"LASTVALUE\").param_value");
+                        security.ClosePrice = Convert.ToDouble(lua["param"], Culture);
                     }
                     else
                     {
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"VALTODAY\").param_value", false);
-                        security.Zfz = (long)Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"LAST\").param_value", false);
-                        security.ZfH = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"TIME\").param_value", false);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"VALTODAY\").param_value");
+                        security.Value = (long)Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"LAST\").param_value");
+                        security.LastPrice = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"TIME\").param_value");
                         // TIME is parsed as HHmmss.ffffff, for example "101530.000000". If parsing
-                        // fails ZfW is left unset rather than throwing.
+                        // fails LastTime is left unset rather than throwing.
                         if (DateTime.TryParseExact((string)lua["param"], "HHmmss.ffffff", Culture, DateTimeStyles.None, out var time))
                         {
-                            security.ZfW = time;
+                            security.LastTime = time;
                         }
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"HIGH\").param_value", false);
-                        security.Zfr = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"LOW\").param_value", false);
-                        security.ZfV = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"HIGH\").param_value");
+                        security.HighPrice = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"LOW\").param_value");
+                        security.LowPrice = Convert.ToDouble(lua["param"], Culture);
                         // Derivatives use CLPRICE as the open-like field, and other classes use
                         // OPEN.
                         if (classCode == "SPBFUT" || classCode == "SPBOPT" || classCode == "OPTW")
                         {
-                            lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"CLPRICE\").param_value", false);
-                            security.Zf9 = Convert.ToDouble(lua["param"], Culture);
+                            lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"CLPRICE\").param_value");
+                            security.OpenPrice = Convert.ToDouble(lua["param"], Culture);
                         }
                         else
                         {
-                            lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"OPEN\").param_value", false);
-                            security.Zf9 = Convert.ToDouble(lua["param"], Culture);
+                            lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"OPEN\").param_value");
+                            security.OpenPrice = Convert.ToDouble(lua["param"], Culture);
                         }
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"PREVPRICE\").param_value", false);
-                        security.ZfP = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"PREVPRICE\").param_value");
+                        security.ClosePrice = Convert.ToDouble(lua["param"], Culture);
                     }
                     if (classCode == "SPBOPT" || classCode == "OPTW")
                     {
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"VOLATILITY\").param_value", false);
-                        security.ZoI = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"THEORPRICE\").param_value", false);
-                        security.ZoF = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"VOLATILITY\").param_value");
+                        security.Volatility = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"THEORPRICE\").param_value");
+                        security.TheoreticalPrice = Convert.ToDouble(lua["param"], Culture);
                     }
-                    // Position prices are refreshed before ZMv publishes the security, and only
+                    // Position prices are refreshed before PushSecurity publishes the security, and only
                     // for classes that hold depo positions.
                     if (classCode == "TQBR" || classCode == "TQDE" || classCode == "TQPI" || classCode == "FQBR" || classCode == "FQDE" || classCode == "CETS" || classCode == "SPBXM" || classCode == "SPBRU_USD" || classCode == "SPBRU")
                     {
@@ -632,20 +635,20 @@ namespace ZM9
                     // positions are revalued with this security.
                     if (classCode == "SPBFUT")
                     {
-                        lua.ZM9("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"SEC_PRICE_STEP\").param_value", false);
-                        security.ZoS = Convert.ToDouble(lua["param"], Culture);
-                        lua.ZM9("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"STEPPRICE\").param_value", false);
-                        security.ZoB = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"SEC_PRICE_STEP\").param_value");
+                        security.AuxiliaryValue2 = Convert.ToDouble(lua["param"], Culture);
+                        lua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"STEPPRICE\").param_value");
+                        security.AuxiliaryValue1 = Convert.ToDouble(lua["param"], Culture);
                         UpdatePositionPrices(FuturesPositions, securityCode, security);
                     }
-                    lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"LASTCHANGE\").param_value", false);
+                    lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"LASTCHANGE\").param_value");
                     // LASTCHANGE is divided by 100, so 2.5 becomes 0.025.
-                    security.Zog = Convert.ToDouble(lua["param"], Culture) / 100.0;
-                    lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"CHANGE\").param_value", false);
-                    security.Zoa = Convert.ToDouble(lua["param"], Culture);
-                    lua.ZM9("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"TRADINGSTATUS\").param_value", false);
-                    security.ZM4 = Convert.ToDouble(lua["param"], Culture);
-                    ZMw.ZfY.ZMv(security);
+                    security.Change = Convert.ToDouble(lua["param"], Culture) / 100.0;
+                    lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"CHANGE\").param_value");
+                    security.NetChange = Convert.ToDouble(lua["param"], Culture);
+                    lua.DoString("param = getParamEx(\"" + classCode + "\", \"" + securityCode + "\", \"TRADINGSTATUS\").param_value");
+                    security.TradingStatus = Convert.ToDouble(lua["param"], Culture);
+                    TradeClient.Instance.PushSecurity(security);
                 }
                 catch (Exception ex)
                 {
@@ -655,7 +658,7 @@ namespace ZM9
             }
         }
 
-        private static DateTime ReadDateTime(Zff table)
+        private static DateTime ReadDateTime(fxo table)
         {
             int year = (int)(double)table["year"];
             int month = (int)(double)table["month"];
@@ -673,25 +676,25 @@ namespace ZM9
             {
                 try
                 {
-                    using Zff table = new Zff(Zfj.ZMm(luaState, 1), _callbackLua);
+                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
                     int flags = (int)(double)table["flags"];
                     string tempInstrumentCode = (string)table["sec_code"];
                     string tempClassCode = (string)table["class_code"];
-                    ZM3 trade = new ZM3
+                    Trade trade = new Trade
                     {
-                        ZMw = (long)table.ZM9("trade_num"),
-                        ZM4 = (long)table.ZM9("order_num"),
-                        ZMK = tempInstrumentCode + "_" + tempClassCode,
-                        ZMe = (string)table["account"],
-                        ZfG = (double)table["price"],
-                        Zff = (int)(double)table["qty"],
-                        ZfL = (((flags & 4) != 4) ? 0 : 1),
-                        Zfn = (double)table["exchange_comission"],
-                        ZfT = (string)table["client_code"],
-                        ZfH = (int)(double)table["uid"],
-                        Zfc = ReadDateTime((Zff)table["datetime"])
+                        TradeId = (long)table.GetInteger("trade_num"),
+                        OrderId = (long)table.GetInteger("order_num"),
+                        SymbolId = tempInstrumentCode + "_" + tempClassCode,
+                        AccountId = (string)table["account"],
+                        Price = (double)table["price"],
+                        Quantity = (int)(double)table["qty"],
+                        Side = (((flags & 4) != 4) ? 0 : 1),
+                        Commission = (double)table["exchange_comission"],
+                        ClientCode = (string)table["client_code"],
+                        Uid = (int)(double)table["uid"],
+                        Time = ReadDateTime((fxo)table["datetime"])
                     };
-                    ZMw.ZfY.ZMK(trade);
+                    TradeClient.Instance.PushTrade(trade);
                 }
                 catch (Exception ex)
                 {
@@ -707,43 +710,43 @@ namespace ZM9
             {
                 try
                 {
-                    using Zff table = new Zff(Zfj.ZMm(luaState, 1), _callbackLua);
+                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
                     int flags = (int)(double)table["flags"];
                     string tempInstrumentCode = (string)table["sec_code"];
                     string tempClassCode = (string)table["class_code"];
-                    ZMv order = new ZMv
+                    Order order = new Order
                     {
-                        ZMw = (long)(double)table["trans_id"],
-                        ZM4 = (long)table.ZM9("order_num"),
-                        ZMK = tempInstrumentCode + "_" + tempClassCode,
-                        ZMe = (string)table["account"],
-                        Zfc = (((flags & 8) == 8) ? 2 : 1),
-                        Zff = (double)table["price"],
-                        ZfT = (int)(double)table["qty"],
-                        ZfH = (int)(double)table["visible"],
-                        Zft = (int)(double)table["balance"],
-                        ZfW = (((flags & 4) != 4) ? 0 : 1),
-                        ZfV = (string)table["client_code"],
-                        Zf9 = (int)(double)table["uid"],
-                        ZfG = ReadDateTime((Zff)table["datetime"]),
-                        ZfC = ReadDateTime((Zff)table["withdraw_datetime"])
+                        TransId = (long)(double)table["trans_id"],
+                        OrderId = (long)table.GetInteger("order_num"),
+                        SymbolId = tempInstrumentCode + "_" + tempClassCode,
+                        AccountId = (string)table["account"],
+                        Type = (((flags & 8) == 8) ? 2 : 1),
+                        Price = (double)table["price"],
+                        Quantity = (int)(double)table["qty"],
+                        DisplayQty = (int)(double)table["visible"],
+                        Remaining = (int)(double)table["balance"],
+                        Side = (((flags & 4) != 4) ? 0 : 1),
+                        ClientCode = (string)table["client_code"],
+                        Uid = (int)(double)table["uid"],
+                        Time = ReadDateTime((fxo)table["datetime"]),
+                        WithdrawTime = ReadDateTime((fxo)table["withdraw_datetime"])
                     };
                     // Bit 1 gives state 1 and bit 2 gives state 2. With neither bit set the state
                     // is 3, and bit 1 wins if both are set. The last test is always true when
                     // reached.
                     if ((flags & 1) == 1)
                     {
-                        order.Zfr = 1;
+                        order.State = 1;
                     }
                     else if ((flags & 2) == 2)
                     {
-                        order.Zfr = 2;
+                        order.State = 2;
                     }
                     else if ((flags & 2) != 2 && (flags & 1) != 1)
                     {
-                        order.Zfr = 3;
+                        order.State = 3;
                     }
-                    ZMw.ZfY.ZM6(order);
+                    TradeClient.Instance.PushOrder(order);
                 }
                 catch (Exception ex)
                 {
@@ -759,50 +762,50 @@ namespace ZM9
             {
                 try
                 {
-                    using Zff table = new Zff(Zfj.ZMm(luaState, 1), _callbackLua);
+                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
                     int flags = (int)(double)table["flags"];
                     string tempInstrumentCode = (string)table["sec_code"];
                     string tempClassCode = (string)table["class_code"];
-                    ZMv order = new ZMv
+                    Order order = new Order
                     {
-                        ZMw = (long)(double)table["trans_id"],
-                        ZM4 = (long)table.ZM9("order_num"),
-                        ZMK = tempInstrumentCode + "_" + tempClassCode,
-                        ZMe = (string)table["account"],
-                        Zfc = 3,
-                        Zff = (double)table["price"],
-                        ZfT = (int)(double)table["qty"],
-                        Zft = (int)(double)table["balance"],
-                        ZfW = (((flags & 4) != 4) ? 0 : 1),
-                        ZfV = (string)table["client_code"],
-                        Zf9 = (int)(double)table["uid"],
-                        ZfC = ReadDateTime((Zff)table["withdraw_datetime"])
+                        TransId = (long)(double)table["trans_id"],
+                        OrderId = (long)table.GetInteger("order_num"),
+                        SymbolId = tempInstrumentCode + "_" + tempClassCode,
+                        AccountId = (string)table["account"],
+                        Type = 3,
+                        Price = (double)table["price"],
+                        Quantity = (int)(double)table["qty"],
+                        Remaining = (int)(double)table["balance"],
+                        Side = (((flags & 4) != 4) ? 0 : 1),
+                        ClientCode = (string)table["client_code"],
+                        Uid = (int)(double)table["uid"],
+                        WithdrawTime = ReadDateTime((fxo)table["withdraw_datetime"])
                     };
                     if ((flags & 1) == 1)
                     {
-                        order.Zfr = 1;
+                        order.State = 1;
                     }
                     else if ((flags & 2) == 2)
                     {
-                        order.Zfr = 2;
+                        order.State = 2;
                     }
                     else if ((flags & 2) != 2 && (flags & 1) != 1)
                     {
-                        order.Zfr = 3;
+                        order.State = 3;
                     }
                     int stopOrderType = (int)(double)table["stop_order_type"];
                     if (stopOrderType == 1)
                     {
-                        order.Zfc = 4;
-                        order.ZfL = (double)table["condition_price"];
+                        order.Type = 4;
+                        order.StopPrice = (double)table["condition_price"];
                     }
                     else if (stopOrderType == 9)
                     {
                         // For condition type 9 the kind depends on the order price. A positive
                         // price gives 4, otherwise 3. Both condition prices are copied.
-                        order.Zfc = ((order.Zff > 0.0) ? 4 : 3);
-                        order.ZfL = (double)table["condition_price2"];
-                        order.Zfn = (double)table["condition_price"];
+                        order.Type = ((order.Price > 0.0) ? 4 : 3);
+                        order.StopPrice = (double)table["condition_price2"];
+                        order.TakePrice = (double)table["condition_price"];
                     }
                     long orderDate = (long)(double)table["orderdate"];
                     long orderTime = (long)(double)table["ordertime"];
@@ -818,8 +821,8 @@ namespace ZM9
                     long second = orderTime - hour * 10000;
                     long minute = second / 100;
                     second -= minute * 100;
-                    order.ZfG = new DateTime((int)year, (int)month, (int)day, (int)hour, (int)minute, (int)second);
-                    ZMw.ZfY.ZMz(order);
+                    order.Time = new DateTime((int)year, (int)month, (int)day, (int)hour, (int)minute, (int)second);
+                    TradeClient.Instance.PushOrderSecondary(order);
                 }
                 catch (Exception ex)
                 {
@@ -835,19 +838,19 @@ namespace ZM9
             {
                 try
                 {
-                    using (Zff table = new Zff(Zfj.ZMm(luaState, 1), _callbackLua))
+                    using (fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua))
                     {
                         if (table["order_num"] != null)
                         {
                             int status = (int)(double)table["status"];
-                            ZMz reply = new ZMz
+                            TransReply reply = new TransReply
                             {
-                                ZMw = (long)(double)table["trans_id"],
-                                Zfc = (status != 3),
-                                ZfG = (string)table["result_msg"],
-                                ZM4 = ((status == 3) ? (long)table.ZM9("order_num") : 0L)
+                                TransId = (long)(double)table["trans_id"],
+                                Error = (status != 3),
+                                Msg = (string)table["result_msg"],
+                                OrderId = ((status == 3) ? (long)table.GetInteger("order_num") : 0L)
                             };
-                            ZMw.ZfY.Zfx(reply);
+                            TradeClient.Instance.PushTransReply(reply);
                         }
                     }
                 }
@@ -869,39 +872,39 @@ namespace ZM9
         }
 
         /// <summary>
-        /// Builds a Lua script that fills table t and calls sendTransaction. The value of ZMw picks
+        /// Builds a Lua script that fills table t and calls sendTransaction. The value of Command picks
         /// the action: 1 new order, 2 new stop order, 3 cancel order, 4 cancel stop order.
         /// </summary>
-        private static string BuildTransactionScript(Zfc order, Zfl lua)
+        private static string BuildTransactionScript(QuikTransaction order, LuaContext lua)
         {
             Dictionary<string, string> fields = new Dictionary<string, string>
             {
-                { "TRANS_ID", order.ZM4.ToString("F0") },
-                { "CLASSCODE", order.ZfL },
-                { "SECCODE", order.Zff }
+                { "TRANS_ID", order.TransId.ToString("F0") },
+                { "CLASSCODE", order.SecClass },
+                { "SECCODE", order.SecSymbol }
             };
             string orderType = "L";
             // For derivatives a market intent is sent as a limit at the exchange price bound,
-            // PRICEMAX for buys and PRICEMIN for sells. The exception is a stop order (ZMw 2),
+            // PRICEMAX for buys and PRICEMIN for sells. The exception is a stop order (Command 2),
             // which gets type M and price 0. Other classes simply use type M.
-            if (order.ZfV == 1)
+            if (order.OrderType == 1)
             {
-                if (order.ZfL == "SPBFUT" || order.ZfL == "SPBOPT" || order.ZfL == "OPTW")
+                if (order.SecClass == "SPBFUT" || order.SecClass == "SPBOPT" || order.SecClass == "OPTW")
                 {
-                    if (order.ZMw == 2)
+                    if (order.Command == 2)
                     {
-                        order.Zfn = 0.0;
+                        order.Price = 0.0;
                         orderType = "M";
                     }
-                    else if (order.Zfr == 0)
+                    else if (order.Side == 0)
                     {
-                        lua.ZM9("price_max = getParamEx(\"" + order.ZfL + "\", \"" + order.Zff + "\", \"PRICEMAX\").param_value", false);
-                        order.Zfn = Convert.ToDouble(lua["price_max"], Culture);
+                        lua.DoString("price_max = getParamEx(\"" + order.SecClass + "\", \"" + order.SecSymbol + "\", \"PRICEMAX\").param_value");
+                        order.Price = Convert.ToDouble(lua["price_max"], Culture);
                     }
                     else
                     {
-                        lua.ZM9("price_min = getParamEx(\"" + order.ZfL + "\", \"" + order.Zff + "\", \"PRICEMIN\").param_value", false);
-                        order.Zfn = Convert.ToDouble(lua["price_min"], Culture);
+                        lua.DoString("price_min = getParamEx(\"" + order.SecClass + "\", \"" + order.SecSymbol + "\", \"PRICEMIN\").param_value");
+                        order.Price = Convert.ToDouble(lua["price_min"], Culture);
                     }
                 }
                 else
@@ -909,72 +912,72 @@ namespace ZM9
                     orderType = "M";
                 }
             }
-            switch (order.ZMw)
+            switch (order.Command)
             {
                 case 1:
                     // Long-lived derivative orders use the terminal's alternative form, which has
                     // localized field names. These keys and values must match the terminal's form
                     // text exactly.
-                    if (order.ZfP && (order.ZfL == "SPBFUT" || order.ZfL == "SPBOPT" || order.ZfL == "OPTW"))
+                    if (order.Gtc && (order.SecClass == "SPBFUT" || order.SecClass == "SPBOPT" || order.SecClass == "OPTW"))
                     {
-                        lua.ZM9("exp_date = getParamEx(\"" + order.ZfL + "\", \"" + order.Zff + "\", \"EXPDATE\").param_value", false);
+                        lua.DoString("exp_date = getParamEx(\"" + order.SecClass + "\", \"" + order.SecSymbol + "\", \"EXPDATE\").param_value");
                         string expirationDate = (string)lua["exp_date"];
-                        // The first eight characters of EXPDATE are kept, and an explicit ZfC date
+                        // The first eight characters of EXPDATE are kept, and an explicit ExpDate date
                         // overrides them.
                         expirationDate = expirationDate.Substring(0, 8);
-                        if (order.ZfC != DateTime.MinValue)
+                        if (order.ExpDate != DateTime.MinValue)
                         {
-                            expirationDate = order.ZfC.ToString("yyyyMMdd");
+                            expirationDate = order.ExpDate.ToString("yyyyMMdd");
                         }
                         fields.Remove("SECCODE");
                         fields.Add("ACTION", "Ввод заявки");
-                        fields.Add("Класс", order.ZfL);
-                        fields.Add("Инструмент", order.Zff);
-                        fields.Add("Торговый счет", order.ZMK);
+                        fields.Add("Класс", order.SecClass);
+                        fields.Add("Инструмент", order.SecSymbol);
+                        fields.Add("Торговый счет", order.Account);
                         fields.Add("Тип", (orderType == "L") ? "Лимитированная" : "Рыночная");
-                        fields.Add("К/П", (order.Zfr == 0) ? "Покупка" : "Продажа");
-                        // Prices are formatted with ZfW decimals taken from Zf9. For example, Zf9
+                        fields.Add("К/П", (order.Side == 0) ? "Покупка" : "Продажа");
+                        // Prices are formatted with Precision decimals. For example, Precision
                         // = 2 and 123.456 give "123.46".
-                        fields.Add("Цена", order.Zfn.ToString("F" + order.Zf9.ToString()));
-                        fields.Add("Количество", order.ZfW.ToString("F0"));
+                        fields.Add("Цена", order.Price.ToString("F" + order.Precision.ToString()));
+                        fields.Add("Количество", order.Quantity.ToString("F0"));
                         fields.Add("Условие исполнения", "Поставить в очередь");
                         fields.Add("Переносить заявку", "Да");
                         fields.Add("Дата экспирации", expirationDate);
                     }
                     else
                     {
-                        fields.Add("ACCOUNT", order.ZMK);
+                        fields.Add("ACCOUNT", order.Account);
                         // A trailing '/' is appended to the client code for ordinary new orders,
                         // but not for stop orders.
-                        fields.Add("CLIENT_CODE", order.r + "/");
+                        fields.Add("CLIENT_CODE", order.ClientCode + "/");
                         fields.Add("ACTION", "NEW_ORDER");
                         fields.Add("TYPE", orderType);
-                        fields.Add("OPERATION", (order.Zfr == 0) ? "B" : "S");
-                        fields.Add("PRICE", order.Zfn.ToString("F" + order.Zf9.ToString()));
-                        fields.Add("QUANTITY", order.ZfW.ToString("F0"));
+                        fields.Add("OPERATION", (order.Side == 0) ? "B" : "S");
+                        fields.Add("PRICE", order.Price.ToString("F" + order.Precision.ToString()));
+                        fields.Add("QUANTITY", order.Quantity.ToString("F0"));
                     }
                     break;
                 case 2:
-                    fields.Add("ACCOUNT", order.ZMK);
-                    fields.Add("CLIENT_CODE", order.r);
+                    fields.Add("ACCOUNT", order.Account);
+                    fields.Add("CLIENT_CODE", order.ClientCode);
                     fields.Add("ACTION", "NEW_STOP_ORDER");
-                    fields.Add("OPERATION", (order.Zfr == 0) ? "B" : "S");
-                    fields.Add("QUANTITY", order.ZfW.ToString("F0"));
-                    // Without Zf3 the order is a plain stop: a market variant uses the
+                    fields.Add("OPERATION", (order.Side == 0) ? "B" : "S");
+                    fields.Add("QUANTITY", order.Quantity.ToString("F0"));
+                    // Without TpSl the order is a plain stop: a market variant uses the
                     // take-profit-and-stop-limit kind with STOPPRICE2, and a limit variant gets
                     // PRICE plus STOPPRICE.
-                    if (!order.Zf3)
+                    if (!order.TpSl)
                     {
                         if (orderType == "M")
                         {
                             fields.Add("STOP_ORDER_KIND", "TAKE_PROFIT_AND_STOP_LIMIT_ORDER");
                             fields.Add("MARKET_STOP_LIMIT", "YES");
-                            fields.Add("STOPPRICE2", order.ZfT.ToString("F" + order.Zf9.ToString()));
+                            fields.Add("STOPPRICE2", order.StopPrice.ToString("F" + order.Precision.ToString()));
                         }
                         else
                         {
-                            fields.Add("PRICE", order.Zfn.ToString("F" + order.Zf9.ToString()));
-                            fields.Add("STOPPRICE", order.ZfT.ToString("F" + order.Zf9.ToString()));
+                            fields.Add("PRICE", order.Price.ToString("F" + order.Precision.ToString()));
+                            fields.Add("STOPPRICE", order.StopPrice.ToString("F" + order.Precision.ToString()));
                         }
                     }
                     else
@@ -982,28 +985,28 @@ namespace ZM9
                         fields.Add("STOP_ORDER_KIND", "TAKE_PROFIT_AND_STOP_LIMIT_ORDER");
                         // Each half of the combined order is added only when its price is
                         // positive, so a zero price leaves that half out.
-                        if (order.ZfT > 0.0)
+                        if (order.StopPrice > 0.0)
                         {
-                            fields.Add("STOPPRICE2", order.ZfT.ToString("F" + order.Zf9.ToString()));
+                            fields.Add("STOPPRICE2", order.StopPrice.ToString("F" + order.Precision.ToString()));
                             if (orderType == "M")
                             {
                                 fields.Add("MARKET_STOP_LIMIT", "YES");
                             }
                             else
                             {
-                                fields.Add("PRICE", order.Zfn.ToString("F" + order.Zf9.ToString()));
+                                fields.Add("PRICE", order.Price.ToString("F" + order.Precision.ToString()));
                             }
                         }
-                        if (order.ZfH > 0.0)
+                        if (order.TakePrice > 0.0)
                         {
-                            fields.Add("STOPPRICE", order.ZfH.ToString("F" + order.Zf9.ToString()));
-                            // A non-negative Zft is sent as a spread in price units with a zero
+                            fields.Add("STOPPRICE", order.TakePrice.ToString("F" + order.Precision.ToString()));
+                            // A non-negative TakeSpread is sent as a spread in price units with a zero
                             // offset. A negative value switches to a market take-profit.
-                            if (order.Zft >= 0.0)
+                            if (order.TakeSpread >= 0.0)
                             {
                                 fields.Add("OFFSET", "0");
                                 fields.Add("OFFSET_UNITS", "PRICE_UNITS");
-                                fields.Add("SPREAD", order.Zft.ToString("F" + order.Zf9.ToString()));
+                                fields.Add("SPREAD", order.TakeSpread.ToString("F" + order.Precision.ToString()));
                                 fields.Add("SPREAD_UNITS", "PRICE_UNITS");
                             }
                             else
@@ -1012,24 +1015,24 @@ namespace ZM9
                             }
                         }
                     }
-                    if (order.ZfP)
+                    if (order.Gtc)
                     {
                         // The order defaults to good-till-cancelled unless a date is set.
                         string expiryDate = "GTC";
-                        if (order.ZfC != DateTime.MinValue)
+                        if (order.ExpDate != DateTime.MinValue)
                         {
-                            expiryDate = order.ZfC.ToString("yyyyMMdd");
+                            expiryDate = order.ExpDate.ToString("yyyyMMdd");
                         }
                         fields.Add("EXPIRY_DATE", expiryDate);
                     }
                     break;
                 case 3:
                     fields.Add("ACTION", "KILL_ORDER");
-                    fields.Add("ORDER_KEY", order.ZMe.ToString("F0"));
+                    fields.Add("ORDER_KEY", order.OrderId.ToString("F0"));
                     break;
                 case 4:
                     fields.Add("ACTION", "KILL_STOP_ORDER");
-                    fields.Add("STOP_ORDER_KEY", order.ZMe.ToString("F0"));
+                    fields.Add("STOP_ORDER_KEY", order.OrderId.ToString("F0"));
                     break;
             }
             StringBuilder script = new StringBuilder();
@@ -1048,7 +1051,7 @@ namespace ZM9
         /// Null commands are ignored. Any failure while building or sending is logged, so the
         /// polling loop keeps running.
         /// </summary>
-        private static void SendTransaction(Zfl lua, Zfc order)
+        private static void SendTransaction(LuaContext lua, QuikTransaction order)
         {
             lock (SyncRoot)
             {
@@ -1061,7 +1064,7 @@ namespace ZM9
                     string script = BuildTransactionScript(order, lua);
                     if (!string.IsNullOrEmpty(script))
                     {
-                        lua.ZM9(script, false);
+                        lua.DoString(script);
                     }
                 }
                 catch (Exception ex)
@@ -1071,7 +1074,7 @@ namespace ZM9
             }
         }
 
-        private static void SubscribeQuotes(Zfl lua, ZM1 symbol)
+        private static void SubscribeQuotes(LuaContext lua, SymbolInfo symbol)
         {
             lock (SyncRoot)
             {
@@ -1082,8 +1085,29 @@ namespace ZM9
                 try
                 {
                     // Class and security are passed to the subscription in that order.
-                    string script = "Subscribe_Level_II_Quotes(\"" + symbol.ZMe + "\", \"" + symbol.ZM4 + "\")";
-                    lua.ZM9(script, false);
+                    string script = "Subscribe_Level_II_Quotes(\"" + symbol.ClassCode + "\", \"" + symbol.Code + "\")";
+                    lua.DoString(script);
+                }
+                catch (Exception ex)
+                {
+                    LogError(ex);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Seeds the tick history of a symbol with its price step, which the tick encoder needs
+        /// before it keeps any of the symbol's ticks.
+        /// </summary>
+        private static void CacheTickSymbol(LuaContext lua, SymbolInfo symbol)
+        {
+            lock (SyncRoot)
+            {
+                try
+                {
+                    lua.DoString("param = getParamEx(\"" + symbol.ClassCode + "\", \"" + symbol.Code + "\", \"SEC_PRICE_STEP\").param_value");
+                    symbol.Price = Convert.ToDouble(lua["param"], Culture);
+                    TradeClient.Instance.CacheSymbol(symbol);
                 }
                 catch (Exception ex)
                 {
@@ -1097,7 +1121,7 @@ namespace ZM9
         /// example, "A|B|". The result is empty if none qualify or an error occurs, and an error
         /// part-way keeps the codes already appended.
         /// </summary>
-        private static string GetUcpClientCodes(Zfl lua, List<string> clientCodes, string firmId)
+        private static string GetUcpClientCodes(LuaContext lua, List<string> clientCodes, string firmId)
         {
             StringBuilder result = new StringBuilder("");
             try
@@ -1112,8 +1136,8 @@ namespace ZM9
                     }
                     else
                     {
-                        lua.ZM9("portfolio_table = getPortfolioInfoEx(\"" + firmId + "\", \"" + clientCode + "\", 0)", false);
-                        using (Zff portfolio = (Zff)lua["portfolio_table"])
+                        lua.DoString("portfolio_table = getPortfolioInfoEx(\"" + firmId + "\", \"" + clientCode + "\", 0)");
+                        using (fxo portfolio = (fxo)lua["portfolio_table"])
                         {
                             // For other clients, portfolios of client_type "10" are left out.
                             skip = (string)portfolio["client_type"] == "10";
@@ -1132,43 +1156,43 @@ namespace ZM9
             return result.ToString();
         }
 
-        private static bool IsUcpClient(Zfl lua, string firmId, string clientCode)
+        private static bool IsUcpClient(LuaContext lua, string firmId, string clientCode)
         {
-            lua.ZM9("isUcp = isUcpClient(\"" + firmId + "\", \"" + clientCode + "\")", false);
+            lua.DoString("isUcp = isUcpClient(\"" + firmId + "\", \"" + clientCode + "\")");
             return (int)lua["isUcp"] != 0;
         }
 
-        private static string GetClientCodeByTradeAccount(Zfl lua, string firmId, string tradeAccount)
+        private static string GetClientCodeByTradeAccount(LuaContext lua, string firmId, string tradeAccount)
         {
-            lua.ZM9("isUcp = getClientCodeByTrdAcc(\"" + firmId + "\", \"" + tradeAccount + "\")", false);
+            lua.DoString("isUcp = getClientCodeByTrdAcc(\"" + firmId + "\", \"" + tradeAccount + "\")");
             return lua["isUcp"] as string;
         }
 
-        private static string GetTradeAccountByClientCode(Zfl lua, string firmId, string clientCode)
+        private static string GetTradeAccountByClientCode(LuaContext lua, string firmId, string clientCode)
         {
-            lua.ZM9("fortsUcpAccount = getTrdAccByClientCode(\"" + firmId + "\", \"" + clientCode + "\")", false);
+            lua.DoString("fortsUcpAccount = getTrdAccByClientCode(\"" + firmId + "\", \"" + clientCode + "\")");
             return lua["fortsUcpAccount"] as string;
         }
 
         /// <summary>
         /// Sends the initial snapshot in a fixed order: symbols, accounts, trades, orders, stop
         /// orders, futures limits, futures positions, money limits, depo limits. Each block is
-        /// wrapped separately, so one failure does not stop the rest. Zf2 is always called at the
+        /// wrapped separately, so one failure does not stop the rest. NotifyRequestDataFinish is always called at the
         /// end.
         /// </summary>
-        private static void LoadTables(Zfl lua)
+        private static void LoadTables(LuaContext lua)
         {
             lock (SyncRoot)
             {
                 try
                 {
-                    List<ZM1> symbols = new List<ZM1>();
-                    lua.ZM9("symbols_count = getNumberOf(\"securities\")", false);
+                    List<SymbolInfo> symbols = new List<SymbolInfo>();
+                    lua.DoString("symbols_count = getNumberOf(\"securities\")");
                     int symbolCount = (int)(double)lua["symbols_count"];
                     for (int i = 0; i < symbolCount; i++)
                     {
-                        lua.ZM9($"symbol_table = getItem(\"securities\", {i})", false);
-                        using Zff symbolTable = (Zff)lua["symbol_table"];
+                        lua.DoString($"symbol_table = getItem(\"securities\", {i})");
+                        using fxo symbolTable = (fxo)lua["symbol_table"];
                         string classCode = (string)symbolTable["class_code"];
                         // Only the listed classes become symbols, and every other class is
                         // skipped.
@@ -1191,18 +1215,18 @@ namespace ZM9
                             case "SPBRU":
                                 {
                                     string code = (string)symbolTable["code"];
-                                    ZM1 symbol = new ZM1
+                                    SymbolInfo symbol = new SymbolInfo
                                     {
-                                        ZMw = code + "_" + classCode,
-                                        ZM4 = code,
-                                        ZMe = classCode
+                                        SymbolId = code + "_" + classCode,
+                                        Code = code,
+                                        ClassCode = classCode
                                     };
                                     symbols.Add(symbol);
                                     break;
                                 }
                         }
                     }
-                    ZMw.ZfY.ZMN(symbols.ToArray());
+                    TradeClient.Instance.PushSymbols(symbols.ToArray());
                 }
                 catch (Exception ex)
                 {
@@ -1211,11 +1235,11 @@ namespace ZM9
                 List<string> clientCodes = new List<string>();
                 try
                 {
-                    lua.ZM9("codes_count = getNumberOf(\"client_codes\")", false);
+                    lua.DoString("codes_count = getNumberOf(\"client_codes\")");
                     int codeCount = (int)(double)lua["codes_count"];
                     for (int i = 0; i < codeCount; i++)
                     {
-                        lua.ZM9($"client_code = getItem(\"client_codes\", {i})", false);
+                        lua.DoString($"client_code = getItem(\"client_codes\", {i})");
                         string clientCode = (string)lua["client_code"];
                         // Empty client codes are dropped before the UCP lookups.
                         if (!string.IsNullOrEmpty(clientCode))
@@ -1230,13 +1254,13 @@ namespace ZM9
                 }
                 try
                 {
-                    List<ZMC> accounts = new List<ZMC>();
-                    lua.ZM9("accounts_count = getNumberOf(\"trade_accounts\")", false);
+                    List<AccountInfo> accounts = new List<AccountInfo>();
+                    lua.DoString("accounts_count = getNumberOf(\"trade_accounts\")");
                     int accountCount = (int)(double)lua["accounts_count"];
                     for (int i = 0; i < accountCount; i++)
                     {
-                        lua.ZM9($"account_table = getItem(\"trade_accounts\", {i})", false);
-                        using Zff accountTable = (Zff)lua["account_table"];
+                        lua.DoString($"account_table = getItem(\"trade_accounts\", {i})");
+                        using fxo accountTable = (fxo)lua["account_table"];
                         string classCodes = (string)accountTable["class_codes"];
                         bool isFutures = classCodes.Contains("SPBFUT");
                         if (string.IsNullOrEmpty(classCodes))
@@ -1248,16 +1272,16 @@ namespace ZM9
                         // Futures accounts use their own account id as the portfolio. Other
                         // accounts get the '|' list of qualifying client codes for their firm.
                         string ucpPortfolio = (isFutures ? accountId : GetUcpClientCodes(lua, clientCodes, (string)accountTable["firmid"]));
-                        ZMC account = new ZMC
+                        AccountInfo account = new AccountInfo
                         {
-                            ZMw = accountId,
-                            ZM4 = accountId,
-                            ZMe = classCodes,
-                            ZMK = ucpPortfolio
+                            AccountId = accountId,
+                            Name = accountId,
+                            ClassCodes = classCodes,
+                            ClientCodes = ucpPortfolio
                         };
                         accounts.Add(account);
                     }
-                    ZMw.ZfY.ZMe(accounts.ToArray());
+                    TradeClient.Instance.PushAccounts(accounts.ToArray());
                 }
                 catch (Exception ex)
                 {
@@ -1265,31 +1289,31 @@ namespace ZM9
                 }
                 try
                 {
-                    lua.ZM9("trades_count = getNumberOf(\"trades\")", false);
+                    lua.DoString("trades_count = getNumberOf(\"trades\")");
                     int tradeCount = (int)(double)lua["trades_count"];
                     for (int i = 0; i < tradeCount; i++)
                     {
-                        lua.ZM9($"trade_table = getItem(\"trades\", {i})", false);
-                        using Zff tradeTable = (Zff)lua["trade_table"];
+                        lua.DoString($"trade_table = getItem(\"trades\", {i})");
+                        using fxo tradeTable = (fxo)lua["trade_table"];
                         int flags = (int)(double)tradeTable["flags"];
                         string tempInstrumentCode = (string)tradeTable["sec_code"];
                         string tempClassCode = (string)tradeTable["class_code"];
-                        ZM3 trade = new ZM3
+                        Trade trade = new Trade
                         {
-                            ZMw = (long)tradeTable.ZM9("trade_num"),
-                            ZM4 = (long)tradeTable.ZM9("order_num"),
-                            ZMK = tempInstrumentCode + "_" + tempClassCode,
-                            ZMe = (string)tradeTable["account"],
-                            ZfG = (double)tradeTable["price"],
-                            Zff = (int)(double)tradeTable["qty"],
-                            ZfL = (((flags & 4) != 4) ? 0 : 1),
-                            Zfn = (double)tradeTable["exchange_comission"],
-                            ZfT = (string)tradeTable["client_code"],
-                            ZfH = (int)(double)tradeTable["uid"],
-                            Zft = true,
-                            Zfc = ReadDateTime((Zff)tradeTable["datetime"])
+                            TradeId = (long)tradeTable.GetInteger("trade_num"),
+                            OrderId = (long)tradeTable.GetInteger("order_num"),
+                            SymbolId = tempInstrumentCode + "_" + tempClassCode,
+                            AccountId = (string)tradeTable["account"],
+                            Price = (double)tradeTable["price"],
+                            Quantity = (int)(double)tradeTable["qty"],
+                            Side = (((flags & 4) != 4) ? 0 : 1),
+                            Commission = (double)tradeTable["exchange_comission"],
+                            ClientCode = (string)tradeTable["client_code"],
+                            Uid = (int)(double)tradeTable["uid"],
+                            IsHistory = true,
+                            Time = ReadDateTime((fxo)tradeTable["datetime"])
                         };
-                        ZMw.ZfY.ZMK(trade);
+                        TradeClient.Instance.PushTrade(trade);
                     }
                 }
                 catch (Exception ex)
@@ -1298,46 +1322,46 @@ namespace ZM9
                 }
                 try
                 {
-                    lua.ZM9("orders_count = getNumberOf(\"orders\")", false);
+                    lua.DoString("orders_count = getNumberOf(\"orders\")");
                     int orderCount = (int)(double)lua["orders_count"];
                     for (int i = 0; i < orderCount; i++)
                     {
-                        lua.ZM9($"order_table = getItem(\"orders\", {i})", false);
-                        using Zff orderTable = (Zff)lua["order_table"];
+                        lua.DoString($"order_table = getItem(\"orders\", {i})");
+                        using fxo orderTable = (fxo)lua["order_table"];
                         int flags = (int)(double)orderTable["flags"];
                         string tempInstrumentCode2 = (string)orderTable["sec_code"];
                         string tempClassCode2 = (string)orderTable["class_code"];
-                        ZMv order = new ZMv
+                        Order order = new Order
                         {
-                            ZMw = (long)(double)orderTable["trans_id"],
-                            ZM4 = (long)orderTable.ZM9("order_num"),
-                            ZMK = tempInstrumentCode2 + "_" + tempClassCode2,
-                            ZMe = (string)orderTable["account"],
-                            Zfc = (((flags & 8) == 8) ? 2 : 1),
-                            Zff = (double)orderTable["price"],
-                            ZfT = (int)(double)orderTable["qty"],
-                            ZfH = (int)(double)orderTable["visible"],
-                            Zft = (int)(double)orderTable["balance"],
-                            ZfW = (((flags & 4) != 4) ? 0 : 1),
-                            ZfV = (string)orderTable["client_code"],
-                            Zf9 = (int)(double)orderTable["uid"],
-                            ZfP = true,
-                            ZfG = ReadDateTime((Zff)orderTable["datetime"]),
-                            ZfC = ReadDateTime((Zff)orderTable["withdraw_datetime"])
+                            TransId = (long)(double)orderTable["trans_id"],
+                            OrderId = (long)orderTable.GetInteger("order_num"),
+                            SymbolId = tempInstrumentCode2 + "_" + tempClassCode2,
+                            AccountId = (string)orderTable["account"],
+                            Type = (((flags & 8) == 8) ? 2 : 1),
+                            Price = (double)orderTable["price"],
+                            Quantity = (int)(double)orderTable["qty"],
+                            DisplayQty = (int)(double)orderTable["visible"],
+                            Remaining = (int)(double)orderTable["balance"],
+                            Side = (((flags & 4) != 4) ? 0 : 1),
+                            ClientCode = (string)orderTable["client_code"],
+                            Uid = (int)(double)orderTable["uid"],
+                            IsHistory = true,
+                            Time = ReadDateTime((fxo)orderTable["datetime"]),
+                            WithdrawTime = ReadDateTime((fxo)orderTable["withdraw_datetime"])
                         };
                         if ((flags & 1) == 1)
                         {
-                            order.Zfr = 1;
+                            order.State = 1;
                         }
                         else if ((flags & 2) == 2)
                         {
-                            order.Zfr = 2;
+                            order.State = 2;
                         }
                         else if ((flags & 2) != 2 && (flags & 1) != 1)
                         {
-                            order.Zfr = 3;
+                            order.State = 3;
                         }
-                        ZMw.ZfY.ZM6(order);
+                        TradeClient.Instance.PushOrder(order);
                     }
                 }
                 catch (Exception ex)
@@ -1346,54 +1370,54 @@ namespace ZM9
                 }
                 try
                 {
-                    lua.ZM9("stop_orders_count = getNumberOf(\"stop_orders\")", false);
+                    lua.DoString("stop_orders_count = getNumberOf(\"stop_orders\")");
                     int stopOrderCount = (int)(double)lua["stop_orders_count"];
                     for (int i = 0; i < stopOrderCount; i++)
                     {
-                        lua.ZM9($"stop_order_table = getItem(\"stop_orders\", {i})", false);
-                        using Zff stopOrderTable = (Zff)lua["stop_order_table"];
+                        lua.DoString($"stop_order_table = getItem(\"stop_orders\", {i})");
+                        using fxo stopOrderTable = (fxo)lua["stop_order_table"];
                         int flags = (int)(double)stopOrderTable["flags"];
                         string tempInstrumentCode3 = (string)stopOrderTable["sec_code"];
                         string tempClassCode3 = (string)stopOrderTable["class_code"];
-                        ZMv stopOrder = new ZMv
+                        Order stopOrder = new Order
                         {
-                            ZMw = (long)(double)stopOrderTable["trans_id"],
-                            ZM4 = (long)stopOrderTable.ZM9("order_num"),
-                            ZMK = tempInstrumentCode3 + "_" + tempClassCode3,
-                            ZMe = (string)stopOrderTable["account"],
-                            Zfc = 3,
-                            Zff = (double)stopOrderTable["price"],
-                            ZfL = (double)stopOrderTable["condition_price"],
-                            ZfT = (int)(double)stopOrderTable["qty"],
-                            Zft = (int)(double)stopOrderTable["balance"],
-                            ZfW = (((flags & 4) != 4) ? 0 : 1),
-                            ZfV = (string)stopOrderTable["client_code"],
-                            Zf9 = (int)(double)stopOrderTable["uid"],
-                            ZfP = true,
-                            ZfC = ReadDateTime((Zff)stopOrderTable["withdraw_datetime"])
+                            TransId = (long)(double)stopOrderTable["trans_id"],
+                            OrderId = (long)stopOrderTable.GetInteger("order_num"),
+                            SymbolId = tempInstrumentCode3 + "_" + tempClassCode3,
+                            AccountId = (string)stopOrderTable["account"],
+                            Type = 3,
+                            Price = (double)stopOrderTable["price"],
+                            StopPrice = (double)stopOrderTable["condition_price"],
+                            Quantity = (int)(double)stopOrderTable["qty"],
+                            Remaining = (int)(double)stopOrderTable["balance"],
+                            Side = (((flags & 4) != 4) ? 0 : 1),
+                            ClientCode = (string)stopOrderTable["client_code"],
+                            Uid = (int)(double)stopOrderTable["uid"],
+                            IsHistory = true,
+                            WithdrawTime = ReadDateTime((fxo)stopOrderTable["withdraw_datetime"])
                         };
                         if ((flags & 1) == 1)
                         {
-                            stopOrder.Zfr = 1;
+                            stopOrder.State = 1;
                         }
                         else if ((flags & 2) == 2)
                         {
-                            stopOrder.Zfr = 2;
+                            stopOrder.State = 2;
                         }
                         else if ((flags & 2) != 2 && (flags & 1) != 1)
                         {
-                            stopOrder.Zfr = 3;
+                            stopOrder.State = 3;
                         }
                         int stopOrderType = (int)(double)stopOrderTable["stop_order_type"];
                         if (stopOrderType == 1)
                         {
-                            stopOrder.Zfc = 4;
-                            stopOrder.ZfL = (double)stopOrderTable["condition_price"];
+                            stopOrder.Type = 4;
+                            stopOrder.StopPrice = (double)stopOrderTable["condition_price"];
                         }
                         else if (stopOrderType == 9)
                         {
-                            stopOrder.Zfc = 3;
-                            stopOrder.ZfL = (double)stopOrderTable["condition_price2"];
+                            stopOrder.Type = 3;
+                            stopOrder.StopPrice = (double)stopOrderTable["condition_price2"];
                         }
                         long orderDate = (long)(double)stopOrderTable["orderdate"];
                         long orderTime = (long)(double)stopOrderTable["ordertime"];
@@ -1405,8 +1429,8 @@ namespace ZM9
                         long second = orderTime - hour * 10000;
                         long minute = second / 100;
                         second -= minute * 100;
-                        stopOrder.ZfG = new DateTime((int)year, (int)month, (int)day, (int)hour, (int)minute, (int)second);
-                        ZMw.ZfY.ZMz(stopOrder);
+                        stopOrder.Time = new DateTime((int)year, (int)month, (int)day, (int)hour, (int)minute, (int)second);
+                        TradeClient.Instance.PushOrderSecondary(stopOrder);
                     }
                 }
                 catch (Exception ex)
@@ -1415,12 +1439,12 @@ namespace ZM9
                 }
                 try
                 {
-                    lua.ZM9("fut_limits_count = getNumberOf(\"futures_client_limits\")", false);
+                    lua.DoString("fut_limits_count = getNumberOf(\"futures_client_limits\")");
                     int futuresLimitCount = (int)(double)lua["fut_limits_count"];
                     for (int i = 0; i < futuresLimitCount; i++)
                     {
-                        lua.ZM9($"fut_limits_table = getItem(\"futures_client_limits\", {i})", false);
-                        using Zff limitTable = (Zff)lua["fut_limits_table"];
+                        lua.DoString($"fut_limits_table = getItem(\"futures_client_limits\", {i})");
+                        using fxo limitTable = (fxo)lua["fut_limits_table"];
                         if ((int)(double)limitTable["limit_type"] != 0)
                         {
                             continue;
@@ -1433,18 +1457,18 @@ namespace ZM9
                         }
                         double limit = (double)limitTable["cbplimit"];
                         double used = (double)limitTable["cbplused"];
-                        ZM6 balance = new ZM6
+                        Portfolio balance = new Portfolio
                         {
-                            ZMw = account,
-                            ZM4 = account,
-                            ZMe = currency,
-                            ZMK = limit,
-                            Zfc = used,
-                            ZfG = limit - used,
-                            Zff = (double)limitTable["varmargin"],
-                            ZfT = (double)limitTable["ts_comission"]
+                            PortfolioId = account,
+                            Name = account,
+                            Currency = currency,
+                            Balance = limit,
+                            UsedMargin = used,
+                            FreeMargin = limit - used,
+                            UnrealizedPnl = (double)limitTable["varmargin"],
+                            Commission = (double)limitTable["ts_comission"]
                         };
-                        ZMw.ZfY.Zfc(balance);
+                        TradeClient.Instance.PushPortfolio(balance);
                     }
                 }
                 catch (Exception ex)
@@ -1453,41 +1477,41 @@ namespace ZM9
                 }
                 try
                 {
-                    lua.ZM9("fut_pos_count = getNumberOf(\"futures_client_holding\")", false);
+                    lua.DoString("fut_pos_count = getNumberOf(\"futures_client_holding\")");
                     int futuresPositionCount = (int)(double)lua["fut_pos_count"];
                     for (int i = 0; i < futuresPositionCount; i++)
                     {
-                        lua.ZM9($"fut_pos_table = getItem(\"futures_client_holding\", {i})", false);
-                        using Zff positionTable = (Zff)lua["fut_pos_table"];
+                        lua.DoString($"fut_pos_table = getItem(\"futures_client_holding\", {i})");
+                        using fxo positionTable = (fxo)lua["fut_pos_table"];
                         string securityCode = (string)positionTable["sec_code"];
                         string account = (string)positionTable["trdaccid"];
                         int totalNet = (int)(double)positionTable["totalnet"];
                         double averagePrice = (double)positionTable["avrposnprice"];
-                        ZMK position = new ZMK
+                        Position position = new Position
                         {
-                            ZM1 = $"{securityCode}_{account}",
-                            ZM6 = securityCode,
-                            ZMA = account,
-                            Zfx = totalNet,
-                            Zfl = averagePrice,
-                            Zf0 = true
+                            PositionId = $"{securityCode}_{account}",
+                            Symbol = securityCode,
+                            Account = account,
+                            Quantity = totalNet,
+                            AvgPrice = averagePrice,
+                            FutPosition = true
                         };
                         if (totalNet != 0)
                         {
-                            _callbackLua.ZM9("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"SEC_PRICE_STEP\").param_value", false);
+                            _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"SEC_PRICE_STEP\").param_value");
                             double priceStep = Convert.ToDouble(_callbackLua["param"], Culture);
-                            _callbackLua.ZM9("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"STEPPRICE\").param_value", false);
+                            _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"STEPPRICE\").param_value");
                             double stepPrice = Convert.ToDouble(_callbackLua["param"], Culture);
-                            _callbackLua.ZM9("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"BID\").param_value", false);
+                            _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"BID\").param_value");
                             double bid = Convert.ToDouble(_callbackLua["param"], Culture);
-                            _callbackLua.ZM9("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"OFFER\").param_value", false);
+                            _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"OFFER\").param_value");
                             double offer = Convert.ToDouble(_callbackLua["param"], Culture);
-                            _callbackLua.ZM9("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"PREVPRICE\").param_value", false);
+                            _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"PREVPRICE\").param_value");
                             double previousPrice = Convert.ToDouble(_callbackLua["param"], Culture);
-                            position.ZMq(bid, offer, previousPrice, priceStep, stepPrice);
+                            position.RevalueManual(bid, offer, previousPrice, priceStep, stepPrice);
                         }
                         UpdatePosition(FuturesPositions, position);
-                        ZMw.ZfY.Zfi(position);
+                        TradeClient.Instance.PushPosition(position);
                     }
                 }
                 catch (Exception ex)
@@ -1496,12 +1520,12 @@ namespace ZM9
                 }
                 try
                 {
-                    lua.ZM9("money_limits_count = getNumberOf(\"money_limits\")", false);
+                    lua.DoString("money_limits_count = getNumberOf(\"money_limits\")");
                     int moneyLimitCount = (int)(double)lua["money_limits_count"];
                     for (int i = 0; i < moneyLimitCount; i++)
                     {
-                        lua.ZM9($"money_limit_table = getItem(\"money_limits\", {i})", false);
-                        using Zff limitTable = (Zff)lua["money_limit_table"];
+                        lua.DoString($"money_limit_table = getItem(\"money_limits\", {i})");
+                        using fxo limitTable = (fxo)lua["money_limit_table"];
                         int limitKind = (int)(double)limitTable["limit_kind"];
                         if (limitKind < 0)
                         {
@@ -1517,19 +1541,19 @@ namespace ZM9
                         int leverage = (int)(double)limitTable["leverage"];
                         double currentBalance = (double)limitTable["currentbal"];
                         double locked = (double)limitTable["locked"];
-                        ZM6 balance = new ZM6
+                        Portfolio balance = new Portfolio
                         {
-                            ZMw = balanceId,
-                            ZM4 = clientCode,
-                            ZMe = currency,
-                            ZMK = currentBalance,
-                            Zfc = locked,
-                            ZfG = currentBalance - locked,
-                            ZfL = limitKind,
-                            Zfn = leverage,
-                            ZfH = clientCode
+                            PortfolioId = balanceId,
+                            Name = clientCode,
+                            Currency = currency,
+                            Balance = currentBalance,
+                            UsedMargin = locked,
+                            FreeMargin = currentBalance - locked,
+                            Register = limitKind,
+                            Leverage = leverage,
+                            ClientCode = clientCode
                         };
-                        ZMw.ZfY.Zfc(balance);
+                        TradeClient.Instance.PushPortfolio(balance);
                     }
                 }
                 catch (Exception ex)
@@ -1538,12 +1562,12 @@ namespace ZM9
                 }
                 try
                 {
-                    lua.ZM9("depo_limits_count = getNumberOf(\"depo_limits\")", false);
+                    lua.DoString("depo_limits_count = getNumberOf(\"depo_limits\")");
                     int depoLimitCount = (int)(double)lua["depo_limits_count"];
                     for (int i = 0; i < depoLimitCount; i++)
                     {
-                        lua.ZM9($"money_limit_table = getItem(\"depo_limits\", {i})", false);
-                        using Zff limitTable = (Zff)lua["money_limit_table"];
+                        lua.DoString($"money_limit_table = getItem(\"depo_limits\", {i})");
+                        using fxo limitTable = (fxo)lua["money_limit_table"];
                         int limitKind = (int)(double)limitTable["limit_kind"];
                         if (limitKind < 0)
                         {
@@ -1552,25 +1576,25 @@ namespace ZM9
                         string securityCode = (string)limitTable["sec_code"];
                         string account = (string)limitTable["trdaccid"];
                         string clientCode = (string)limitTable["client_code"];
-                        ZMK position = new ZMK
+                        Position position = new Position
                         {
-                            ZM1 = $"{securityCode}_{account}_{clientCode}_{limitKind}",
-                            ZM6 = securityCode,
-                            ZMA = account,
-                            Zfu = limitKind,
-                            Zfx = (int)(double)limitTable["currentbal"],
-                            Zfl = (double)limitTable["awg_position_price"],
-                            ZfR = clientCode
+                            PositionId = $"{securityCode}_{account}_{clientCode}_{limitKind}",
+                            Symbol = securityCode,
+                            Account = account,
+                            Register = limitKind,
+                            Quantity = (int)(double)limitTable["currentbal"],
+                            AvgPrice = (double)limitTable["awg_position_price"],
+                            ClientCode = clientCode
                         };
                         UpdatePosition(DepoPositions, position);
-                        ZMw.ZfY.Zfi(position);
+                        TradeClient.Instance.PushPosition(position);
                     }
                 }
                 catch (Exception ex)
                 {
                     LogError(ex);
                 }
-                ZMw.ZfY.Zf2();
+                TradeClient.Instance.NotifyRequestDataFinish();
             }
         }
 
@@ -1582,30 +1606,33 @@ namespace ZM9
         private static int Main(nint luaState)
         {
             _stopped = false;
-            _mainLua = new Zfl(luaState);
+            _mainLua = new LuaContext(luaState);
             // _stopped is also set by OnStop on the callback thread. The short sleep keeps the
             // loop from spinning.
             while (!_stopped)
             {
-                foreach (Zfi command in ZMw.ZfY.ZfO())
+                foreach (QuikEvent command in TradeClient.Instance.TakePendingTransactions())
                 {
-                    switch (command.ZM9)
+                    switch (command.Kind)
                     {
                         case 1:
-                            SendTransaction(_mainLua, command.ZMw as Zfc);
+                            SendTransaction(_mainLua, command.Data as QuikTransaction);
                             break;
                         case 2:
-                            SubscribeQuotes(_mainLua, command.ZMw as ZM1);
+                            SubscribeQuotes(_mainLua, command.Data as SymbolInfo);
+                            break;
+                        case 3:
+                            CacheTickSymbol(_mainLua, command.Data as SymbolInfo);
                             break;
                         case 5:
                             LoadTables(_mainLua);
                             break;
                         case 4:
                             {
-                                ZM1 symbol = command.ZMw as ZM1;
+                                SymbolInfo symbol = command.Data as SymbolInfo;
                                 // The command payload is assumed to be a symbol. Class and code
                                 // are passed in that order.
-                                UpdateSecurityParams(_mainLua, symbol.ZMe, symbol.ZM4);
+                                UpdateSecurityParams(_mainLua, symbol.ClassCode, symbol.Code);
                                 break;
                             }
                     }
@@ -1617,25 +1644,28 @@ namespace ZM9
         }
 
         /// <summary>
-        /// The three entry points differ only in the Zfj.ZfQ value set before registration.
+        /// The three entry points differ only in the LuaApi.UseAlternateApi value set before registration.
         /// </summary>
+        [RGiesecke.DllExport.DllExport("luaopen_SelreNiaQuik", System.Runtime.InteropServices.CallingConvention.Cdecl)]
         private static int InitializeModule(nint luaState)
         {
-            Zfj.ZfQ = false;
+            LuaApi.UseAlternateApi = false;
             RegisterCallbacks(luaState);
             return 0;
         }
 
+        [RGiesecke.DllExport.DllExport("luaopen_SelreNiaQuikLegacy", System.Runtime.InteropServices.CallingConvention.Cdecl)]
         private static int InitializeModuleLegacy(nint luaState)
         {
-            Zfj.ZfQ = false;
+            LuaApi.UseAlternateApi = false;
             RegisterCallbacks(luaState);
             return 0;
         }
 
+        [RGiesecke.DllExport.DllExport("luaopen_SelreNiaQuik53", System.Runtime.InteropServices.CallingConvention.Cdecl)]
         private static int InitializeModuleExtended(nint luaState)
         {
-            Zfj.ZfQ = true;
+            LuaApi.UseAlternateApi = true;
             RegisterCallbacks(luaState);
             return 0;
         }
@@ -1663,22 +1693,22 @@ namespace ZM9
             _onTransReplyCallback = OnTransReply;
             // These names must match the terminal's callback and entry-point names exactly, or the
             // engine never calls them.
-            Zfj.ZM9(luaState, "main", _mainCallback);
-            Zfj.ZM9(luaState, "OnInit", _onInitCallback);
-            Zfj.ZM9(luaState, "OnStop", _onStopCallback);
-            Zfj.ZM9(luaState, "OnConnected", _onConnectedCallback);
-            Zfj.ZM9(luaState, "OnDisconnected", _onDisconnectedCallback);
-            Zfj.ZM9(luaState, "OnFuturesClientHolding", _onFuturesClientHoldingCallback);
-            Zfj.ZM9(luaState, "OnFuturesLimitChange", _onFuturesLimitChangeCallback);
-            Zfj.ZM9(luaState, "OnMoneyLimit", _onMoneyLimitCallback);
-            Zfj.ZM9(luaState, "OnDepoLimit", _onDepoLimitCallback);
-            Zfj.ZM9(luaState, "OnAllTrade", _onAllTradeCallback);
-            Zfj.ZM9(luaState, "OnQuote", _onQuoteCallback);
-            Zfj.ZM9(luaState, "OnParam", _onParamCallback);
-            Zfj.ZM9(luaState, "OnTrade", _onTradeCallback);
-            Zfj.ZM9(luaState, "OnOrder", _onOrderCallback);
-            Zfj.ZM9(luaState, "OnStopOrder", _onStopOrderCallback);
-            Zfj.ZM9(luaState, "OnTransReply", _onTransReplyCallback);
+            LuaApi.Register(luaState, "main", _mainCallback);
+            LuaApi.Register(luaState, "OnInit", _onInitCallback);
+            LuaApi.Register(luaState, "OnStop", _onStopCallback);
+            LuaApi.Register(luaState, "OnConnected", _onConnectedCallback);
+            LuaApi.Register(luaState, "OnDisconnected", _onDisconnectedCallback);
+            LuaApi.Register(luaState, "OnFuturesClientHolding", _onFuturesClientHoldingCallback);
+            LuaApi.Register(luaState, "OnFuturesLimitChange", _onFuturesLimitChangeCallback);
+            LuaApi.Register(luaState, "OnMoneyLimit", _onMoneyLimitCallback);
+            LuaApi.Register(luaState, "OnDepoLimit", _onDepoLimitCallback);
+            LuaApi.Register(luaState, "OnAllTrade", _onAllTradeCallback);
+            LuaApi.Register(luaState, "OnQuote", _onQuoteCallback);
+            LuaApi.Register(luaState, "OnParam", _onParamCallback);
+            LuaApi.Register(luaState, "OnTrade", _onTradeCallback);
+            LuaApi.Register(luaState, "OnOrder", _onOrderCallback);
+            LuaApi.Register(luaState, "OnStopOrder", _onStopOrderCallback);
+            LuaApi.Register(luaState, "OnTransReply", _onTransReplyCallback);
         }
     }
 }

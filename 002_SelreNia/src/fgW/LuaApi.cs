@@ -52,8 +52,8 @@ namespace fgW
     public static int PCall(IntPtr state, int argumentCount, int resultCount, int errorHandler) => LuaApi.UseAlternateApi ? fxY.fxd(state, argumentCount, resultCount, errorHandler) : fx6.fxd(state, argumentCount, resultCount, errorHandler);
 
     /// <summary>
-    /// Pops the value on top of the stack and stores it in the given table, returning an integer
-    /// handle for GetRef and Unref.
+    /// Pops the value on top of the stack and stores it in the registry (table is the old lua_ref
+    /// lock flag, 1), returning an integer handle for GetRef and Unref.
     /// </summary>
     public static int Ref(IntPtr state, int table) => LuaApi.UseAlternateApi ? fxY.fx9(state, table) : fx6.fx7(state, table);
 

@@ -142,8 +142,8 @@ namespace fgW
         case 1:
           return (object) LuaApi.ToBoolean(luaState, index);
         case 5:
-          // Ref pops the value, so a copy is pushed first to leave the original slot intact; 1 is
-          // passed as the table index for the handle.
+          // Ref pops the value into the registry, so a copy is pushed first to leave the original
+          // slot intact; 1 is passed as the lock flag.
           LuaApi.PushValue(luaState, index);
           return (object) new fxo(LuaApi.Ref(luaState, 1), this);
         default:

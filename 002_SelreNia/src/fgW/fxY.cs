@@ -1,0 +1,149 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace fgW
+{
+  /// <summary>
+  /// The Lua 5.3 binding LuaApi calls while UseAlternateApi is true. Each member is the C function
+  /// of that name or, where the C API has a macro, a short wrapper over the functions it expands to.
+  /// Off Windows the plug-in's dllmap maps the library name to the system's Lua 5.3.
+  /// </summary>
+  internal static class fxY
+  {
+    private const string Library = "lua53.dll";
+    private const int RegistryIndex = -1001000;
+
+    /// <summary>
+    /// lua_register: the function is pushed as a C closure with no upvalues and set as a global.
+    /// </summary>
+    public static void fgW(IntPtr state, string name, LuaApi.LuaFunction function)
+    {
+      lua_pushcclosure(state, function, 0);
+      fgk(state, name);
+    }
+
+    /// <summary>
+    /// luaL_loadbuffer: the code crosses as its UTF-8 bytes with their length; text and binary
+    /// chunks are both accepted.
+    /// </summary>
+    public static int fxa(IntPtr state, string code, string chunkName)
+    {
+      byte[] bytes = Encoding.UTF8.GetBytes(code);
+      return luaL_loadbufferx(state, bytes, (UIntPtr) bytes.Length, chunkName, (string) null);
+    }
+
+    /// <summary>
+    /// lua_pcall: lua_pcallk without a continuation.
+    /// </summary>
+    public static int fxd(IntPtr state, int argumentCount, int resultCount, int errorHandler) => lua_pcallk(state, argumentCount, resultCount, errorHandler, IntPtr.Zero, IntPtr.Zero);
+
+    /// <summary>
+    /// lua_ref(L, lock): only locked references exist, so the top value is popped into the registry.
+    /// </summary>
+    public static int fx9(IntPtr state, int lockReference) => luaL_ref(state, RegistryIndex);
+
+    /// <summary>
+    /// lua_getref: pushes the value held under the reference.
+    /// </summary>
+    public static void fxn(IntPtr state, int reference) => lua_rawgeti(state, RegistryIndex, (long) reference);
+
+    /// <summary>
+    /// lua_unref: frees the reference for reuse.
+    /// </summary>
+    public static void fxq(IntPtr state, int reference) => luaL_unref(state, RegistryIndex, reference);
+
+    [DllImport(Library, EntryPoint = "lua_gettop", CallingConvention = CallingConvention.Cdecl)]
+    public static extern int fgV(IntPtr state);
+
+    [DllImport(Library, EntryPoint = "lua_settop", CallingConvention = CallingConvention.Cdecl)]
+    public static extern void fgO(IntPtr state, int index);
+
+    [DllImport(Library, EntryPoint = "lua_getglobal", CallingConvention = CallingConvention.Cdecl)]
+    public static extern int fgE(IntPtr state, string name);
+
+    [DllImport(Library, EntryPoint = "lua_setglobal", CallingConvention = CallingConvention.Cdecl)]
+    public static extern void fgk(IntPtr state, string name);
+
+    [DllImport(Library, EntryPoint = "lua_gettable", CallingConvention = CallingConvention.Cdecl)]
+    public static extern int fxS(IntPtr state, int index);
+
+    [DllImport(Library, EntryPoint = "lua_settable", CallingConvention = CallingConvention.Cdecl)]
+    public static extern void p(IntPtr state, int index);
+
+    [DllImport(Library, EntryPoint = "lua_type", CallingConvention = CallingConvention.Cdecl)]
+    public static extern int fg2(IntPtr state, int index);
+
+    [DllImport(Library, EntryPoint = "lua_pushvalue", CallingConvention = CallingConvention.Cdecl)]
+    public static extern void fg1(IntPtr state, int index);
+
+    [DllImport(Library, EntryPoint = "lua_pushnumber", CallingConvention = CallingConvention.Cdecl)]
+    public static extern void fgX(IntPtr state, double value);
+
+    /// <summary>
+    /// The string crosses as its UTF-8 bytes with their length.
+    /// </summary>
+    public static void fgZ(IntPtr state, string value)
+    {
+      byte[] bytes = Encoding.UTF8.GetBytes(value);
+      lua_pushlstring(state, bytes, (UIntPtr) bytes.Length);
+    }
+
+    public static void fg3(IntPtr state, bool value) => lua_pushboolean(state, value ? 1 : 0);
+
+    [DllImport(Library, EntryPoint = "lua_pushnil", CallingConvention = CallingConvention.Cdecl)]
+    public static extern void fgR(IntPtr state);
+
+    /// <summary>
+    /// lua_tostring: null for a value that is neither a string nor a number; a number is converted
+    /// in place, as the C API does.
+    /// </summary>
+    public static string fgM(IntPtr state, int index)
+    {
+      IntPtr text = lua_tolstring(state, index, out UIntPtr length);
+      if (text == IntPtr.Zero)
+        return (string) null;
+      byte[] bytes = new byte[(int) length];
+      Marshal.Copy(text, bytes, 0, bytes.Length);
+      return Encoding.UTF8.GetString(bytes);
+    }
+
+    /// <summary>
+    /// lua_tonumber: lua_tonumberx without the success flag; 0 for a non-convertible value.
+    /// </summary>
+    public static double fgx(IntPtr state, int index) => lua_tonumberx(state, index, IntPtr.Zero);
+
+    [DllImport(Library, EntryPoint = "lua_toboolean", CallingConvention = CallingConvention.Cdecl)]
+    public static extern int fgt(IntPtr state, int index);
+
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    private static extern void lua_pushcclosure(IntPtr state, LuaApi.LuaFunction function, int upvalueCount);
+
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    private static extern int luaL_loadbufferx(IntPtr state, byte[] buffer, UIntPtr size, string chunkName, string mode);
+
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    private static extern int lua_pcallk(IntPtr state, int argumentCount, int resultCount, int errorHandler, IntPtr context, IntPtr continuation);
+
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    private static extern int luaL_ref(IntPtr state, int table);
+
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    private static extern void luaL_unref(IntPtr state, int table, int reference);
+
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    private static extern int lua_rawgeti(IntPtr state, int index, long n);
+
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    private static extern IntPtr lua_pushlstring(IntPtr state, byte[] value, UIntPtr length);
+
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    private static extern void lua_pushboolean(IntPtr state, int value);
+
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    private static extern IntPtr lua_tolstring(IntPtr state, int index, out UIntPtr length);
+
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    private static extern double lua_tonumberx(IntPtr state, int index, IntPtr isNumber);
+  }
+}
