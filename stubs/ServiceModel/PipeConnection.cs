@@ -61,7 +61,7 @@ namespace System.ServiceModel
                 pending.TryRemove(id, out _);
                 throw new CommunicationException($"No reply to {operation} within {ReplyTimeout}.");
             }
-            return reply.Task.Result;
+            return reply.Task.GetAwaiter().GetResult();
         }
 
         public void Close()

@@ -14,6 +14,7 @@ namespace System.ServiceModel
         readonly IncomingCallHandler handler;
         readonly List<PipeConnection> connections = new List<PipeConnection>();
         readonly CancellationTokenSource stop = new CancellationTokenSource();
+        NamedPipeServerStream waiting;
 
         public PipeHost(string address, IncomingCallHandler handler)
         {
@@ -36,15 +37,21 @@ namespace System.ServiceModel
         {
             while (!stop.IsCancellationRequested)
             {
-                var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                var server = waiting = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 try
                 {
+                    // Disposing the waiting stream, not the token alone, ends the wait under Mono.
                     server.WaitForConnectionAsync(stop.Token).Wait();
                 }
                 catch (Exception)
                 {
                     server.Dispose();
                     continue;
+                }
+                if (stop.IsCancellationRequested)
+                {
+                    server.Dispose();
+                    break;
                 }
 
                 var connection = new PipeConnection(server, handler);
@@ -59,6 +66,7 @@ namespace System.ServiceModel
         public void Dispose()
         {
             stop.Cancel();
+            waiting?.Dispose();
             lock (connections)
             {
                 foreach (var connection in connections)
