@@ -170,13 +170,12 @@ namespace Mt5Bridge
             TradeClient.Instance.PublishPortfolio(new Portfolio
             {
                 Account = account.ToString("F0"),
-                Name = account.ToString("F0"),
+                PortfolioID = account.ToString("F0"),
                 Currency = currency,
                 Balance = balance,
-                Equity = equity,
-                Margin = margin,
+                UsedMargin = margin,
                 FreeMargin = freeMargin,
-                Profit = profit
+                UnrealizedPnl = profit
             });
         }
 
@@ -201,15 +200,13 @@ namespace Mt5Bridge
 
                 var position = new Position
                 {
-                    Id = raw.Ticket.ToString(),
-                    Ticket = raw.Ticket,
+                    PositionID = raw.Ticket.ToString(),
+                    PosNumID = raw.Ticket,
                     Account = raw.Account.ToString("F0"),
                     Symbol = symbolList[i],
                     Quantity = raw.Quantity,
-                    Price = raw.Price,
-                    CurrentPrice = raw.CurrentPrice,
-                    Swap = raw.Swap,
-                    Profit = raw.Profit
+                    AvgPrice = raw.Price,
+                    UnrealizedPnl = raw.Profit
                 };
 
                 result.Add(position);
@@ -221,16 +218,16 @@ namespace Mt5Bridge
         /// <summary>
         /// Get trans reply
         /// </summary>
-        /// <param name="signal">Signal</param>
+        /// <param name="signal">Symbol</param>
         /// <param name="transId">Trans id</param>
-        /// <param name="status">Status</param>
-        /// <param name="account">Account</param>
+        /// <param name="status">Command (Cmd)</param>
+        /// <param name="account">Account (the login as a number)</param>
         /// <param name="price">Price</param>
         /// <param name="stopPrice">Stop price</param>
         /// <param name="quantity">Quantity</param>
-        /// <param name="ticket">Ticket</param>
-        /// <param name="errorCode">Error code</param>
-        /// <param name="isInternal">Internal</param>
+        /// <param name="ticket">Order id</param>
+        /// <param name="errorCode">Side</param>
+        /// <param name="isInternal">Order type (Type)</param>
         /// <returns>True if a request was taken</returns>
         [DllExport("GetSignal", CallingConvention.StdCall)]
         public static bool TryGetTradeRequest([Out, MarshalAs(UnmanagedType.LPWStr)]StringBuilder signal, ref long transId, ref long status, ref long account, ref double price, ref double stopPrice, ref double quantity, ref long ticket, ref long errorCode, ref long isInternal)
@@ -243,16 +240,16 @@ namespace Mt5Bridge
             }
 
             signal.Clear();
-            signal.Append(request.Signal);
-            transId = request.TransId;
-            status = request.Status;
-            account = request.Account;
+            signal.Append(request.Symbol);
+            transId = request.TransID;
+            status = request.Cmd;
+            account = Convert.ToInt64(request.Account);
             price = request.Price;
             stopPrice = request.StopPrice;
             quantity = request.Quantity;
-            ticket = request.Ticket;
-            errorCode = request.ErrorCode;
-            isInternal = request.IsInternal ? 1 : 0;
+            ticket = request.OrderID;
+            errorCode = request.Side;
+            isInternal = request.Type;
             return true;
         }
 
@@ -268,10 +265,10 @@ namespace Mt5Bridge
         {
             var reply = new TransReply
             {
-                Ticket = ticket,
-                TransId = transId,
-                Success = success,
-                Error = error
+                OrderID = ticket,
+                TransID = transId,
+                Error = !success,
+                Msg = error
             };
 
             TradeClient.Instance.PublishTransReply(reply);
@@ -285,16 +282,16 @@ namespace Mt5Bridge
         {
             var trade = new Trade
             {
-                Id = tradeId,
-                OrderId = orderId,
+                TradeID = tradeId,
+                OrderID = orderId,
                 Account = account.ToString("F0"),
                 Symbol = symbol,
                 Time = time,
-                Direction = (int)direction,
+                Side = (int)direction,
                 Price = price,
                 Quantity = quantity,
-                Commission = Math.Abs(commission),
-                Profit = profit
+                Comission = Math.Abs(commission),
+                RealizedPnl = profit
             };
 
             TradeClient.Instance.PublishTrade(trade);
@@ -365,20 +362,17 @@ namespace Mt5Bridge
 
             var order = new Order
             {
-                Id = orderId,
-                TransId = transId,
+                OrderID = orderId,
+                TransID = transId,
                 Account = account.ToString("F0"),
                 Symbol = symbol,
                 Type = type,
                 Quantity = quantity,
                 Price = price,
-                StopLoss = stopLoss,
-                TakeProfit = takeProfit,
-                Direction = isBuy,
-                Tif = tif
+                Side = isBuy
             };
 
-            if (order.Type == 3 || order.Type == 4)
+            if (order.Type == 2 || order.Type == 3)
             {
                 order.Price = stopLimitPrice;
                 order.StopPrice = price;
@@ -402,9 +396,9 @@ namespace Mt5Bridge
 
             symbol.Clear();
             symbol.Append(subscription.Symbol);
-            ticks = subscription.SubscribeTicks;
-            dom = subscription.SubscribeDom;
-            security = subscription.SubscribeSecurity;
+            ticks = subscription.Ticks;
+            dom = subscription.Level2;
+            security = subscription.Level1;
             return true;
         }
 
@@ -419,11 +413,10 @@ namespace Mt5Bridge
                 Symbol = symbol,
                 Time = time,
                 Price = price,
-                Volume = volume,
-                Bid = bid,
-                Ask = ask,
-                Flags = (int)flags,
-                Id = id
+                Size = volume,
+                BidPrice = bid,
+                AskPrice = ask,
+                Side = (int)flags
             };
 
             TradeClient.Instance.PublishTick(tick);
@@ -434,11 +427,11 @@ namespace Mt5Bridge
         {
             var tick = new Tick
             {
-                IsQuote = true,
+                Forex = true,
                 Symbol = symbol,
                 Time = time,
-                Bid = bid,
-                Ask = ask
+                BidPrice = bid,
+                AskPrice = ask
             };
 
             TradeClient.Instance.PublishTick(tick);
@@ -477,24 +470,14 @@ namespace Mt5Bridge
             var security = new Security
             {
                 Symbol = symbol,
-                Bid = bid,
-                Ask = ask,
-                Last = last,
+                BidPrice = bid,
+                AskPrice = ask,
+                LastPrice = last,
                 Volume = volume,
-                High = high,
-                Low = low,
-                TickSize = tickSize,
-                TickValue = tickValue,
-                Digits = digits,
-                ExpirationTime = expirationTime,
-                StartTime = startTime,
-                ContractSize = contractSize,
-                TradeMode = tradeMode,
-                ExecutionMode = executionMode,
-                CalcMode = calcMode,
-                FillingMode = fillingMode,
-                MarginInitial = marginInitial,
-                Time = time
+                HighPrice = high,
+                LowPrice = low,
+                Margin = marginInitial,
+                LastTime = time
             };
 
             TradeClient.Instance.PublishSecurity(security);
@@ -514,10 +497,10 @@ namespace Mt5Bridge
         {
             var security = new Security
             {
-                IsEmpty = true,
+                IsForex = true,
                 Symbol = symbol,
-                Bid = bid,
-                Ask = ask
+                BidPrice = bid,
+                AskPrice = ask
             };
 
             TradeClient.Instance.PublishSecurity(security);
@@ -550,16 +533,16 @@ namespace Mt5Bridge
             var dom = new DomSnapshot()
             {
                 Symbol = symbol,
-                IsEmpty = isEmpty
+                Forex = isEmpty
             };
 
             for (var i = 0; i < count; i++)
             {
-                dom.Levels.Add(new DomLevel()
+                dom.Quotes.Add(new DomLevel()
                 {
                     Price = prices[i],
                     Size = Math.Abs(sizes[i]),
-                    Direction = (sizes[i] > 0) ? (int)EOrderDirection.Buy : (int)EOrderDirection.Sell
+                    Side = (sizes[i] > 0) ? (int)EOrderDirection.Buy : (int)EOrderDirection.Sell
                 });
             }
 
@@ -920,8 +903,8 @@ namespace Mt5Bridge
             foreach (var position in list)
             {
                 position.Quantity = 0;
-                position.Price = 0;
-                position.Profit = 0;
+                position.AvgPrice = 0;
+                position.UnrealizedPnl = 0;
             }
         }
 

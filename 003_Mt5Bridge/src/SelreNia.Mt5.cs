@@ -391,7 +391,7 @@ namespace Mt5Bridge {
         /// Keeps the first account registered under a key and ignores later ones. A null key makes
         /// Dictionary.Add throw.
         /// </summary>
-        public void AddTick(Mt5Account p) {
+        public void AddAccount(Mt5Account p) {
             lock(this.accounts) {
                 if ((this.accounts.ContainsKey(p.Account) == false)) {
                     this.accounts.Add(p.Account, p);
@@ -403,7 +403,7 @@ namespace Mt5Bridge {
         /// The first symbol stored under a name wins. Later calls with the same name change neither
         /// the symbol nor its contract size.
         /// </summary>
-        public void StoreSymbol(Mt5Symbol p) {
+        public void AddSymbol(Mt5Symbol p) {
             lock(this.symbols) {
                 if ((this.symbols.ContainsKey(p.Symbol) == false)) {
                     this.symbols.Add(p.Symbol, p);
@@ -416,17 +416,17 @@ namespace Mt5Bridge {
             }
         }
         
-        public bool ApplyQuoteUpdate(Tick p) {
+        public bool AddTick(Tick p) {
             bool result = false;
             // Encoders and contract sizes share one lock because an encoder is created from the
-            // contract size recorded by StoreSymbol.
+            // contract size recorded by AddSymbol.
             lock(this.encoderLock) {
                 if (this.encoders.ContainsKey(p.Symbol)) {
                     result = this.encoders[p.Symbol].Encode(p);
                 }
                 else {
                     // Ticks for a symbol not yet stored return false and are dropped. The encoder
-                    // is created lazily on the first tick after StoreSymbol.
+                    // is created lazily on the first tick after AddSymbol.
                     if (this.contractSizes.ContainsKey(p.Symbol)) {
                         this.encoders.Add(p.Symbol, new DeltaEncoder(this.contractSizes[p.Symbol]));
                         result = this.encoders[p.Symbol].Encode(p);
@@ -439,31 +439,31 @@ namespace Mt5Bridge {
         /// <summary>
         /// Replaces any trade with the same Id, so the last write wins.
         /// </summary>
-        public void SetOrderState(Trade p) {
+        public void AddTrade(Trade p) {
             lock(this.trades) {
-                if (this.trades.ContainsKey(p.Id)) {
-                    this.trades.Remove(p.Id);
+                if (this.trades.ContainsKey(p.TradeID)) {
+                    this.trades.Remove(p.TradeID);
                 }
-                this.trades.Add(p.Id, p);
+                this.trades.Add(p.TradeID, p);
             }
         }
         
         /// <summary>
         /// Replaces any order with the same Id, so the last write wins.
         /// </summary>
-        public void SetDeal(Order p) {
+        public void AddOrder(Order p) {
             lock(this.orders) {
-                if (this.orders.ContainsKey(p.Id)) {
-                    this.orders.Remove(p.Id);
+                if (this.orders.ContainsKey(p.OrderID)) {
+                    this.orders.Remove(p.OrderID);
                 }
-                this.orders.Add(p.Id, p);
+                this.orders.Add(p.OrderID, p);
             }
         }
         
         /// <summary>
         /// Keyed by symbol, so only one position per symbol is kept and the last write wins.
         /// </summary>
-        public void SetDepth(Position p) {
+        public void AddPosition(Position p) {
             lock(this.positions) {
                 if (this.positions.ContainsKey(p.Symbol)) {
                     this.positions.Remove(p.Symbol);
@@ -472,13 +472,13 @@ namespace Mt5Bridge {
             }
         }
         
-        public void EnqueueTransaction(TradeRequest p) {
+        public void AddTradeRequest(TradeRequest p) {
             lock(this.transactions) {
                 this.transactions.Enqueue(p);
             }
         }
         
-        public void EnqueueSubscription(Subscription p) {
+        public void AddSubscription(Subscription p) {
             lock(this.subscriptions) {
                 this.subscriptions.Enqueue(p);
             }
@@ -494,7 +494,7 @@ namespace Mt5Bridge {
             }
         }
         
-        public System.Collections.Generic.List<Mt5Account> GetTicks() {
+        public System.Collections.Generic.List<Mt5Account> GetAccounts() {
             lock(this.accounts) {
                 return System.Linq.Enumerable.ToList<Mt5Account>(this.accounts.Values);
             }
@@ -503,7 +503,7 @@ namespace Mt5Bridge {
         /// <summary>
         /// Returns null when no tick has yet created an encoder for the symbol.
         /// </summary>
-        public byte[] GetEncodedQuote(string p) {
+        public byte[] GetTicks(string p) {
             lock(this.encoderLock) {
                 if (this.encoders.ContainsKey(p)) {
                     return this.encoders[p].GetBytes();
@@ -512,19 +512,19 @@ namespace Mt5Bridge {
             return null;
         }
         
-        public System.Collections.Generic.List<Trade> GetOrderStates() {
+        public System.Collections.Generic.List<Trade> GetTrades() {
             lock(this.trades) {
                 return System.Linq.Enumerable.ToList<Trade>(this.trades.Values);
             }
         }
         
-        public System.Collections.Generic.List<Order> GetDeals() {
+        public System.Collections.Generic.List<Order> GetOrders() {
             lock(this.orders) {
                 return System.Linq.Enumerable.ToList<Order>(this.orders.Values);
             }
         }
         
-        public System.Collections.Generic.List<Position> GetDepths() {
+        public System.Collections.Generic.List<Position> GetPositions() {
             lock(this.positions) {
                 return System.Linq.Enumerable.ToList<Position>(this.positions.Values);
             }
@@ -533,7 +533,7 @@ namespace Mt5Bridge {
         /// <summary>
         /// Returns null when the queue is empty, instead of throwing.
         /// </summary>
-        public TradeRequest DequeueTransaction() {
+        public TradeRequest PopTradeRequest() {
             lock(this.transactions) {
                 if ((this.transactions.Count > 0)) {
                     return this.transactions.Dequeue();
@@ -542,7 +542,7 @@ namespace Mt5Bridge {
             return null;
         }
         
-        public Subscription DequeueSubscription() {
+        public Subscription PopSubscription() {
             lock(this.subscriptions) {
                 if ((this.subscriptions.Count > 0)) {
                     return this.subscriptions.Dequeue();
@@ -703,22 +703,22 @@ namespace Mt5Bridge {
             // Counts and bid depth are stored in contracts, using Math.Round's default
             // round-half-to-even. With a contract size of 100, 250 becomes 2 and 350 becomes 4.
             // Changes smaller than half a contract raise no flag.
-            long bidCount = ((long)(System.Math.Round((p.BidCount / this.contractSize))));
+            long bidCount = ((long)(System.Math.Round((p.BidPrice / this.contractSize))));
             if ((this.lastBidCount != bidCount)) {
                 flags = (flags | DeltaEncoder.ChangeFlags.BidCount);
             }
-            if ((this.lastVolume != p.Volume)) {
+            if ((this.lastVolume != p.Size)) {
                 flags = (flags | DeltaEncoder.ChangeFlags.Volume);
             }
-            long askCount = ((long)(System.Math.Round((p.AskCount / this.contractSize))));
+            long askCount = ((long)(System.Math.Round((p.AskPrice / this.contractSize))));
             if ((this.lastAskCount != askCount)) {
                 flags = (flags | DeltaEncoder.ChangeFlags.AskCount);
             }
-            long bidDepth = ((long)(System.Math.Round((p.BidDepth / this.contractSize))));
+            long bidDepth = ((long)(System.Math.Round((p.Price / this.contractSize))));
             if ((this.lastBidDepth != bidDepth)) {
                 flags = (flags | DeltaEncoder.ChangeFlags.BidDepth);
             }
-            if ((this.lastAskDepth != p.AskDepth)) {
+            if ((this.lastAskDepth != p.OpenInt)) {
                 flags = (flags | DeltaEncoder.ChangeFlags.AskDepth);
             }
             // Side 0 maps to "B" and any other value to "S". lastSide starts null, so the first
@@ -745,8 +745,8 @@ namespace Mt5Bridge {
                         != 0)) {
                 // Volume is written as its full value, while the other numeric fields are written
                 // as the difference from the last stored value.
-                this.WriteSigned(p.Volume);
-                this.lastVolume = p.Volume;
+                this.WriteSigned(p.Size);
+                this.lastVolume = p.Size;
             }
             if (((flags & DeltaEncoder.ChangeFlags.AskCount) 
                         != 0)) {
@@ -760,8 +760,8 @@ namespace Mt5Bridge {
             }
             if (((flags & DeltaEncoder.ChangeFlags.AskDepth) 
                         != 0)) {
-                this.WriteSigned((p.AskDepth - this.lastAskDepth));
-                this.lastAskDepth = p.AskDepth;
+                this.WriteSigned((p.OpenInt - this.lastAskDepth));
+                this.lastAskDepth = p.OpenInt;
             }
             if (((flags & DeltaEncoder.ChangeFlags.Side) 
                         != 0)) {
@@ -810,20 +810,108 @@ namespace Mt5Bridge {
         void RequestTicks(string symbol);
     }
     
+    /// <summary>
+    /// The platform's end of the pipe. Ping waits for its reply; every other operation is one-way.
+    /// </summary>
+    [System.ServiceModel.ServiceContractAttribute(CallbackContract=typeof(ClientBase))]
+    internal interface ITradeServer {
+        
+        [System.ServiceModel.OperationContractAttribute(Name="Ping")]
+        bool Ping();
+        
+        [System.ServiceModel.OperationContractAttribute(Name="Start", IsOneWay=true)]
+        void Start(string login, string broker, System.TimeSpan offset);
+        
+        [System.ServiceModel.OperationContractAttribute(Name="Stop", IsOneWay=true)]
+        void Stop();
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnConnected", IsOneWay=true)]
+        void OnConnected();
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnDisconnected", IsOneWay=true)]
+        void OnDisconnected();
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnTick", IsOneWay=true)]
+        void OnTick(Tick tick);
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnDom", IsOneWay=true)]
+        void OnDom(DomSnapshot dom);
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnEmptyDom", IsOneWay=true)]
+        void OnEmptyDom(DomSnapshot dom);
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnSecurity", IsOneWay=true)]
+        void OnSecurity(Security security);
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnTrade", IsOneWay=true)]
+        void OnTrade(Trade trade);
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnOrder", IsOneWay=true)]
+        void OnOrder(Order order);
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnPosition", IsOneWay=true)]
+        void OnPosition(Position position);
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnPositions", IsOneWay=true)]
+        void OnPositions(Position[] positions);
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnPortfolio", IsOneWay=true)]
+        void OnPortfolio(Portfolio portfolio);
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnTransReply", IsOneWay=true)]
+        void OnTransReply(TransReply reply);
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnAccounts", IsOneWay=true)]
+        void OnAccounts(Mt5Account[] accounts);
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnSymbols", IsOneWay=true)]
+        void OnSymbols(Mt5Symbol[] symbols);
+        
+        [System.ServiceModel.OperationContractAttribute(Name="OnTicks", IsOneWay=true)]
+        void OnTicks(string symbol, byte[] ticks);
+    }
+    
+    internal enum EOrderType {
+        
+        Market = 0,
+        
+        Limit = 1,
+        
+        Stop = 2,
+        
+        StopLimit = 3,
+    }
+    
+    internal enum ETif {
+        
+        Gtc = 0,
+        
+        Expires = 1,
+        
+        Unknown = 2,
+    }
+    
+    internal enum EOrderDirection {
+        
+        Buy = 0,
+        
+        Sell = 1,
+    }
+    
     internal struct RawPosition {
         
-        public long Time;
+        public long Ticket;
         
-        public long Volume;
+        public long Account;
         
-        public double Open;
+        public double Quantity;
         
-        public double High;
+        public double Price;
         
-        public double Low;
+        public double CurrentPrice;
         
-        public double Close;
+        public double Swap;
         
-        public double Average;
+        public double Profit;
     }
 }
