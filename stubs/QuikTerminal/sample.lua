@@ -124,6 +124,7 @@ events = {
                         flags = 1, stop_order_type = 9, price = 0, condition_price = 80000, condition_price2 = 82500, qty = 1, balance = 1, uid = 7,
                         orderdate = 20251118, ordertime = 101620, withdraw_datetime = at(0, 0, 0, 0)}},
   {0.2, "OnTransReply", {trans_id = 103, status = 3, order_num = 2935214000, result_msg = "Order 2935214000 registered"}},
+  {0.2, "OnTransReply", {trans_id = 104, status = 4, order_num = 0, result_msg = "Not enough funds"}},
   {0.2, "OnMoneyLimit", {firmid = stock_firm, client_code = "10001", currcode = "SUR", limit_kind = 0, currentbal = 151342.5,
                          locked = 0, leverage = 1}},
   -- SHRA sold out: the position goes flat and leaves its bucket, so OnParam below sends none.

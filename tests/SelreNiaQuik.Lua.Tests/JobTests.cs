@@ -112,13 +112,14 @@ namespace SelreNiaQuik.Lua.Tests
                 Platform.Send("RegisterSecurity", "SHRA_TQBR");
                 Platform.Await("OnSecurity");
                 Platform.Clear();
-                // 8-15: OnTrade to OnFuturesClientHolding; 16: a holding whose getParamEx fails,
-                // logged; 17: OnParam for SHRA, sold out by 13.
-                session.Terminal.Run("for i = 8, 17 do fire(i) end");
+                // 8-16: OnTrade to OnFuturesClientHolding (11, 12: an executed transaction and a rejected
+                // one); 17: a holding whose getParamEx fails, logged; 18: OnParam for SHRA, sold out by 14.
+                session.Terminal.Run("for i = 8, 18 do fire(i) end");
                 Platform.Await("OnSecurity");
-                Assert.Equal(new[] { "OnTrade", "OnOrder", "OnOrder", "OnTransReply", "OnPortfolio", "OnPosition", "OnPortfolio", "OnPosition", "OnSecurity" }, Platform.Operations);
+                Assert.Equal(new[] { "OnTrade", "OnOrder", "OnOrder", "OnTransReply", "OnTransReply", "OnPortfolio", "OnPosition", "OnPortfolio", "OnPosition", "OnSecurity" }, Platform.Operations);
                 Assert.Equal((2935213901, false), Platform.Received<Trade>("OnTrade").Select(t => (t.TradeId, t.IsHistory)).Single());
-                Assert.Equal((103L, 2935214000L, false), Platform.Received<TransReply>("OnTransReply").Select(r => (r.TransId, r.OrderId, r.Error)).Single());
+                Assert.Equal(new[] { (103L, 2935214000L, false, "Order 2935214000 registered"), (104, 0, true, "Not enough funds") },
+                             Platform.Received<TransReply>("OnTransReply").Select(r => (r.TransId, r.OrderId, r.ServerError, r.ServerMsg)));
                 Assert.Equal(new[] { ("SHRA", 0), ("FUTZ5", 0) }, Platform.Received<Position>("OnPosition").Select(p => (p.Symbol, p.Quantity)));
             }
         }

@@ -846,8 +846,8 @@ namespace ZM9
                             TransReply reply = new TransReply
                             {
                                 TransId = (long)(double)table["trans_id"],
-                                Error = (status != 3),
-                                Msg = (string)table["result_msg"],
+                                ServerError = (status != 3),
+                                ServerMsg = (string)table["result_msg"],
                                 OrderId = ((status == 3) ? (long)table.GetInteger("order_num") : 0L)
                             };
                             TradeClient.Instance.PushTransReply(reply);
