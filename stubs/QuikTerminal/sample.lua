@@ -85,7 +85,7 @@ params = {
   },
 }
 
-quotes = {
+level2 = {
   TQBR = {
     SHRA = {bid_count = "3", offer_count = "2",
             bid = {{price = "271.00", quantity = "300"}, {price = "271.05", quantity = "40"}, {price = "271.10", quantity = "120"}},

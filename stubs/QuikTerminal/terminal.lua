@@ -3,7 +3,7 @@
 --   info        getInfoParam's values by name; connected: whether isConnected gives 1
 --   tables      the terminal's tables by name (getNumberOf, getItem), rows as the terminal gives them
 --   params      getParamEx's values by class, code and name (a number is given as "%.6f" text)
---   quotes      getQuoteLevel2's books by class and code
+--   level2      getQuoteLevel2's books by class and code
 --   clients     by firm and client code: ucp (isUcpClient), trade_account (getTrdAccByClientCode),
 --               portfolio (getPortfolioInfoEx)
 --   events      what the host fires, in order: {delay in seconds, "OnX", arguments...}, or
@@ -51,7 +51,7 @@ function getParamEx(class, code, name)
 end
 
 function getQuoteLevel2(class, code)
-  return find("getQuoteLevel2", quotes, class, code)
+  return find("getQuoteLevel2", level2, class, code)
 end
 
 function Subscribe_Level_II_Quotes(class, code)

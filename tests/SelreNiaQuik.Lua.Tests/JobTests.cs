@@ -78,11 +78,13 @@ namespace SelreNiaQuik.Lua.Tests
                 Assert.Equal("TQBR SHRA", session.Terminal.Run("return subscribed"));
 
                 // SHRB's quote is dropped: the platform did not register it.
-                session.Terminal.Run("fire(6) fire(5)");
-                Platform.Await("OnDom");
-                var book = Platform.Received<DomData>("OnDom").Single();
-                Assert.Equal("SHRA_TQBR", book.SymbolId);
-                Assert.Equal(new[] { (271.0, 300, 0), (271.05, 40, 0), (271.1, 120, 0), (271.2, 75, 1), (271.25, 210, 1) }, book.Quotes.Select(q => (q.Price, q.Size, q.Side)));
+                session.Terminal.Run("fire(6) fire(5) fire(5)");
+                Platform.Await("OnDom", 2);
+                foreach (var book in Platform.Received<DomData>("OnDom"))
+                {
+                    Assert.Equal("SHRA_TQBR", book.SymbolId);
+                    Assert.Equal(new[] { (271.0, 300, 0), (271.05, 40, 0), (271.1, 120, 0), (271.2, 75, 1), (271.25, 210, 1) }, book.Quotes.Select(q => (q.Price, q.Size, q.Side)));
+                }
             }
         }
 
