@@ -66,9 +66,10 @@ namespace Mt5Bridge
         [DllExport("Deinitialize", CallingConvention.StdCall)]
         public static void Disconnect(long slot)
         {
-            if (session == slot)
-                session = -1;
+            if (session != slot)
+                return;
 
+            session = -1;
             TradeClient.Instance.Stop();
         }
 
@@ -80,11 +81,10 @@ namespace Mt5Bridge
         [DllExport("InitializeDataRequesting", CallingConvention.StdCall)]
         public static long OpenSession([MarshalAs(UnmanagedType.LPWStr)]string login, [MarshalAs(UnmanagedType.LPWStr)]string brokerName)
         {
-            domSymbols = new HashSet<string>();
-
             if (dataSession >= 0)
                 return -1;
 
+            domSymbols = new HashSet<string>();
             dataSession = DateTime.Now.Ticks;
             broker = brokerName;
             return dataSession;
@@ -560,6 +560,7 @@ namespace Mt5Bridge
         private bool isConnected = false;
         private bool stopped = true;
         private bool isAlive;
+        private int loop;
         private DuplexChannelFactory<ITradeServer> factory;
         public static TradeClient Instance { get { return instance; } set { instance = value; } }
         private readonly StateStore store = new StateStore();
@@ -577,13 +578,11 @@ namespace Mt5Bridge
         }
 
         /// <summary>
-        /// Wait until client will be ready for connection
+        /// Wait until client will be ready for connection; a later BeginConnecting ends this loop
         /// </summary>
-        private void WaitForServer()
+        private void WaitForServer(int current)
         {
-            stopped = false;
-
-            while (!stopped)
+            while (!stopped && current == loop)
             {
                 if (!CheckConnection())
                 {
@@ -674,6 +673,7 @@ namespace Mt5Bridge
 
         public void Dispose()
         {
+            stopped = true;
             factory?.Close();
         }
 
@@ -693,8 +693,10 @@ namespace Mt5Bridge
             this.broker = broker;
             timeOffset = offset;
             isConnected = connected;
+            stopped = false;
 
-            Task.Factory.StartNew(WaitForServer);
+            var current = ++loop;
+            Task.Factory.StartNew(() => WaitForServer(current));
         }
 
         /// <summary>
@@ -727,6 +729,7 @@ namespace Mt5Bridge
 
             factory = null;
             server = null;
+            isAlive = false;
         }
 
         /// <summary>

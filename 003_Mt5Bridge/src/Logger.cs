@@ -45,7 +45,7 @@ namespace Mt5Bridge
 
                 var fileName = DateTime.Now.ToString("dd-MM-yyyy_HHmmss") + ".log";
 
-                stream = new FileStream(Path.Combine(folder, fileName), FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read, 8, FileOptions.None);
+                stream = new FileStream(Path.Combine(folder, fileName), FileMode.Append, FileAccess.Write, FileShare.Read, 8, FileOptions.None);
 
                 enabled = true;
             }

@@ -43,15 +43,12 @@ namespace Mt5Bridge.Tests
 
         /// <summary>
         /// Initializes a session as the expert does, unless one is open, and waits for its Start. The
-        /// tests share it: the bridge's reconnect loop sleeps a second between turns, and a session
-        /// initialized while the last one's loop still sleeps would run two loops on one channel.
+        /// tests share it.
         /// </summary>
         public static void Open()
         {
             if (slot >= 0)
                 return;
-            if (Calls.Any(c => c.Key == "Stop"))
-                Thread.Sleep(1100);
             while (Calls.TryDequeue(out _))
             {
             }
@@ -87,6 +84,8 @@ namespace Mt5Bridge.Tests
         {
             return (T)PipeConnection.FromXml(Await(operation, a => match == null || match((T)PipeConnection.FromXml(a[0], typeof(T))))[0], typeof(T));
         }
+
+        public static int Count(string operation) => Calls.Count(c => c.Key == operation);
 
         public static bool Received(string operation, Func<string[], bool> match)
         {
