@@ -78,15 +78,8 @@ namespace SelreNiaQuik.Lua.Tests
     /// </summary>
     sealed class Session : IDisposable
     {
-        static DateTime stopped;
-
         public Session(bool lua53 = false)
         {
-            // TradeClient's ping loop sees the stop flag only after its one-second sleep: a
-            // Connect sooner would clear the flag and keep that loop running beside the new one.
-            var wait = stopped.AddSeconds(1.1) - DateTime.UtcNow;
-            if (wait > TimeSpan.Zero)
-                Thread.Sleep(wait);
             Platform.Reset();
             Terminal = new Terminal(lua53, "/opt/quik");
             Terminal.Run(File.ReadAllText(Platform.Stubs("QuikTerminal/sample.lua")));
@@ -114,10 +107,6 @@ namespace SelreNiaQuik.Lua.Tests
             Platform.Await("OnRequestDataFinish", count + 1);
         }
 
-        public void Dispose()
-        {
-            Terminal.Stop();
-            stopped = DateTime.UtcNow;
-        }
+        public void Dispose() => Terminal.Stop();
     }
 }

@@ -116,6 +116,14 @@ namespace SelreNiaQuik.Tests
             Assert.Null(client.FindSymbol(Sber.SymbolId));
             Assert.False(client.IsTicksRegistered(Sber.SymbolId));
             Assert.Empty(client.TakePendingTransactions());
+
+            // Connected again at once, the client has one ping loop: one ping a second.
+            Platform.Reset();
+            client.Connect(@"C:\QUIK", true);
+            WaitFor(() => Platform.Operations.Contains("OnConnected"));
+            Thread.Sleep(3000);
+            client.Disconnect();
+            Assert.InRange(Platform.Calls.Count(c => c.Operation == "Ping"), 3, 4);
         }
 
         [Fact]
@@ -214,8 +222,8 @@ namespace SelreNiaQuik.Tests
         }
 
         /// <summary>
-        /// An id is kept even when its symbol is unknown, so it queues nothing until it is
-        /// unregistered; each kind keeps its own ids.
+        /// An id whose symbol is unknown is not kept, so a call after the symbol list arrives
+        /// queues its request; a repeat queues nothing; each kind keeps its own ids.
         /// </summary>
         [Fact]
         public void RegistrationRules()
@@ -231,10 +239,12 @@ namespace SelreNiaQuik.Tests
                 foreach (var kind in kinds)
                 {
                     kind.Register(client, Sber.SymbolId);
-                    Assert.True(kind.IsRegistered(client, Sber.SymbolId));
+                    Assert.False(kind.IsRegistered(client, Sber.SymbolId));
                     Assert.Empty(client.TakePendingTransactions());
 
                     client.PushSymbols(new[] { Sber });
+                    kind.Register(client, Sber.SymbolId);
+                    Assert.Equal(new[] { kind.Code }, client.TakePendingTransactions().Select(r => r.Kind));
                     kind.Register(client, Sber.SymbolId);
                     Assert.Empty(client.TakePendingTransactions());
 

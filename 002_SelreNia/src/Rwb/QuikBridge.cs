@@ -23,6 +23,8 @@ namespace Rwb
 
         private bool isAlive;
 
+        private int loopId;
+
         private DuplexChannelFactory<Rwo> channelFactory;
 
         public static QuikBridge Instance { get => instance; set => instance = value; }
@@ -54,12 +56,12 @@ namespace Rwb
         }
 
         /// <summary>
-        /// Pings once a second and reconnects whenever the ping fails, until Stop sets isStopped.
+        /// Pings once a second and reconnects whenever the ping fails, until Stop sets isStopped or
+        /// a later Start begins another loop.
         /// </summary>
-        private void RunConnectionLoop()
+        private void RunConnectionLoop(int loop)
         {
-            this.isStopped = false;
-            while (!this.isStopped)
+            while (!this.isStopped && loop == this.loopId)
             {
                 if (!this.CheckAlive())
                 {
@@ -122,8 +124,8 @@ namespace Rwb
                 alive = false;
                 LogError(ex);
             }
-            // isAlive is the cached result the On* forwarders rely on; it is only refreshed here,
-            // so it can lag the real channel state by up to a second.
+            // isAlive is the cached result the On* forwarders rely on; it is refreshed here and
+            // cleared by Stop, so it can lag the real channel state by up to a second.
             this.isAlive = alive;
             return alive;
         }
@@ -149,19 +151,22 @@ namespace Rwb
 
         public void Dispose()
         {
+            this.isStopped = true;
             channelFactory?.Close();
         }
 
         /// <summary>
         /// An empty name is ignored and no loop starts; each call with a name starts another loop
-        /// task.
+        /// task, which ends the one before.
         /// </summary>
         public void Start(string name, bool connected)
         {
             if (string.IsNullOrEmpty(name)) return;
             this.sessionName = name;
             this.isConnected = connected;
-            Task.Factory.StartNew(new Action(this.RunConnectionLoop));
+            this.isStopped = false;
+            int loop = ++this.loopId;
+            Task.Factory.StartNew(() => this.RunConnectionLoop(loop));
         }
 
         public void Stop()
@@ -199,6 +204,7 @@ namespace Rwb
             }
             this.channelFactory = null;
             this.channel = null;
+            this.isAlive = false;
         }
 
         public void OnConnected()
@@ -447,8 +453,8 @@ namespace Rwb
         }
 
         /// <summary>
-        /// The first registration queues a request for the terminal; repeats are ignored. The id is
-        /// recorded even if the symbol is unknown, in which case no request is queued.
+        /// The first registration queues a request for the terminal; repeats are ignored. An unknown
+        /// symbol queues nothing and is not recorded, so a later call can queue it.
         /// </summary>
         public void RegisterSecurity(string s)
         {
@@ -459,9 +465,8 @@ namespace Rwb
                 if (work != null)
                 {
                     this.dataStore.AddRequest(new RwH(4, work));
+                    this.securitySubscriptions.Add(s);
                 }
-
-                this.securitySubscriptions.Add(s);
             }
         }
 
@@ -493,8 +498,8 @@ namespace Rwb
                 if (work != null)
                 {
                     this.dataStore.AddRequest(new RwH(3, work));
+                    this.tickSubscriptions.Add(s);
                 }
-                this.tickSubscriptions.Add(s);
             }
         }
 
@@ -529,9 +534,8 @@ namespace Rwb
                 if (work != null)
                 {
                     this.dataStore.AddRequest(new RwH(2, work));
+                    this.quoteSubscriptions.Add(s);
                 }
-
-                this.quoteSubscriptions.Add(s);
             }
         }
 

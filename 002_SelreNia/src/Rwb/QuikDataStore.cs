@@ -4,8 +4,8 @@ using System.Linq;
 namespace Rwb
 {
     /// <summary>
-    /// Thread-safe cache: symbols and requests lock on their own collections, while tick history,
-    /// price steps and GetSymbols lock syncRoot.
+    /// Thread-safe cache: symbols and requests lock on their own collections, while tick history
+    /// and price steps lock syncRoot.
     /// </summary>
     internal sealed class QuikDataStore
     {
@@ -93,10 +93,8 @@ namespace Rwb
         public QuikSymbol[] GetSymbols()
         {
             QuikSymbol[] result;
-            lock (this.syncRoot)
+            lock (this.symbols)
             {
-                // Locks syncRoot while SetSymbols and GetSymbol lock the dictionary itself, so
-                // this read is not serialized with those writers.
                 result = this.symbols.Values.ToArray<QuikSymbol>();
             }
             return result;

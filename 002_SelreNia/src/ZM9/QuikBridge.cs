@@ -660,14 +660,17 @@ namespace ZM9
 
         private static DateTime ReadDateTime(fxo table)
         {
-            int year = (int)(double)table["year"];
-            int month = (int)(double)table["month"];
-            int day = (int)(double)table["day"];
-            int hour = (int)(double)table["hour"];
-            int minute = (int)(double)table["min"];
-            int second = (int)(double)table["sec"];
-            int millisecond = (int)(double)table["ms"];
-            return new DateTime(year, month, day, hour, minute, second, millisecond);
+            using (table)
+            {
+                int year = (int)(double)table["year"];
+                int month = (int)(double)table["month"];
+                int day = (int)(double)table["day"];
+                int hour = (int)(double)table["hour"];
+                int minute = (int)(double)table["min"];
+                int second = (int)(double)table["sec"];
+                int millisecond = (int)(double)table["ms"];
+                return new DateTime(year, month, day, hour, minute, second, millisecond);
+            }
         }
 
         private static int OnTrade(nint luaState)
@@ -1159,7 +1162,7 @@ namespace ZM9
         private static bool IsUcpClient(LuaContext lua, string firmId, string clientCode)
         {
             lua.DoString("isUcp = isUcpClient(\"" + firmId + "\", \"" + clientCode + "\")");
-            return (int)lua["isUcp"] != 0;
+            return (bool)lua["isUcp"];
         }
 
         private static string GetClientCodeByTradeAccount(LuaContext lua, string firmId, string tradeAccount)
@@ -1498,16 +1501,16 @@ namespace ZM9
                         };
                         if (totalNet != 0)
                         {
-                            _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"SEC_PRICE_STEP\").param_value");
-                            double priceStep = Convert.ToDouble(_callbackLua["param"], Culture);
-                            _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"STEPPRICE\").param_value");
-                            double stepPrice = Convert.ToDouble(_callbackLua["param"], Culture);
-                            _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"BID\").param_value");
-                            double bid = Convert.ToDouble(_callbackLua["param"], Culture);
-                            _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"OFFER\").param_value");
-                            double offer = Convert.ToDouble(_callbackLua["param"], Culture);
-                            _callbackLua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"PREVPRICE\").param_value");
-                            double previousPrice = Convert.ToDouble(_callbackLua["param"], Culture);
+                            lua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"SEC_PRICE_STEP\").param_value");
+                            double priceStep = Convert.ToDouble(lua["param"], Culture);
+                            lua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"STEPPRICE\").param_value");
+                            double stepPrice = Convert.ToDouble(lua["param"], Culture);
+                            lua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"BID\").param_value");
+                            double bid = Convert.ToDouble(lua["param"], Culture);
+                            lua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"OFFER\").param_value");
+                            double offer = Convert.ToDouble(lua["param"], Culture);
+                            lua.DoString("param = getParamEx(\"SPBFUT\", \"" + securityCode + "\", \"PREVPRICE\").param_value");
+                            double previousPrice = Convert.ToDouble(lua["param"], Culture);
                             position.RevalueManual(bid, offer, previousPrice, priceStep, stepPrice);
                         }
                         UpdatePosition(FuturesPositions, position);

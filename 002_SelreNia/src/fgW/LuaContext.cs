@@ -10,8 +10,7 @@ namespace fgW
     public LuaContext(IntPtr state) => this.state = state;
 
     /// <summary>
-    /// Every path restores the stack to its height on entry, either by PopResults or ThrowError;
-    /// without returnResults, results stay on the stack.
+    /// Every path restores the stack to its height on entry, by SetTop, PopResults or ThrowError.
     /// </summary>
     public object[] DoString(string code, bool returnResults = false)
     {
@@ -21,6 +20,8 @@ namespace fgW
         if (LuaApi.PCall(this.state, 0, -1, 0) == 0)
         {
           // PopResults gives null when the chunk returned nothing.
+          if (!returnResults)
+            LuaApi.SetTop(this.state, top);
           return !returnResults ? (object[]) null : this.PopResults(this.state, top);
         }
         fx7.fgW(code);
@@ -140,7 +141,7 @@ namespace fgW
         case 4:
           return (object) LuaApi.ToString(luaState, index);
         case 1:
-          return (object) LuaApi.ToBoolean(luaState, index);
+          return (object) (LuaApi.ToBoolean(luaState, index) != 0);
         case 5:
           // Ref pops the value into the registry, so a copy is pushed first to leave the original
           // slot intact; 1 is passed as the lock flag.

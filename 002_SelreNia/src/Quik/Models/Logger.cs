@@ -14,7 +14,7 @@ namespace Quik.Models
 
         /// <summary>
         /// Every failure here is ignored, so logging never stops the app from starting. If the
-        /// folder step fails, LogFilePath stays null and every later log call throws.
+        /// folder step fails, LogFilePath stays null and later log calls write nothing.
         /// </summary>
         static Logger()
 		{
@@ -53,12 +53,16 @@ namespace Quik.Models
 		public static void LogInfo(string message)
 		{
 			// The lock keeps lines from concurrent callers from interleaving within this process.
+			if (LogFilePath == null)
+				return;
 			lock (Sync)
 				File.AppendAllText(LogFilePath, $"{DateTime.Now:dd.MM.yyyy HH:mm:ss.fff} INFO: {message}{Environment.NewLine}");
 		}
 
         public static void LogError(Exception exception)
 		{
+			if (LogFilePath == null)
+				return;
 			lock (Sync)
 				File.AppendAllText(LogFilePath, $"{DateTime.Now:dd.MM.yyyy HH:mm:ss.fff} ERROR: {exception}{Environment.NewLine}");
 		}

@@ -159,6 +159,7 @@ namespace Quik.Models
         bool m_isConnectRequested;
         bool m_isStopProcessing;
         bool m_isServerConnected;
+        int m_loopId;
         DuplexChannelFactory<IQuikService> m_serverFactory;
         public static TradeClient Instance
         {
@@ -172,7 +173,7 @@ namespace Quik.Models
         readonly object m_syncRoot = new object();
         public TradeClient()
         {
-            // Starts as stopped; only ProcessLoop clears the flag.
+            // Starts as stopped; only Connect clears the flag.
             m_isStopProcessing = true;
         }
         public static void EnsureInstance()
@@ -180,10 +181,10 @@ namespace Quik.Models
             if (Instance == null)
                 Instance = new TradeClient();
         }
-        void ProcessLoop()
+        void ProcessLoop(int loopId)
         {
-            m_isStopProcessing = false;
-            while (!m_isStopProcessing)
+            // A later Connect starts a new loop, which ends this one.
+            while (!m_isStopProcessing && loopId == m_loopId)
             {
                 if (!PingServer())
                 {
@@ -251,7 +252,8 @@ namespace Quik.Models
             }
 
             // Every Push method that checks m_isServerConnected reads this value, so it reflects
-            // the last ping, refreshed about once a second while the loop runs.
+            // the last ping, refreshed about once a second while the loop runs and cleared by
+            // Disconnect.
             m_isServerConnected = res;
 
             return res;
@@ -277,6 +279,7 @@ namespace Quik.Models
         }
         public void Dispose()
         {
+            m_isStopProcessing = true;
             m_serverFactory?.Close();
         }
         public void Connect(string terminalPath, bool isConnectRequested)
@@ -289,7 +292,9 @@ namespace Quik.Models
             m_isConnectRequested = isConnectRequested;
 
             // The loop runs on its own task until Disconnect sets the stop flag.
-            Task.Factory.StartNew(ProcessLoop);
+            m_isStopProcessing = false;
+            var loopId = ++m_loopId;
+            Task.Factory.StartNew(() => ProcessLoop(loopId));
         }
         public void Disconnect()
         {
@@ -331,6 +336,7 @@ namespace Quik.Models
             // Nulling both makes the next TryConnectServer build a fresh factory and channel.
             m_serverFactory = null;
             m_server = null;
+            m_isServerConnected = false;
         }
         public void NotifyConnected()
         {
@@ -545,13 +551,12 @@ namespace Quik.Models
                 if (m_securitySymbols.Contains(symbolId))
                     return;
 
+                // A symbol not cached yet is not recorded, so a call after the symbol list
+                // arrives queues its request.
                 var symbol = FindSymbol(symbolId);
-                if (symbol != null)
-                    m_dataCache.EnqueueRequest(new QuikEvent(4, symbol));
-
-                // The id is recorded even when the symbol is not cached yet and no request was
-                // queued. A repeat call then returns early, so nothing is queued for it until
-                // UnRegisterSecurity removes it.
+                if (symbol == null)
+                    return;
+                m_dataCache.EnqueueRequest(new QuikEvent(4, symbol));
                 m_securitySymbols.Add(symbolId);
             }
         }
@@ -577,10 +582,9 @@ namespace Quik.Models
                     return;
 
                 var symbol = FindSymbol(symbolId);
-                if (symbol != null)
-                    m_dataCache.EnqueueRequest(new QuikEvent(3, symbol));
-
-                // Same rule as RegisterSecurity: the id is kept even when no request was queued.
+                if (symbol == null)
+                    return;
+                m_dataCache.EnqueueRequest(new QuikEvent(3, symbol));
                 m_tickSymbols.Add(symbolId);
             }
         }
@@ -606,10 +610,9 @@ namespace Quik.Models
                     return;
 
                 var symbol = FindSymbol(symbolId);
-                if (symbol != null)
-                    m_dataCache.EnqueueRequest(new QuikEvent(2, symbol));
-
-                // Same rule as RegisterSecurity: the id is kept even when no request was queued.
+                if (symbol == null)
+                    return;
+                m_dataCache.EnqueueRequest(new QuikEvent(2, symbol));
                 m_quoteSymbols.Add(symbolId);
             }
         }

@@ -24,6 +24,7 @@ namespace SelreNia.Quik
         private bool isTerminalConnected = false;
         private bool stopRequested;
         private bool isServiceAlive;
+        private int loopId;
         private DuplexChannelFactory<IQuikService> channelFactory;
         #endregion
 
@@ -35,8 +36,8 @@ namespace SelreNia.Quik
 
         #region Ctor and Public Methods
         /// <summary>
-        /// The connector starts in the stopped state; only Start launches the reconnect loop, which
-        /// clears this flag.
+        /// The connector starts in the stopped state; only Start clears this flag and launches the
+        /// reconnect loop.
         /// </summary>
         public QuikConnector()
         {
@@ -52,14 +53,13 @@ namespace SelreNia.Quik
         }
 
         /// <summary>
-        /// Runs on a pool task until Stop sets stopRequested. Each pass pings the service and
-        /// rebuilds the channel when the ping fails, so a restarted platform is picked up within
-        /// about one second.
+        /// Runs on a pool task until Stop sets stopRequested or a later Start begins another loop.
+        /// Each pass pings the service and rebuilds the channel when the ping fails, so a restarted
+        /// platform is picked up within about one second.
         /// </summary>
-        private void ConnectionLoop()
+        private void ConnectionLoop(int loop)
         {
-            stopRequested = false;
-            while (!stopRequested)
+            while (!stopRequested && loop == loopId)
             {
                 if (!CheckConnection())
                 {
@@ -158,6 +158,7 @@ namespace SelreNia.Quik
 
         public void Dispose()
         {
+            stopRequested = true;
             channelFactory?.Close();
         }
         #endregion
@@ -178,7 +179,9 @@ namespace SelreNia.Quik
 
             terminal = terminalName;
             isTerminalConnected = connected;
-            Task.Factory.StartNew(ConnectionLoop);
+            stopRequested = false;
+            var loop = ++loopId;
+            Task.Factory.StartNew(() => ConnectionLoop(loop));
         }
 
         /// <summary>
@@ -224,6 +227,7 @@ namespace SelreNia.Quik
             // started again.
             channelFactory = null;
             service = null;
+            isServiceAlive = false;
         }
 
         public void OnConnected()
@@ -471,8 +475,8 @@ namespace SelreNia.Quik
         }
 
         /// <summary>
-        /// A symbol is marked registered even when it is not yet known; in that case no
-        /// subscription command is queued, and a later call will not queue one either.
+        /// A symbol not yet known is not marked registered and queues no subscription command, so a
+        /// call after the symbol list arrives queues one.
         /// </summary>
         public void RegisterSecurity(string s)
         {
@@ -487,9 +491,8 @@ namespace SelreNia.Quik
                 if (security != null)
                 {
                     storage.AddCommand(new QuikCommand(4, security));
+                    registeredSecurities.Add(s);
                 }
-
-                registeredSecurities.Add(s);
             }
         }
 
@@ -525,9 +528,8 @@ namespace SelreNia.Quik
                 if (security != null)
                 {
                     storage.AddCommand(new QuikCommand(3, security));
+                    registeredTicks.Add(s);
                 }
-
-                registeredTicks.Add(s);
             }
         }
 
@@ -563,9 +565,8 @@ namespace SelreNia.Quik
                 if (security != null)
                 {
                     storage.AddCommand(new QuikCommand(2, security));
+                    registeredQuotes.Add(s);
                 }
-
-                registeredQuotes.Add(s);
             }
         }
         public void UnRegisterQuotes(string s)

@@ -65,14 +65,16 @@ namespace SelreNia.Quik
 			}
 			catch (Exception)
 			{
-				// Any failure here is swallowed; LogFile may then be null and later appends will
-				// throw.
+				// Any failure here is swallowed; LogFile may then be null and later calls write
+				// nothing.
 				Ignore();
 			}
 		}
 
 		public static void Info(string message)
 		{
+			if (LogFile == null)
+				return;
 			lock (Sync)
 			{
 				File.AppendAllText(LogFile, $"{DateTime.Now:dd.MM.yyyy HH:mm:ss.fff} INFO: {message}{Environment.NewLine}");
@@ -81,6 +83,8 @@ namespace SelreNia.Quik
 
 		public static void Error(Exception exception)
 		{
+			if (LogFile == null)
+				return;
 			lock (Sync)
 			{
 				File.AppendAllText(LogFile, $"{DateTime.Now:dd.MM.yyyy HH:mm:ss.fff} ERROR: {exception}{Environment.NewLine}");
