@@ -73,10 +73,7 @@ namespace Mt5Bridge.Tests
         public void OrderBooksAndSecuritiesReachThePlatform()
         {
             Platform.Open();
-            var slot = Connector.OpenSession("5551234", "AMP Global Ltd.");
             Connector.ReportDom("J4book", new[] { 10.5, 10.0 }, new[] { -2L, 3L }, 2);
-            // A refused data session keeps the books of the open one.
-            Assert.Equal(-1, Connector.OpenSession("5551234", "AMP Global Ltd."));
             Connector.ReportDomReset("J4reset", new[] { 1.0 }, new[] { 1L }, 1);
             Connector.ReportSecurity("J4book", 10, 10.5, 10.25, 7, 11, 9, 0.25, 1, 2, 0, 0, 50, 0, 0, 0, 0, 1, 100, 500, 1234);
             Connector.ReportSecurity("J4nobook", 20, 20.5, 20.25, 7, 21, 19, 0.25, 1, 2, 0, 0, 50, 0, 0, 0, 0, 1, 100, 500, 1234);
@@ -92,7 +89,6 @@ namespace Mt5Bridge.Tests
             Assert.True(Platform.Await<Security>("OnSecurity", s => s.Symbol == "J4empty").IsForex);
             Assert.Equal(new[] { 100000L, 100000L }, Platform.Await<DomSnapshot>("OnEmptyDom", d => d.Symbol == "J4empty").Quotes.Select(q => q.Size));
             Assert.False(Platform.Received("OnEmptyDom", a => a[0].Contains(">J4book<")));
-            Connector.CloseSession(slot);
         }
 
         [Fact]

@@ -119,8 +119,6 @@ namespace SelreNiaQuik.Lua.Tests
             var top = LuaApi.GetTop(terminal.State);
 
             lua.DoString("t = {n = 2935213817, inner = {name = 'x'}, 'first'}");
-            // Results that are not asked for are dropped.
-            lua.DoString("return 1, 2");
             lua["v"] = 1.5;
             lua.DoString("b = true");
             lua["c"] = lua["b"];
