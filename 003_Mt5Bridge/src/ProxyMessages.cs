@@ -72,6 +72,7 @@ namespace Mt5Bridge
 		/// <summary>
 		/// Contract size
 		/// </summary>
+		[DataMember(Name = "ContractSize")]
 		public double ContractSize { get; set; }
 	}
 }

@@ -42,7 +42,7 @@ namespace Mt5Bridge.Tests
             Connector.ReportPositions("J2", new[] { new RawPosition { Ticket = 52, Account = 5551234, Quantity = 1 } }, 1);
             Platform.Send("RequestData");
             Assert.Equal("5551234", Platform.Await<Mt5Account[]>("OnAccounts").Single().Account);
-            Assert.Contains(Platform.Await<Mt5Symbol[]>("OnSymbols"), s => s.Symbol == "J2");
+            Assert.Contains(Platform.Await<Mt5Symbol[]>("OnSymbols"), s => s.Symbol == "J2" && s.ContractSize == 100000);
             Platform.Await<Order>("OnOrder", o => o.IsHistory && o.OrderID == 92);
             Platform.Await<Trade>("OnTrade", t => t.IsHistory && t.TradeID == 72);
             Platform.Await<Position>("OnPosition", p => p.PosNumID == 52);

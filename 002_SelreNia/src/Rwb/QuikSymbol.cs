@@ -55,9 +55,7 @@ namespace Rwb
             }
         }
 
-        /// <summary>
-        /// Has no DataMember, so it is never sent over the pipe and stays local to this side.
-        /// </summary>
+        [DataMember(Name = "PriceStep")]
         public double PriceStep
         {
             get

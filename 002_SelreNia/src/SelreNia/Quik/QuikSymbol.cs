@@ -45,6 +45,7 @@ namespace SelreNia.Quik
         /// <summary>
         /// Шаг цены
         /// </summary>
+        [DataMember(Name = "PriceStep")]
         public double PriceStep
         {
             get { return priceStep; }
