@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.Threading;
-using fgW;
+using Quik.Lua;
 using QuikTerminal;
 using Xunit;
 

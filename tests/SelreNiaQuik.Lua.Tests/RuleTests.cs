@@ -4,11 +4,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using fgW;
+using Quik.Lua;
 using Quik.Models;
 using QuikTerminal;
 using Xunit;
-using ZM9;
+using Quik;
 
 namespace SelreNiaQuik.Lua.Tests
 {
@@ -123,7 +123,7 @@ namespace SelreNiaQuik.Lua.Tests
             lua.DoString("b = true");
             lua["c"] = lua["b"];
             Assert.Equal(true, lua["c"]);
-            using (var table = (fxo)lua["t"])
+            using (var table = (LuaTable)lua["t"])
             {
                 Assert.Equal(2935213817L, table.GetInteger("n"));
                 Assert.Equal("x", table["inner.name"]);

@@ -4,10 +4,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using System.Threading;
-using fgW;
+using Quik.Lua;
 using Quik.Models;
 
-namespace ZM9
+namespace Quik
 {
     internal static class QuikBridge
     {
@@ -211,7 +211,7 @@ namespace ZM9
             {
                 try
                 {
-                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
+                    using LuaTable table = new LuaTable(LuaApi.Ref(luaState, 1), _callbackLua);
                     // Only limit_type 0 rows are published, and other limit types are ignored.
                     if ((int)(double)table["limit_type"] != 0)
                     {
@@ -256,7 +256,7 @@ namespace ZM9
             {
                 try
                 {
-                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
+                    using LuaTable table = new LuaTable(LuaApi.Ref(luaState, 1), _callbackLua);
                     string securityCode = (string)table["sec_code"];
                     string account = (string)table["trdaccid"];
                     int totalNet = (int)(double)table["totalnet"];
@@ -304,7 +304,7 @@ namespace ZM9
             {
                 try
                 {
-                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
+                    using LuaTable table = new LuaTable(LuaApi.Ref(luaState, 1), _callbackLua);
                     int limitKind = (int)(double)table["limit_kind"];
                     if (limitKind < 0)
                     {
@@ -350,7 +350,7 @@ namespace ZM9
             {
                 try
                 {
-                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
+                    using LuaTable table = new LuaTable(LuaApi.Ref(luaState, 1), _callbackLua);
                     int limitKind = (int)(double)table["limit_kind"];
                     if (limitKind < 0)
                     {
@@ -386,7 +386,7 @@ namespace ZM9
             {
                 try
                 {
-                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
+                    using LuaTable table = new LuaTable(LuaApi.Ref(luaState, 1), _callbackLua);
                     int flags = (int)(double)table["flags"];
                     string tempInstrumentCode = (string)table["sec_code"];
                     string tempClassCode = (string)table["class_code"];
@@ -399,7 +399,7 @@ namespace ZM9
                         OpenInterest = (int)(double)table["open_interest"]
                     };
                     // The nested datetime table is disposed separately from the outer table.
-                    using (fxo dateTable = (fxo)table["datetime"])
+                    using (LuaTable dateTable = (LuaTable)table["datetime"])
                     {
                         int year = (int)(double)dateTable["year"];
                         int month = (int)(double)dateTable["month"];
@@ -451,17 +451,17 @@ namespace ZM9
                     {
                         SymbolId = symbolId
                     };
-                    using (fxo quotesTable = (fxo)quotes)
+                    using (LuaTable quotesTable = (LuaTable)quotes)
                     {
                         // Counts may arrive as strings, hence the culture-fixed conversion. Lua
                         // arrays are 1-based, so the loops run from 1 to the count inclusive.
                         int bidCount = (int)Convert.ToDouble(quotesTable["bid_count"], Culture);
                         int offerCount = (int)Convert.ToDouble(quotesTable["offer_count"], Culture);
-                        using (fxo bids = (fxo)quotesTable["bid"])
+                        using (LuaTable bids = (LuaTable)quotesTable["bid"])
                         {
                             for (int i = 1; i <= bidCount; i++)
                             {
-                                using fxo level = (fxo)bids.GetValue(i);
+                                using LuaTable level = (LuaTable)bids.GetValue(i);
                                 // Bids are tagged side 0 and offers side 1, all in one list with
                                 // bids first.
                                 depth.Quotes.Add(new QuoteLevel
@@ -472,10 +472,10 @@ namespace ZM9
                                 });
                             }
                         }
-                        using fxo offers = (fxo)quotesTable["offer"];
+                        using LuaTable offers = (LuaTable)quotesTable["offer"];
                         for (int j = 1; j <= offerCount; j++)
                         {
-                            using fxo level = (fxo)offers.GetValue(j);
+                            using LuaTable level = (LuaTable)offers.GetValue(j);
                             depth.Quotes.Add(new QuoteLevel
                             {
                                 Price = Convert.ToDouble(level["price"], Culture),
@@ -658,7 +658,7 @@ namespace ZM9
             }
         }
 
-        private static DateTime ReadDateTime(fxo table)
+        private static DateTime ReadDateTime(LuaTable table)
         {
             using (table)
             {
@@ -679,7 +679,7 @@ namespace ZM9
             {
                 try
                 {
-                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
+                    using LuaTable table = new LuaTable(LuaApi.Ref(luaState, 1), _callbackLua);
                     int flags = (int)(double)table["flags"];
                     string tempInstrumentCode = (string)table["sec_code"];
                     string tempClassCode = (string)table["class_code"];
@@ -695,7 +695,7 @@ namespace ZM9
                         Commission = (double)table["exchange_comission"],
                         ClientCode = (string)table["client_code"],
                         Uid = (int)(double)table["uid"],
-                        Time = ReadDateTime((fxo)table["datetime"])
+                        Time = ReadDateTime((LuaTable)table["datetime"])
                     };
                     TradeClient.Instance.PushTrade(trade);
                 }
@@ -713,7 +713,7 @@ namespace ZM9
             {
                 try
                 {
-                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
+                    using LuaTable table = new LuaTable(LuaApi.Ref(luaState, 1), _callbackLua);
                     int flags = (int)(double)table["flags"];
                     string tempInstrumentCode = (string)table["sec_code"];
                     string tempClassCode = (string)table["class_code"];
@@ -731,8 +731,8 @@ namespace ZM9
                         Side = (((flags & 4) != 4) ? 0 : 1),
                         ClientCode = (string)table["client_code"],
                         Uid = (int)(double)table["uid"],
-                        Time = ReadDateTime((fxo)table["datetime"]),
-                        WithdrawTime = ReadDateTime((fxo)table["withdraw_datetime"])
+                        Time = ReadDateTime((LuaTable)table["datetime"]),
+                        WithdrawTime = ReadDateTime((LuaTable)table["withdraw_datetime"])
                     };
                     // Bit 1 gives state 1 and bit 2 gives state 2. With neither bit set the state
                     // is 3, and bit 1 wins if both are set. The last test is always true when
@@ -765,7 +765,7 @@ namespace ZM9
             {
                 try
                 {
-                    using fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua);
+                    using LuaTable table = new LuaTable(LuaApi.Ref(luaState, 1), _callbackLua);
                     int flags = (int)(double)table["flags"];
                     string tempInstrumentCode = (string)table["sec_code"];
                     string tempClassCode = (string)table["class_code"];
@@ -782,7 +782,7 @@ namespace ZM9
                         Side = (((flags & 4) != 4) ? 0 : 1),
                         ClientCode = (string)table["client_code"],
                         Uid = (int)(double)table["uid"],
-                        WithdrawTime = ReadDateTime((fxo)table["withdraw_datetime"])
+                        WithdrawTime = ReadDateTime((LuaTable)table["withdraw_datetime"])
                     };
                     if ((flags & 1) == 1)
                     {
@@ -841,7 +841,7 @@ namespace ZM9
             {
                 try
                 {
-                    using (fxo table = new fxo(LuaApi.Ref(luaState, 1), _callbackLua))
+                    using (LuaTable table = new LuaTable(LuaApi.Ref(luaState, 1), _callbackLua))
                     {
                         if (table["order_num"] != null)
                         {
@@ -1140,7 +1140,7 @@ namespace ZM9
                     else
                     {
                         lua.DoString("portfolio_table = getPortfolioInfoEx(\"" + firmId + "\", \"" + clientCode + "\", 0)");
-                        using (fxo portfolio = (fxo)lua["portfolio_table"])
+                        using (LuaTable portfolio = (LuaTable)lua["portfolio_table"])
                         {
                             // For other clients, portfolios of client_type "10" are left out.
                             skip = (string)portfolio["client_type"] == "10";
@@ -1195,7 +1195,7 @@ namespace ZM9
                     for (int i = 0; i < symbolCount; i++)
                     {
                         lua.DoString($"symbol_table = getItem(\"securities\", {i})");
-                        using fxo symbolTable = (fxo)lua["symbol_table"];
+                        using LuaTable symbolTable = (LuaTable)lua["symbol_table"];
                         string classCode = (string)symbolTable["class_code"];
                         // Only the listed classes become symbols, and every other class is
                         // skipped.
@@ -1263,7 +1263,7 @@ namespace ZM9
                     for (int i = 0; i < accountCount; i++)
                     {
                         lua.DoString($"account_table = getItem(\"trade_accounts\", {i})");
-                        using fxo accountTable = (fxo)lua["account_table"];
+                        using LuaTable accountTable = (LuaTable)lua["account_table"];
                         string classCodes = (string)accountTable["class_codes"];
                         bool isFutures = classCodes.Contains("SPBFUT");
                         if (string.IsNullOrEmpty(classCodes))
@@ -1297,7 +1297,7 @@ namespace ZM9
                     for (int i = 0; i < tradeCount; i++)
                     {
                         lua.DoString($"trade_table = getItem(\"trades\", {i})");
-                        using fxo tradeTable = (fxo)lua["trade_table"];
+                        using LuaTable tradeTable = (LuaTable)lua["trade_table"];
                         int flags = (int)(double)tradeTable["flags"];
                         string tempInstrumentCode = (string)tradeTable["sec_code"];
                         string tempClassCode = (string)tradeTable["class_code"];
@@ -1314,7 +1314,7 @@ namespace ZM9
                             ClientCode = (string)tradeTable["client_code"],
                             Uid = (int)(double)tradeTable["uid"],
                             IsHistory = true,
-                            Time = ReadDateTime((fxo)tradeTable["datetime"])
+                            Time = ReadDateTime((LuaTable)tradeTable["datetime"])
                         };
                         TradeClient.Instance.PushTrade(trade);
                     }
@@ -1330,7 +1330,7 @@ namespace ZM9
                     for (int i = 0; i < orderCount; i++)
                     {
                         lua.DoString($"order_table = getItem(\"orders\", {i})");
-                        using fxo orderTable = (fxo)lua["order_table"];
+                        using LuaTable orderTable = (LuaTable)lua["order_table"];
                         int flags = (int)(double)orderTable["flags"];
                         string tempInstrumentCode2 = (string)orderTable["sec_code"];
                         string tempClassCode2 = (string)orderTable["class_code"];
@@ -1349,8 +1349,8 @@ namespace ZM9
                             ClientCode = (string)orderTable["client_code"],
                             Uid = (int)(double)orderTable["uid"],
                             IsHistory = true,
-                            Time = ReadDateTime((fxo)orderTable["datetime"]),
-                            WithdrawTime = ReadDateTime((fxo)orderTable["withdraw_datetime"])
+                            Time = ReadDateTime((LuaTable)orderTable["datetime"]),
+                            WithdrawTime = ReadDateTime((LuaTable)orderTable["withdraw_datetime"])
                         };
                         if ((flags & 1) == 1)
                         {
@@ -1378,7 +1378,7 @@ namespace ZM9
                     for (int i = 0; i < stopOrderCount; i++)
                     {
                         lua.DoString($"stop_order_table = getItem(\"stop_orders\", {i})");
-                        using fxo stopOrderTable = (fxo)lua["stop_order_table"];
+                        using LuaTable stopOrderTable = (LuaTable)lua["stop_order_table"];
                         int flags = (int)(double)stopOrderTable["flags"];
                         string tempInstrumentCode3 = (string)stopOrderTable["sec_code"];
                         string tempClassCode3 = (string)stopOrderTable["class_code"];
@@ -1397,7 +1397,7 @@ namespace ZM9
                             ClientCode = (string)stopOrderTable["client_code"],
                             Uid = (int)(double)stopOrderTable["uid"],
                             IsHistory = true,
-                            WithdrawTime = ReadDateTime((fxo)stopOrderTable["withdraw_datetime"])
+                            WithdrawTime = ReadDateTime((LuaTable)stopOrderTable["withdraw_datetime"])
                         };
                         if ((flags & 1) == 1)
                         {
@@ -1447,7 +1447,7 @@ namespace ZM9
                     for (int i = 0; i < futuresLimitCount; i++)
                     {
                         lua.DoString($"fut_limits_table = getItem(\"futures_client_limits\", {i})");
-                        using fxo limitTable = (fxo)lua["fut_limits_table"];
+                        using LuaTable limitTable = (LuaTable)lua["fut_limits_table"];
                         if ((int)(double)limitTable["limit_type"] != 0)
                         {
                             continue;
@@ -1485,7 +1485,7 @@ namespace ZM9
                     for (int i = 0; i < futuresPositionCount; i++)
                     {
                         lua.DoString($"fut_pos_table = getItem(\"futures_client_holding\", {i})");
-                        using fxo positionTable = (fxo)lua["fut_pos_table"];
+                        using LuaTable positionTable = (LuaTable)lua["fut_pos_table"];
                         string securityCode = (string)positionTable["sec_code"];
                         string account = (string)positionTable["trdaccid"];
                         int totalNet = (int)(double)positionTable["totalnet"];
@@ -1528,7 +1528,7 @@ namespace ZM9
                     for (int i = 0; i < moneyLimitCount; i++)
                     {
                         lua.DoString($"money_limit_table = getItem(\"money_limits\", {i})");
-                        using fxo limitTable = (fxo)lua["money_limit_table"];
+                        using LuaTable limitTable = (LuaTable)lua["money_limit_table"];
                         int limitKind = (int)(double)limitTable["limit_kind"];
                         if (limitKind < 0)
                         {
@@ -1570,7 +1570,7 @@ namespace ZM9
                     for (int i = 0; i < depoLimitCount; i++)
                     {
                         lua.DoString($"money_limit_table = getItem(\"depo_limits\", {i})");
-                        using fxo limitTable = (fxo)lua["money_limit_table"];
+                        using LuaTable limitTable = (LuaTable)lua["money_limit_table"];
                         int limitKind = (int)(double)limitTable["limit_kind"];
                         if (limitKind < 0)
                         {

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace fgW
+namespace Quik.Lua
 {
   /// <summary>
   /// Thin dispatch layer over two native bindings with the same Lua C API shape; every wrapper
@@ -15,8 +15,7 @@ namespace fgW
     /// </summary>
     public static bool UseAlternateApi;
     /// <summary>
-    /// Values match the Lua C API type tags; ReadValue switches on these raw numbers, so they must
-    /// stay in step.
+    /// Values match the Lua C API type tags, which ReadValue switches on.
     /// </summary>
     public const int TypeNone = -1;
     public const int TypeNil = 0;
@@ -32,178 +31,178 @@ namespace fgW
     public static void Register(IntPtr state, string name, LuaApi.LuaFunction function) {
     if (LuaApi.UseAlternateApi)
     {
-      fxY.fgW(state, name, function);
+      Lua53.Register(state, name, function);
     }
     else
     {
-      fx6.fgW(state, name, function);
+      Lua51.Register(state, name, function);
     }
   }
 
     /// <summary>
     /// Returns zero on success; otherwise the error message is left on top of the stack.
     /// </summary>
-    public static int LoadBuffer(IntPtr state, string code, string chunkName) => LuaApi.UseAlternateApi ? fxY.fxa(state, code, chunkName) : fx6.fxo(state, code, chunkName);
+    public static int LoadBuffer(IntPtr state, string code, string chunkName) => LuaApi.UseAlternateApi ? Lua53.LoadBuffer(state, code, chunkName) : Lua51.LoadBuffer(state, code, chunkName);
 
     /// <summary>
     /// A result count of -1 keeps every value the chunk returns; zero means success, otherwise the
     /// error value is on top.
     /// </summary>
-    public static int PCall(IntPtr state, int argumentCount, int resultCount, int errorHandler) => LuaApi.UseAlternateApi ? fxY.fxd(state, argumentCount, resultCount, errorHandler) : fx6.fxd(state, argumentCount, resultCount, errorHandler);
+    public static int PCall(IntPtr state, int argumentCount, int resultCount, int errorHandler) => LuaApi.UseAlternateApi ? Lua53.PCall(state, argumentCount, resultCount, errorHandler) : Lua51.PCall(state, argumentCount, resultCount, errorHandler);
 
     /// <summary>
     /// Pops the value on top of the stack and stores it in the registry (table is the old lua_ref
     /// lock flag, 1), returning an integer handle for GetRef and Unref.
     /// </summary>
-    public static int Ref(IntPtr state, int table) => LuaApi.UseAlternateApi ? fxY.fx9(state, table) : fx6.fx7(state, table);
+    public static int Ref(IntPtr state, int table) => LuaApi.UseAlternateApi ? Lua53.Ref(state, table) : Lua51.Ref(state, table);
 
     public static void GetRef(IntPtr state, int reference) {
     if (LuaApi.UseAlternateApi)
     {
-      fxY.fxn(state, reference);
+      Lua53.GetRef(state, reference);
     }
     else
     {
-      fx6.fxL(state, reference);
+      Lua51.GetRef(state, reference);
     }
   }
 
     public static void Unref(IntPtr state, int reference) {
     if (LuaApi.UseAlternateApi)
     {
-      fxY.fxq(state, reference);
+      Lua53.Unref(state, reference);
     }
     else
     {
-      fx6.fxT(state, reference);
+      Lua51.Unref(state, reference);
     }
   }
 
-    public static int GetTop(IntPtr state) => LuaApi.UseAlternateApi ? fxY.fgV(state) : fx6.fgO(state);
+    public static int GetTop(IntPtr state) => LuaApi.UseAlternateApi ? Lua53.GetTop(state) : Lua51.GetTop(state);
 
     public static void SetTop(IntPtr state, int index) {
     if (LuaApi.UseAlternateApi)
     {
-      fxY.fgO(state, index);
+      Lua53.SetTop(state, index);
     }
     else
     {
-      fx6.fgz(state, index);
+      Lua51.SetTop(state, index);
     }
   }
 
     public static void GetGlobal(IntPtr state, string name) {
     if (LuaApi.UseAlternateApi)
     {
-      fxY.fgE(state, name);
+      Lua53.GetGlobal(state, name);
     }
     else
     {
-      fx6.fgE(state, name);
+      Lua51.GetGlobal(state, name);
     }
   }
 
     public static void SetGlobal(IntPtr state, string name) {
     if (LuaApi.UseAlternateApi)
     {
-      fxY.fgk(state, name);
+      Lua53.SetGlobal(state, name);
     }
     else
     {
-      fx6.fg2(state, name);
+      Lua51.SetGlobal(state, name);
     }
     }
 
     public static void GetTable(IntPtr state, int index) {
     if (LuaApi.UseAlternateApi)
     {
-      fxY.fxS(state, index);
+      Lua53.GetTable(state, index);
     }
     else
     {
-      fx6.fxS(state, index);
+      Lua51.GetTable(state, index);
     }
   }
 
     public static void SetTable(IntPtr state, int index) {
     if (LuaApi.UseAlternateApi)
     {
-      fxY.p(state, index);
+      Lua53.SetTable(state, index);
     }
     else
     {
-      fx6.fxY(state, index);
+      Lua51.SetTable(state, index);
     }
   }
 
     /// <summary>
     /// Returns one of the Type* constants above; TypeNone for an index past the top.
     /// </summary>
-    public static int Type(IntPtr state, int index) => LuaApi.UseAlternateApi ? fxY.fg2(state, index) : fx6.fgx(state, index);
+    public static int Type(IntPtr state, int index) => LuaApi.UseAlternateApi ? Lua53.Type(state, index) : Lua51.Type(state, index);
 
     public static void PushValue(IntPtr state, int index) {
     if (LuaApi.UseAlternateApi)
     {
-      fxY.fg1(state, index);
+      Lua53.PushValue(state, index);
     }
     else
     {
-      fx6.fgR(state, index);
+      Lua51.PushValue(state, index);
     }
   }
 
     public static void PushNumber(IntPtr state, double value) {
     if (LuaApi.UseAlternateApi)
     {
-      fxY.fgX(state, value);
+      Lua53.PushNumber(state, value);
     }
     else
     {
-      fx6.fgZ(state, value);
+      Lua51.PushNumber(state, value);
     }
   }
 
     public static void PushString(IntPtr state, string value) {
     if (LuaApi.UseAlternateApi)
     {
-      fxY.fgZ(state, value);
+      Lua53.PushString(state, value);
     }
     else
     {
-      fx6.fgH(state, value);
+      Lua51.PushString(state, value);
     }
   }
 
     public static void PushBoolean(IntPtr state, bool value) {
     if (LuaApi.UseAlternateApi)
     {
-      fxY.fg3(state, value);
+      Lua53.PushBoolean(state, value);
     }
     else
     {
-      fx6.fgV(state, value);
+      Lua51.PushBoolean(state, value);
     }
   }
 
     public static void PushNil(IntPtr state) {
     if (LuaApi.UseAlternateApi)
     {
-      fxY.fgR(state);
+      Lua53.PushNil(state);
     }
     else
     {
-      fx6.fgX(state);
+      Lua51.PushNil(state);
     }
   }
 
-    public static string ToString(IntPtr state, int index) => LuaApi.UseAlternateApi ? fxY.fgM(state, index) : fx6.fg1(state, index);
+    public static string ToString(IntPtr state, int index) => LuaApi.UseAlternateApi ? Lua53.ToString(state, index) : Lua51.ToString(state, index);
 
-    public static double ToNumber(IntPtr state, int index) => LuaApi.UseAlternateApi ? fxY.fgx(state, index) : fx6.fgt(state, index);
+    public static double ToNumber(IntPtr state, int index) => LuaApi.UseAlternateApi ? Lua53.ToNumber(state, index) : Lua51.ToNumber(state, index);
 
     /// <summary>
     /// Returns an int rather than bool, as the C API does; ReadValue boxes that int unchanged.
     /// </summary>
-    public static int ToBoolean(IntPtr state, int index) => LuaApi.UseAlternateApi ? fxY.fgt(state, index) : fx6.fgm(state, index);
+    public static int ToBoolean(IntPtr state, int index) => LuaApi.UseAlternateApi ? Lua53.ToBoolean(state, index) : Lua51.ToBoolean(state, index);
 
     /// <summary>
     /// Cdecl matches the native calling convention; the delegate must be kept reachable while

@@ -1,7 +1,8 @@
 using System;
 using System.Collections;
+using Quik.Models;
 
-namespace fgW
+namespace Quik.Lua
 {
   internal sealed class LuaContext : IDisposable
   {
@@ -22,17 +23,17 @@ namespace fgW
           // PopResults gives null when the chunk returned nothing.
           if (!returnResults)
             LuaApi.SetTop(this.state, top);
-          return !returnResults ? (object[]) null : this.PopResults(this.state, top);
+          return !returnResults ? null : this.PopResults(this.state, top);
         }
-        fx7.fgW(code);
+        Logger.LogInfo(code);
         this.ThrowError(top);
       }
       else
       {
-        fx7.fgW(code);
+        Logger.LogInfo(code);
         this.ThrowError(top);
       }
-      return (object[]) null;
+      return null;
     }
 
     /// <summary>
@@ -70,7 +71,7 @@ namespace fgW
 
     private object GetPath(string[] path, bool asInteger)
     {
-      object obj = (object) null;
+      object obj = null;
       foreach (string str in path)
       {
         LuaApi.PushString(this.state, str);
@@ -134,21 +135,21 @@ namespace fgW
     {
       switch (LuaApi.Type(luaState, index))
       {
-        case 3:
+        case LuaApi.TypeNumber:
           // Parsing the text form keeps integers beyond double precision exact; a non-integral
           // text makes Convert.ToInt64 throw.
-          return asInteger ? (object) Convert.ToInt64(LuaApi.ToString(luaState, index)) : (object) LuaApi.ToNumber(luaState, index);
-        case 4:
-          return (object) LuaApi.ToString(luaState, index);
-        case 1:
-          return (object) (LuaApi.ToBoolean(luaState, index) != 0);
-        case 5:
+          return asInteger ? (object) Convert.ToInt64(LuaApi.ToString(luaState, index)) : LuaApi.ToNumber(luaState, index);
+        case LuaApi.TypeString:
+          return LuaApi.ToString(luaState, index);
+        case LuaApi.TypeBoolean:
+          return LuaApi.ToBoolean(luaState, index) != 0;
+        case LuaApi.TypeTable:
           // Ref pops the value into the registry, so a copy is pushed first to leave the original
           // slot intact; 1 is passed as the lock flag.
           LuaApi.PushValue(luaState, index);
-          return (object) new fxo(LuaApi.Ref(luaState, 1), this);
+          return new LuaTable(LuaApi.Ref(luaState, 1), this);
         default:
-          return (object) null;
+          return null;
       }
     }
 
@@ -160,31 +161,27 @@ namespace fgW
       }
       else if (value is sbyte || value is byte || value is short || value is ushort || value is int || value is uint || value is long || value is float || value is ulong || value is Decimal || value is double)
       {
-        double number = Convert.ToDouble(value);
-        LuaApi.PushNumber(luaState, number);
+        LuaApi.PushNumber(luaState, Convert.ToDouble(value));
       }
       else if (value is char)
       {
-        double number = (double) (char) value;
-        LuaApi.PushNumber(luaState, number);
+        LuaApi.PushNumber(luaState, (char) value);
       }
       else if (value is string)
       {
-        string text = (string) value;
-        LuaApi.PushString(luaState, text);
+        LuaApi.PushString(luaState, (string) value);
       }
       else if (value is bool)
       {
-        bool flag = (bool) value;
-        LuaApi.PushBoolean(luaState, flag);
+        LuaApi.PushBoolean(luaState, (bool) value);
       }
       else
       {
         // Unsupported types push nothing, leaving the stack one short; callers that then call
         // SetTable or GetTable would use the wrong slots.
-        if (!(value is fxo table))
+        if (!(value is LuaTable table))
           return;
-        table.fgU(luaState);
+        table.Push(luaState);
       }
     }
 
@@ -192,7 +189,7 @@ namespace fgW
     {
       int top = LuaApi.GetTop(luaState);
       if (oldTop == top)
-        return (object[]) null;
+        return null;
       ArrayList arrayList = new ArrayList();
       // Results occupy slots oldTop+1..top; e.g. oldTop 2, top 5 gives three values.
       for (int index = oldTop + 1; index <= top; ++index)
@@ -212,7 +209,7 @@ namespace fgW
 
     public void ReleaseReference(int reference)
     {
-      if (!(this.state != IntPtr.Zero))
+      if (this.state == IntPtr.Zero)
         return;
       LuaApi.Unref(this.state, reference);
     }

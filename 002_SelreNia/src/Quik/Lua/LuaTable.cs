@@ -1,25 +1,25 @@
 using System;
 
-namespace fgW
+namespace Quik.Lua
 {
   /// <summary>
   /// A Lua table held by a registry reference; every read goes through the LuaContext it came from.
   /// The reference is released on Dispose or, failing that, when the wrapper is finalized, which
   /// LuaContext.Dispose forces while the state is still live.
   /// </summary>
-  internal sealed class fxo : IDisposable
+  internal sealed class LuaTable : IDisposable
   {
     private readonly int reference;
     private readonly LuaContext context;
     private bool released;
 
-    public fxo(int reference, LuaContext context)
+    public LuaTable(int reference, LuaContext context)
     {
       this.reference = reference;
       this.context = context;
     }
 
-    ~fxo() => this.Release();
+    ~LuaTable() => this.Release();
 
     /// <summary>
     /// A field by name; a dotted name walks nested tables.
@@ -37,12 +37,12 @@ namespace fgW
     /// <summary>
     /// Pushes the table onto the given state's stack.
     /// </summary>
-    public void fgU(IntPtr state) => LuaApi.GetRef(state, this.reference);
+    public void Push(IntPtr state) => LuaApi.GetRef(state, this.reference);
 
     public void Dispose()
     {
       this.Release();
-      GC.SuppressFinalize((object) this);
+      GC.SuppressFinalize(this);
     }
 
     private void Release()

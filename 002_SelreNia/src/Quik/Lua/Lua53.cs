@@ -2,14 +2,14 @@ using System;
 using System.Runtime.InteropServices;
 using System.Text;
 
-namespace fgW
+namespace Quik.Lua
 {
   /// <summary>
   /// The Lua 5.3 binding LuaApi calls while UseAlternateApi is true. Each member is the C function
-  /// of that name or, where the C API has a macro, a short wrapper over the functions it expands to.
-  /// Off Windows the plug-in's dllmap maps the library name to the system's Lua 5.3.
+  /// its EntryPoint names or, where the C API has a macro, a short wrapper over the functions it
+  /// expands to. Off Windows the plug-in's dllmap maps the library name to the system's Lua 5.3.
   /// </summary>
-  internal static class fxY
+  internal static class Lua53
   {
     private const string Library = "lua53.dll";
     private const int RegistryIndex = -1001000;
@@ -17,92 +17,92 @@ namespace fgW
     /// <summary>
     /// lua_register: the function is pushed as a C closure with no upvalues and set as a global.
     /// </summary>
-    public static void fgW(IntPtr state, string name, LuaApi.LuaFunction function)
+    public static void Register(IntPtr state, string name, LuaApi.LuaFunction function)
     {
       lua_pushcclosure(state, function, 0);
-      fgk(state, name);
+      SetGlobal(state, name);
     }
 
     /// <summary>
     /// luaL_loadbuffer: the code crosses as its UTF-8 bytes with their length; text and binary
     /// chunks are both accepted.
     /// </summary>
-    public static int fxa(IntPtr state, string code, string chunkName)
+    public static int LoadBuffer(IntPtr state, string code, string chunkName)
     {
       byte[] bytes = Encoding.UTF8.GetBytes(code);
-      return luaL_loadbufferx(state, bytes, (UIntPtr) bytes.Length, chunkName, (string) null);
+      return luaL_loadbufferx(state, bytes, (UIntPtr) bytes.Length, chunkName, null);
     }
 
     /// <summary>
     /// lua_pcall: lua_pcallk without a continuation.
     /// </summary>
-    public static int fxd(IntPtr state, int argumentCount, int resultCount, int errorHandler) => lua_pcallk(state, argumentCount, resultCount, errorHandler, IntPtr.Zero, IntPtr.Zero);
+    public static int PCall(IntPtr state, int argumentCount, int resultCount, int errorHandler) => lua_pcallk(state, argumentCount, resultCount, errorHandler, IntPtr.Zero, IntPtr.Zero);
 
     /// <summary>
     /// lua_ref(L, lock): only locked references exist, so the top value is popped into the registry.
     /// </summary>
-    public static int fx9(IntPtr state, int lockReference) => luaL_ref(state, RegistryIndex);
+    public static int Ref(IntPtr state, int lockReference) => luaL_ref(state, RegistryIndex);
 
     /// <summary>
     /// lua_getref: pushes the value held under the reference.
     /// </summary>
-    public static void fxn(IntPtr state, int reference) => lua_rawgeti(state, RegistryIndex, (long) reference);
+    public static void GetRef(IntPtr state, int reference) => lua_rawgeti(state, RegistryIndex, (long) reference);
 
     /// <summary>
     /// lua_unref: frees the reference for reuse.
     /// </summary>
-    public static void fxq(IntPtr state, int reference) => luaL_unref(state, RegistryIndex, reference);
+    public static void Unref(IntPtr state, int reference) => luaL_unref(state, RegistryIndex, reference);
 
     [DllImport(Library, EntryPoint = "lua_gettop", CallingConvention = CallingConvention.Cdecl)]
-    public static extern int fgV(IntPtr state);
+    public static extern int GetTop(IntPtr state);
 
     [DllImport(Library, EntryPoint = "lua_settop", CallingConvention = CallingConvention.Cdecl)]
-    public static extern void fgO(IntPtr state, int index);
+    public static extern void SetTop(IntPtr state, int index);
 
     [DllImport(Library, EntryPoint = "lua_getglobal", CallingConvention = CallingConvention.Cdecl)]
-    public static extern int fgE(IntPtr state, string name);
+    public static extern int GetGlobal(IntPtr state, string name);
 
     [DllImport(Library, EntryPoint = "lua_setglobal", CallingConvention = CallingConvention.Cdecl)]
-    public static extern void fgk(IntPtr state, string name);
+    public static extern void SetGlobal(IntPtr state, string name);
 
     [DllImport(Library, EntryPoint = "lua_gettable", CallingConvention = CallingConvention.Cdecl)]
-    public static extern int fxS(IntPtr state, int index);
+    public static extern int GetTable(IntPtr state, int index);
 
     [DllImport(Library, EntryPoint = "lua_settable", CallingConvention = CallingConvention.Cdecl)]
-    public static extern void p(IntPtr state, int index);
+    public static extern void SetTable(IntPtr state, int index);
 
     [DllImport(Library, EntryPoint = "lua_type", CallingConvention = CallingConvention.Cdecl)]
-    public static extern int fg2(IntPtr state, int index);
+    public static extern int Type(IntPtr state, int index);
 
     [DllImport(Library, EntryPoint = "lua_pushvalue", CallingConvention = CallingConvention.Cdecl)]
-    public static extern void fg1(IntPtr state, int index);
+    public static extern void PushValue(IntPtr state, int index);
 
     [DllImport(Library, EntryPoint = "lua_pushnumber", CallingConvention = CallingConvention.Cdecl)]
-    public static extern void fgX(IntPtr state, double value);
+    public static extern void PushNumber(IntPtr state, double value);
 
     /// <summary>
     /// The string crosses as its UTF-8 bytes with their length.
     /// </summary>
-    public static void fgZ(IntPtr state, string value)
+    public static void PushString(IntPtr state, string value)
     {
       byte[] bytes = Encoding.UTF8.GetBytes(value);
       lua_pushlstring(state, bytes, (UIntPtr) bytes.Length);
     }
 
-    public static void fg3(IntPtr state, bool value) => lua_pushboolean(state, value ? 1 : 0);
+    public static void PushBoolean(IntPtr state, bool value) => lua_pushboolean(state, value ? 1 : 0);
 
     [DllImport(Library, EntryPoint = "lua_pushnil", CallingConvention = CallingConvention.Cdecl)]
-    public static extern void fgR(IntPtr state);
+    public static extern void PushNil(IntPtr state);
 
     /// <summary>
     /// lua_tostring: null for a value that is neither a string nor a number; a number is converted
     /// in place, as the C API does.
     /// </summary>
-    public static string fgM(IntPtr state, int index)
+    public static string ToString(IntPtr state, int index)
     {
       IntPtr text = lua_tolstring(state, index, out UIntPtr length);
       if (text == IntPtr.Zero)
-        return (string) null;
+        return null;
       byte[] bytes = new byte[(int) length];
       Marshal.Copy(text, bytes, 0, bytes.Length);
       return Encoding.UTF8.GetString(bytes);
@@ -111,10 +111,10 @@ namespace fgW
     /// <summary>
     /// lua_tonumber: lua_tonumberx without the success flag; 0 for a non-convertible value.
     /// </summary>
-    public static double fgx(IntPtr state, int index) => lua_tonumberx(state, index, IntPtr.Zero);
+    public static double ToNumber(IntPtr state, int index) => lua_tonumberx(state, index, IntPtr.Zero);
 
     [DllImport(Library, EntryPoint = "lua_toboolean", CallingConvention = CallingConvention.Cdecl)]
-    public static extern int fgt(IntPtr state, int index);
+    public static extern int ToBoolean(IntPtr state, int index);
 
     [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     private static extern void lua_pushcclosure(IntPtr state, LuaApi.LuaFunction function, int upvalueCount);
