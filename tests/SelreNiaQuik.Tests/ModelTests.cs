@@ -79,8 +79,8 @@ namespace SelreNiaQuik.Tests
         public void DataCacheKeepsTheFirstPriceOfASymbol()
         {
             var cache = new QuikDataCache();
-            cache.StoreSymbolPrice(new SymbolInfo { SymbolId = "SBER_TQBR", Price = 0.05 });
-            cache.StoreSymbolPrice(new SymbolInfo { SymbolId = "SBER_TQBR", Price = 0.01 });
+            cache.StorePriceStep(new SymbolInfo { SymbolId = "SBER_TQBR", PriceStep = 0.05 });
+            cache.StorePriceStep(new SymbolInfo { SymbolId = "SBER_TQBR", PriceStep = 0.01 });
             var tick = Tick(100, 101.25);
             tick.SymbolId = "SBER_TQBR";
             Assert.True(cache.ApplyTick(tick));

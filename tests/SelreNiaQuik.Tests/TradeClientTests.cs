@@ -54,7 +54,7 @@ namespace SelreNiaQuik.Tests
 
     public class TradeClientTests
     {
-        static readonly SymbolInfo Sber = new SymbolInfo { SymbolId = "SBER_TQBR", Code = "SBER", ClassCode = "TQBR", Price = 0.01 };
+        static readonly SymbolInfo Sber = new SymbolInfo { SymbolId = "SBER_TQBR", Code = "SBER", ClassCode = "TQBR", PriceStep = 0.01 };
 
         internal static void WaitFor(Func<bool> condition)
         {
@@ -83,7 +83,7 @@ namespace SelreNiaQuik.Tests
         static List<QuikEvent> TakeRequests(TradeClient client, int count)
         {
             var requests = new List<QuikEvent>();
-            WaitFor(() => { requests.AddRange(client.TakePendingTransactions()); return requests.Count >= count; });
+            WaitFor(() => { requests.AddRange(client.TakePendingRequests()); return requests.Count >= count; });
             return requests;
         }
 
@@ -115,7 +115,7 @@ namespace SelreNiaQuik.Tests
             WaitFor(() => Platform.Operations.Contains("Stop"));
             Assert.Null(client.FindSymbol(Sber.SymbolId));
             Assert.False(client.IsTicksRegistered(Sber.SymbolId));
-            Assert.Empty(client.TakePendingTransactions());
+            Assert.Empty(client.TakePendingRequests());
 
             // Connected again at once, the client has one ping loop: one ping a second.
             Platform.Reset();
@@ -160,7 +160,7 @@ namespace SelreNiaQuik.Tests
                 client.PushAccounts(new[] { new AccountInfo { AccountId = "L01" } });
                 client.PushTrade(new Trade { TradeId = 7 });
                 client.PushOrder(new Order { OrderId = 8 });
-                client.PushOrderSecondary(new Order { OrderId = 9 });
+                client.PushStopOrder(new Order { OrderId = 9 });
                 client.PushPosition(new Position { PositionId = "SBER_L01" });
                 client.PushPortfolio(new Portfolio { PortfolioId = "L01" });
                 client.PushTransReply(new TransReply { TransId = 5 });
@@ -240,18 +240,18 @@ namespace SelreNiaQuik.Tests
                 {
                     kind.Register(client, Sber.SymbolId);
                     Assert.False(kind.IsRegistered(client, Sber.SymbolId));
-                    Assert.Empty(client.TakePendingTransactions());
+                    Assert.Empty(client.TakePendingRequests());
 
                     client.PushSymbols(new[] { Sber });
                     kind.Register(client, Sber.SymbolId);
-                    Assert.Equal(new[] { kind.Code }, client.TakePendingTransactions().Select(r => r.Kind));
+                    Assert.Equal(new[] { kind.Code }, client.TakePendingRequests().Select(r => r.Kind));
                     kind.Register(client, Sber.SymbolId);
-                    Assert.Empty(client.TakePendingTransactions());
+                    Assert.Empty(client.TakePendingRequests());
 
                     kind.UnRegister(client, Sber.SymbolId);
                     Assert.False(kind.IsRegistered(client, Sber.SymbolId));
                     kind.Register(client, Sber.SymbolId);
-                    Assert.Equal(new[] { kind.Code }, client.TakePendingTransactions().Select(r => r.Kind));
+                    Assert.Equal(new[] { kind.Code }, client.TakePendingRequests().Select(r => r.Kind));
                     Assert.DoesNotContain(kinds, k => k.Code != kind.Code && k.IsRegistered(client, Sber.SymbolId));
                     kind.UnRegister(client, Sber.SymbolId);
                     client.PushSymbols(new SymbolInfo[0]);

@@ -75,12 +75,9 @@ namespace Quik
 
         private static void UpdatePosition(ConcurrentDictionary<string, List<Position>> positions, Position position)
         {
-            int? limitKind = position.Register;
-            int minLimitKind = 0;
             // Skips positions whose limit kind is present and negative. A null kind, as futures
-            // positions carry, always passes. The non-short-circuit '&' evaluates both sides, but
-            // the result is the same as '&&'.
-            if (limitKind.GetValueOrDefault() < minLimitKind & limitKind.HasValue)
+            // positions carry, always passes.
+            if (position.Register < 0)
             {
                 return;
             }
@@ -388,14 +385,14 @@ namespace Quik
                 {
                     using LuaTable table = new LuaTable(LuaApi.Ref(luaState, 1), _callbackLua);
                     int flags = (int)(double)table["flags"];
-                    string tempInstrumentCode = (string)table["sec_code"];
-                    string tempClassCode = (string)table["class_code"];
+                    string securityCode = (string)table["sec_code"];
+                    string classCode = (string)table["class_code"];
                     MarketTick tick = new MarketTick
                     {
-                        SymbolId = tempInstrumentCode + "_" + tempClassCode,
+                        SymbolId = securityCode + "_" + classCode,
                         Price = (double)table["price"],
                         Size = (int)(double)table["qty"],
-                        Side = ((flags & 2) == 2) ? 0 : 1,
+                        Side = ((flags & 2) == 2) ? MarketTick.SideBuy : MarketTick.SideSell,
                         OpenInterest = (int)(double)table["open_interest"]
                     };
                     // The nested datetime table is disposed separately from the outer table.
@@ -681,17 +678,17 @@ namespace Quik
                 {
                     using LuaTable table = new LuaTable(LuaApi.Ref(luaState, 1), _callbackLua);
                     int flags = (int)(double)table["flags"];
-                    string tempInstrumentCode = (string)table["sec_code"];
-                    string tempClassCode = (string)table["class_code"];
+                    string securityCode = (string)table["sec_code"];
+                    string classCode = (string)table["class_code"];
                     Trade trade = new Trade
                     {
                         TradeId = (long)table.GetInteger("trade_num"),
                         OrderId = (long)table.GetInteger("order_num"),
-                        SymbolId = tempInstrumentCode + "_" + tempClassCode,
+                        SymbolId = securityCode + "_" + classCode,
                         AccountId = (string)table["account"],
                         Price = (double)table["price"],
                         Quantity = (int)(double)table["qty"],
-                        Side = (((flags & 4) != 4) ? 0 : 1),
+                        Side = (((flags & 4) != 4) ? Trade.SideBuy : Trade.SideSell),
                         Commission = (double)table["exchange_comission"],
                         ClientCode = (string)table["client_code"],
                         Uid = (int)(double)table["uid"],
@@ -715,20 +712,20 @@ namespace Quik
                 {
                     using LuaTable table = new LuaTable(LuaApi.Ref(luaState, 1), _callbackLua);
                     int flags = (int)(double)table["flags"];
-                    string tempInstrumentCode = (string)table["sec_code"];
-                    string tempClassCode = (string)table["class_code"];
+                    string securityCode = (string)table["sec_code"];
+                    string classCode = (string)table["class_code"];
                     Order order = new Order
                     {
                         TransId = (long)(double)table["trans_id"],
                         OrderId = (long)table.GetInteger("order_num"),
-                        SymbolId = tempInstrumentCode + "_" + tempClassCode,
+                        SymbolId = securityCode + "_" + classCode,
                         AccountId = (string)table["account"],
                         Type = (((flags & 8) == 8) ? 2 : 1),
                         Price = (double)table["price"],
                         Quantity = (int)(double)table["qty"],
                         DisplayQty = (int)(double)table["visible"],
                         Remaining = (int)(double)table["balance"],
-                        Side = (((flags & 4) != 4) ? 0 : 1),
+                        Side = (((flags & 4) != 4) ? Order.SideBuy : Order.SideSell),
                         ClientCode = (string)table["client_code"],
                         Uid = (int)(double)table["uid"],
                         Time = ReadDateTime((LuaTable)table["datetime"]),
@@ -767,19 +764,19 @@ namespace Quik
                 {
                     using LuaTable table = new LuaTable(LuaApi.Ref(luaState, 1), _callbackLua);
                     int flags = (int)(double)table["flags"];
-                    string tempInstrumentCode = (string)table["sec_code"];
-                    string tempClassCode = (string)table["class_code"];
+                    string securityCode = (string)table["sec_code"];
+                    string classCode = (string)table["class_code"];
                     Order order = new Order
                     {
                         TransId = (long)(double)table["trans_id"],
                         OrderId = (long)table.GetInteger("order_num"),
-                        SymbolId = tempInstrumentCode + "_" + tempClassCode,
+                        SymbolId = securityCode + "_" + classCode,
                         AccountId = (string)table["account"],
                         Type = 3,
                         Price = (double)table["price"],
                         Quantity = (int)(double)table["qty"],
                         Remaining = (int)(double)table["balance"],
-                        Side = (((flags & 4) != 4) ? 0 : 1),
+                        Side = (((flags & 4) != 4) ? Order.SideBuy : Order.SideSell),
                         ClientCode = (string)table["client_code"],
                         Uid = (int)(double)table["uid"],
                         WithdrawTime = ReadDateTime((LuaTable)table["withdraw_datetime"])
@@ -825,7 +822,7 @@ namespace Quik
                     long minute = second / 100;
                     second -= minute * 100;
                     order.Time = new DateTime((int)year, (int)month, (int)day, (int)hour, (int)minute, (int)second);
-                    TradeClient.Instance.PushOrderSecondary(order);
+                    TradeClient.Instance.PushStopOrder(order);
                 }
                 catch (Exception ex)
                 {
@@ -1109,7 +1106,7 @@ namespace Quik
                 try
                 {
                     lua.DoString("param = getParamEx(\"" + symbol.ClassCode + "\", \"" + symbol.Code + "\", \"SEC_PRICE_STEP\").param_value");
-                    symbol.Price = Convert.ToDouble(lua["param"], Culture);
+                    symbol.PriceStep = Convert.ToDouble(lua["param"], Culture);
                     TradeClient.Instance.CacheSymbol(symbol);
                 }
                 catch (Exception ex)
@@ -1299,17 +1296,17 @@ namespace Quik
                         lua.DoString($"trade_table = getItem(\"trades\", {i})");
                         using LuaTable tradeTable = (LuaTable)lua["trade_table"];
                         int flags = (int)(double)tradeTable["flags"];
-                        string tempInstrumentCode = (string)tradeTable["sec_code"];
-                        string tempClassCode = (string)tradeTable["class_code"];
+                        string securityCode = (string)tradeTable["sec_code"];
+                        string classCode = (string)tradeTable["class_code"];
                         Trade trade = new Trade
                         {
                             TradeId = (long)tradeTable.GetInteger("trade_num"),
                             OrderId = (long)tradeTable.GetInteger("order_num"),
-                            SymbolId = tempInstrumentCode + "_" + tempClassCode,
+                            SymbolId = securityCode + "_" + classCode,
                             AccountId = (string)tradeTable["account"],
                             Price = (double)tradeTable["price"],
                             Quantity = (int)(double)tradeTable["qty"],
-                            Side = (((flags & 4) != 4) ? 0 : 1),
+                            Side = (((flags & 4) != 4) ? Trade.SideBuy : Trade.SideSell),
                             Commission = (double)tradeTable["exchange_comission"],
                             ClientCode = (string)tradeTable["client_code"],
                             Uid = (int)(double)tradeTable["uid"],
@@ -1332,20 +1329,20 @@ namespace Quik
                         lua.DoString($"order_table = getItem(\"orders\", {i})");
                         using LuaTable orderTable = (LuaTable)lua["order_table"];
                         int flags = (int)(double)orderTable["flags"];
-                        string tempInstrumentCode2 = (string)orderTable["sec_code"];
-                        string tempClassCode2 = (string)orderTable["class_code"];
+                        string securityCode = (string)orderTable["sec_code"];
+                        string classCode = (string)orderTable["class_code"];
                         Order order = new Order
                         {
                             TransId = (long)(double)orderTable["trans_id"],
                             OrderId = (long)orderTable.GetInteger("order_num"),
-                            SymbolId = tempInstrumentCode2 + "_" + tempClassCode2,
+                            SymbolId = securityCode + "_" + classCode,
                             AccountId = (string)orderTable["account"],
                             Type = (((flags & 8) == 8) ? 2 : 1),
                             Price = (double)orderTable["price"],
                             Quantity = (int)(double)orderTable["qty"],
                             DisplayQty = (int)(double)orderTable["visible"],
                             Remaining = (int)(double)orderTable["balance"],
-                            Side = (((flags & 4) != 4) ? 0 : 1),
+                            Side = (((flags & 4) != 4) ? Order.SideBuy : Order.SideSell),
                             ClientCode = (string)orderTable["client_code"],
                             Uid = (int)(double)orderTable["uid"],
                             IsHistory = true,
@@ -1380,20 +1377,20 @@ namespace Quik
                         lua.DoString($"stop_order_table = getItem(\"stop_orders\", {i})");
                         using LuaTable stopOrderTable = (LuaTable)lua["stop_order_table"];
                         int flags = (int)(double)stopOrderTable["flags"];
-                        string tempInstrumentCode3 = (string)stopOrderTable["sec_code"];
-                        string tempClassCode3 = (string)stopOrderTable["class_code"];
+                        string securityCode = (string)stopOrderTable["sec_code"];
+                        string classCode = (string)stopOrderTable["class_code"];
                         Order stopOrder = new Order
                         {
                             TransId = (long)(double)stopOrderTable["trans_id"],
                             OrderId = (long)stopOrderTable.GetInteger("order_num"),
-                            SymbolId = tempInstrumentCode3 + "_" + tempClassCode3,
+                            SymbolId = securityCode + "_" + classCode,
                             AccountId = (string)stopOrderTable["account"],
                             Type = 3,
                             Price = (double)stopOrderTable["price"],
                             StopPrice = (double)stopOrderTable["condition_price"],
                             Quantity = (int)(double)stopOrderTable["qty"],
                             Remaining = (int)(double)stopOrderTable["balance"],
-                            Side = (((flags & 4) != 4) ? 0 : 1),
+                            Side = (((flags & 4) != 4) ? Order.SideBuy : Order.SideSell),
                             ClientCode = (string)stopOrderTable["client_code"],
                             Uid = (int)(double)stopOrderTable["uid"],
                             IsHistory = true,
@@ -1433,7 +1430,7 @@ namespace Quik
                         long minute = second / 100;
                         second -= minute * 100;
                         stopOrder.Time = new DateTime((int)year, (int)month, (int)day, (int)hour, (int)minute, (int)second);
-                        TradeClient.Instance.PushOrderSecondary(stopOrder);
+                        TradeClient.Instance.PushStopOrder(stopOrder);
                     }
                 }
                 catch (Exception ex)
@@ -1614,23 +1611,23 @@ namespace Quik
             // loop from spinning.
             while (!_stopped)
             {
-                foreach (QuikEvent command in TradeClient.Instance.TakePendingTransactions())
+                foreach (QuikEvent command in TradeClient.Instance.TakePendingRequests())
                 {
                     switch (command.Kind)
                     {
-                        case 1:
+                        case QuikEvent.KindSendTransaction:
                             SendTransaction(_mainLua, command.Data as QuikTransaction);
                             break;
-                        case 2:
+                        case QuikEvent.KindRegisterQuotes:
                             SubscribeQuotes(_mainLua, command.Data as SymbolInfo);
                             break;
-                        case 3:
+                        case QuikEvent.KindRegisterTicks:
                             CacheTickSymbol(_mainLua, command.Data as SymbolInfo);
                             break;
-                        case 5:
+                        case QuikEvent.KindRequestData:
                             LoadTables(_mainLua);
                             break;
-                        case 4:
+                        case QuikEvent.KindRegisterSecurity:
                             {
                                 SymbolInfo symbol = command.Data as SymbolInfo;
                                 // The command payload is assumed to be a symbol. Class and code

@@ -160,7 +160,7 @@ namespace Quik.Models
       if (AvgPrice <= 0) {
         return default(System.Nullable<double>);
       }
-      return (CurrentPrice - AvgPrice) * (double)Quantity;
+      return (CurrentPrice - AvgPrice) * Quantity;
     }
 
     /// <summary>
@@ -171,7 +171,7 @@ namespace Quik.Models
       if (AvgPrice <= 0 || priceStep <= 0) {
         return default(System.Nullable<double>);
       }
-      return (CurrentPrice - AvgPrice) / priceStep * stepCost * (double)Quantity;
+      return (CurrentPrice - AvgPrice) / priceStep * stepCost * Quantity;
     }
 
     /// <summary>

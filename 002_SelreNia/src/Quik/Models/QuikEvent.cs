@@ -1,5 +1,3 @@
-using System.ServiceModel;
-
 namespace Quik.Models
 {
   /// <summary>
@@ -7,11 +5,11 @@ namespace Quik.Models
   /// must cast Data to match.
   /// </summary>
   internal sealed class QuikEvent {
-    public const int KindConnect = 1;
-    public const int KindDisconnect = 2;
-    public const int KindOrder = 3;
-    public const int KindTrade = 4;
-    public const int KindError = 5;
+    public const int KindSendTransaction = 1;
+    public const int KindRegisterQuotes = 2;
+    public const int KindRegisterTicks = 3;
+    public const int KindRegisterSecurity = 4;
+    public const int KindRequestData = 5;
     private readonly int kind;
     private readonly object data;
     public int Kind {

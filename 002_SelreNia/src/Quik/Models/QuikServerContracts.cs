@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
 using System.Threading;
 using System.Threading.Tasks;
 // ReSharper disable InconsistentNaming
@@ -30,12 +29,7 @@ namespace Quik.Models
         }
         public override bool Equals(object obj)
         {
-            if (obj is StringPair)
-            {
-                var other = (StringPair)obj;
-                return Equals(other);
-            }
-            return false;
+            return obj is StringPair other && Equals(other);
         }
         public override int GetHashCode()
         {
@@ -59,8 +53,7 @@ namespace Quik.Models
             if (string.IsNullOrEmpty(first) || string.IsNullOrEmpty(second)) return;
             lock (m_syncRoot)
             {
-                var pair = new StringPair(first, second);
-                m_pairs.Add(pair);
+                m_pairs.Add(new StringPair(first, second));
             }
         }
         public StringPair[] TakePairs()
@@ -153,18 +146,18 @@ namespace Quik.Models
         /// One shared instance. EnsureInstance creates it on first use, and the setter can replace
         /// it.
         /// </summary>
-        static TradeClient m_pipe;
+        static TradeClient m_instance;
         IQuikService m_server;
         string m_terminalPath;
-        bool m_isConnectRequested;
+        bool m_isTerminalConnected;
         bool m_isStopProcessing;
         bool m_isServerConnected;
         int m_loopId;
         DuplexChannelFactory<IQuikService> m_serverFactory;
         public static TradeClient Instance
         {
-            get => m_pipe;
-            set => m_pipe = value;
+            get => m_instance;
+            set => m_instance = value;
         }
         readonly QuikDataCache m_dataCache = new QuikDataCache();
         readonly HashSet<string> m_securitySymbols = new HashSet<string>();
@@ -206,7 +199,7 @@ namespace Quik.Models
                     m_serverFactory = new DuplexChannelFactory<IQuikService>(
                         this,
                         new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, MaxBufferSize = int.MaxValue },
-                        new EndpointAddress($"net.pipe://localhost/SelreNiaPipeQuik"));
+                        new EndpointAddress("net.pipe://localhost/SelreNiaPipeQuik"));
 
                 if (m_server == null)
                     m_server = m_serverFactory.CreateChannel();
@@ -267,9 +260,9 @@ namespace Quik.Models
 
                 m_server.Start(m_terminalPath);
 
-                // The connect request is replayed after every Start, so a NotifyConnected that
+                // The terminal's connection is replayed after every Start, so a NotifyConnected that
                 // arrived while the pipe was down still reaches the far end once it comes up.
-                if (m_isConnectRequested)
+                if (m_isTerminalConnected)
                     m_server.OnConnected();
             }
             catch (Exception ex)
@@ -282,14 +275,14 @@ namespace Quik.Models
             m_isStopProcessing = true;
             m_serverFactory?.Close();
         }
-        public void Connect(string terminalPath, bool isConnectRequested)
+        public void Connect(string terminalPath, bool isTerminalConnected)
         {
             // A null or empty path is ignored: no state changes and no loop starts.
             if (string.IsNullOrEmpty(terminalPath))
                 return;
 
             m_terminalPath = terminalPath;
-            m_isConnectRequested = isConnectRequested;
+            m_isTerminalConnected = isTerminalConnected;
 
             // The loop runs on its own task until Disconnect sets the stop flag.
             m_isStopProcessing = false;
@@ -342,7 +335,7 @@ namespace Quik.Models
         {
             // The flag is set before the send. If the pipe is down now, StartServer sends
             // OnConnected after reconnecting.
-            m_isConnectRequested = true;
+            m_isTerminalConnected = true;
             try
             {
                 if (m_isServerConnected)
@@ -355,7 +348,7 @@ namespace Quik.Models
         }
         public void NotifyDisconnected()
         {
-            m_isConnectRequested = false;
+            m_isTerminalConnected = false;
             try
             {
                 if (m_isServerConnected)
@@ -455,9 +448,9 @@ namespace Quik.Models
             }
         }
         /// <summary>
-        /// Sends through OnOrder exactly like PushOrder.
+        /// Stop orders; sent through OnOrder exactly like PushOrder.
         /// </summary>
-        public void PushOrderSecondary(Order order)
+        public void PushStopOrder(Order order)
         {
             try
             {
@@ -507,9 +500,9 @@ namespace Quik.Models
         }
         public void RequestData()
         {
-            // Code 5 with no payload. This queue is emptied by TakePendingTransactions. Codes 1 to
-            // 4 come from SendTrans, RegisterQuotes, RegisterTicks and RegisterSecurity.
-            m_dataCache.EnqueueRequest(new QuikEvent(5, null));
+            // No payload. This queue is emptied by TakePendingRequests, which also hands on the
+            // requests of SendTrans, RegisterQuotes, RegisterTicks and RegisterSecurity.
+            m_dataCache.EnqueueRequest(new QuikEvent(QuikEvent.KindRequestData, null));
         }
         public void NotifyRequestDataFinish()
         {
@@ -542,7 +535,7 @@ namespace Quik.Models
         }
         public void SendTrans(QuikTransaction transaction)
         {
-            m_dataCache.EnqueueRequest(new QuikEvent(1, transaction));
+            m_dataCache.EnqueueRequest(new QuikEvent(QuikEvent.KindSendTransaction, transaction));
         }
         public void RegisterSecurity(string symbolId)
         {
@@ -556,7 +549,7 @@ namespace Quik.Models
                 var symbol = FindSymbol(symbolId);
                 if (symbol == null)
                     return;
-                m_dataCache.EnqueueRequest(new QuikEvent(4, symbol));
+                m_dataCache.EnqueueRequest(new QuikEvent(QuikEvent.KindRegisterSecurity, symbol));
                 m_securitySymbols.Add(symbolId);
             }
         }
@@ -584,7 +577,7 @@ namespace Quik.Models
                 var symbol = FindSymbol(symbolId);
                 if (symbol == null)
                     return;
-                m_dataCache.EnqueueRequest(new QuikEvent(3, symbol));
+                m_dataCache.EnqueueRequest(new QuikEvent(QuikEvent.KindRegisterTicks, symbol));
                 m_tickSymbols.Add(symbolId);
             }
         }
@@ -612,7 +605,7 @@ namespace Quik.Models
                 var symbol = FindSymbol(symbolId);
                 if (symbol == null)
                     return;
-                m_dataCache.EnqueueRequest(new QuikEvent(2, symbol));
+                m_dataCache.EnqueueRequest(new QuikEvent(QuikEvent.KindRegisterQuotes, symbol));
                 m_quoteSymbols.Add(symbolId);
             }
         }
@@ -632,7 +625,7 @@ namespace Quik.Models
         }
         public void CacheSymbol(SymbolInfo symbol)
         {
-            m_dataCache.StoreSymbolPrice(symbol);
+            m_dataCache.StorePriceStep(symbol);
         }
         public void CacheTick(MarketTick tick)
         {
@@ -642,7 +635,7 @@ namespace Quik.Models
         {
             return m_dataCache.FindSymbol(symbolId);
         }
-        public List<QuikEvent> TakePendingTransactions()
+        public List<QuikEvent> TakePendingRequests()
         {
             return m_dataCache.DrainRequests();
         }
@@ -650,7 +643,7 @@ namespace Quik.Models
         {
             // Communication errors are not logged because the ping loop detects the broken pipe
             // and rebuilds the channel.
-            if (ex is CommunicationObjectFaultedException || ex is CommunicationException)
+            if (ex is CommunicationException)
                 return;
 
             Logger.LogError(ex);
@@ -658,19 +651,19 @@ namespace Quik.Models
     }
     /// <summary>
     /// There are three locks. m_symbols guards itself, m_requests guards itself, and m_syncRoot
-    /// guards m_encoders and m_prices. No method holds two at once, so there is no lock order to
+    /// guards m_encoders and m_priceSteps. No method holds two at once, so there is no lock order to
     /// keep.
     /// </summary>
     internal sealed class QuikDataCache
     {
-        public void StoreSymbolPrice(SymbolInfo symbol)
+        public void StorePriceStep(SymbolInfo symbol)
         {
             lock(m_syncRoot)
             {
-                // The first price stored for a symbol wins. Later calls for the same id are
+                // The first price step stored for a symbol wins. Later calls for the same id are
                 // ignored until ClearAll.
-                if (!m_prices.ContainsKey(symbol.SymbolId))
-                    m_prices.Add(symbol.SymbolId, symbol.Price);
+                if (!m_priceSteps.ContainsKey(symbol.SymbolId))
+                    m_priceSteps.Add(symbol.SymbolId, symbol.PriceStep);
             }
         }
         public void ReplaceSymbols(SymbolInfo[] symbols)
@@ -697,12 +690,12 @@ namespace Quik.Models
                 {
                     res = m_encoders[tick.SymbolId].AppendTick(tick);
                 }
-                else if (m_prices.ContainsKey(tick.SymbolId))
+                else if (m_priceSteps.ContainsKey(tick.SymbolId))
                 {
-                    // The encoder is created on a symbol's first tick and seeded with the price
-                    // stored by StoreSymbolPrice. A symbol with no stored price gets no encoder,
+                    // The encoder is created on a symbol's first tick and seeded with the price step
+                    // stored by StorePriceStep. A symbol with no stored step gets no encoder,
                     // so its ticks are dropped and false is returned.
-                    m_encoders.Add(tick.SymbolId, new TickEncoder(m_prices[tick.SymbolId]));
+                    m_encoders.Add(tick.SymbolId, new TickEncoder(m_priceSteps[tick.SymbolId]));
                     res = m_encoders[tick.SymbolId].AppendTick(tick);
                 }
             }
@@ -750,19 +743,19 @@ namespace Quik.Models
             lock (m_syncRoot)
             {
                 m_encoders.Clear();
-                m_prices.Clear();
+                m_priceSteps.Clear();
             }
         }
         readonly Dictionary<string, SymbolInfo> m_symbols = new Dictionary<string, SymbolInfo>();
         readonly Dictionary<string, TickEncoder> m_encoders = new Dictionary<string, TickEncoder>();
-        readonly Dictionary<string, double> m_prices = new Dictionary<string, double>();
+        readonly Dictionary<string, double> m_priceSteps = new Dictionary<string, double>();
         readonly List<QuikEvent> m_requests = new List<QuikEvent>();
         readonly object m_syncRoot = new object();
     }
 
     /// <summary>
     /// Name and Namespace are the wire contract that the far end of the pipe matches on. The C#
-    /// type and property names can change freely, but these strings cannot. Price has no
+    /// type and property names can change freely, but these strings cannot. PriceStep has no
     /// DataMember, so it is never sent; inside this process it only seeds the tick encoder.
     /// </summary>
     [DataContract(Name = "QuikSymbol", Namespace = "http://schemas.datacontract.org/2004/07/SelreNia.Quik")]
@@ -789,7 +782,7 @@ namespace Quik.Models
         /// <summary>
         /// Коэффициент корректировки цены инструмента
         /// </summary>
-        public double Price { get; set; }
+        public double PriceStep { get; set; }
     }
 
     /// <summary>

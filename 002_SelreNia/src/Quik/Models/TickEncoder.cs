@@ -29,7 +29,7 @@ namespace Quik.Models
 
         private int _lastQuantity;
 
-        private int _lastSpread;
+        private int _lastOpenInterest;
 
         private string _lastSide;
 
@@ -99,7 +99,7 @@ namespace Quik.Models
 
             // The state starts at zero and a null side, so the first tick sets the side flag and
             // every nonzero field.
-            var flags = (ChangeFlags)0;
+            var flags = ChangeFlags.None;
 
             var ticks = tick.Time.Ticks;
             // Ticks older than the last time are rejected, keeping time deltas non-negative.
@@ -118,10 +118,10 @@ namespace Quik.Models
             if (_lastQuantity != tick.Size)
                 flags |= ChangeFlags.QuantityChanged;
 
-			if (_lastSpread != tick.OpenInterest)
+			if (_lastOpenInterest != tick.OpenInterest)
                 flags |= ChangeFlags.SpreadChanged;
 
-	        var side = tick.Side == 0 ? "B" : "S";
+	        var side = tick.Side == MarketTick.SideBuy ? "B" : "S";
 			if (_lastSide != side)
 			    flags |= ChangeFlags.SideChanged;
 
@@ -142,7 +142,7 @@ namespace Quik.Models
 
             if ((flags & ChangeFlags.QuantityChanged) != 0)
             {
-                // Quantity is written as an absolute value, unlike time, price and spread, which
+                // Quantity is written as an absolute value, unlike time, price and open interest, which
                 // are deltas.
                 WriteVarLong(tick.Size);
                 _lastQuantity = tick.Size;
@@ -150,8 +150,8 @@ namespace Quik.Models
 
             if ((flags & ChangeFlags.SpreadChanged) != 0)
             {
-                WriteVarLong(tick.OpenInterest - _lastSpread);
-                _lastSpread = tick.OpenInterest;
+                WriteVarLong(tick.OpenInterest - _lastOpenInterest);
+                _lastOpenInterest = tick.OpenInterest;
             }
 
             if ((flags & ChangeFlags.SideChanged) != 0)
