@@ -449,11 +449,11 @@ namespace SelreNia.Quik
             }
         }
 
-        public void RequestTicks(string s)
+        public void RequestTicks(string symbolId)
         {
             // Serializing the tick history can be slow, so it is sent from a pool task instead of
             // the callback thread.
-            Task.Factory.StartNew(() => SendTicks(s));
+            Task.Factory.StartNew(() => SendTicks(symbolId));
         }
 
         private void SendTicks(string symbolId)
@@ -469,40 +469,40 @@ namespace SelreNia.Quik
             }
         }
 
-        public void SendTrans(QuikTransaction s)
+        public void SendTrans(QuikTransaction transaction)
         {
-            storage.AddCommand(new QuikCommand(1, s));
+            storage.AddCommand(new QuikCommand(1, transaction));
         }
 
         /// <summary>
         /// A symbol not yet known is not marked registered and queues no subscription command, so a
         /// call after the symbol list arrives queues one.
         /// </summary>
-        public void RegisterSecurity(string s)
+        public void RegisterSecurity(string symbolId)
         {
             lock (registrationLock)
             {
-                if (registeredSecurities.Contains(s))
+                if (registeredSecurities.Contains(symbolId))
                 {
                     return;
                 }
 
-                var security = GetSymbol(s);
+                var security = GetSymbol(symbolId);
                 if (security != null)
                 {
                     storage.AddCommand(new QuikCommand(4, security));
-                    registeredSecurities.Add(s);
+                    registeredSecurities.Add(symbolId);
                 }
             }
         }
 
-        public void UnRegisterSecurity(string s)
+        public void UnRegisterSecurity(string symbolId)
         {
             lock (registrationLock)
             {
-                if (registeredSecurities.Contains(s))
+                if (registeredSecurities.Contains(symbolId))
                 {
-                    registeredSecurities.Remove(s);
+                    registeredSecurities.Remove(symbolId);
                 }
             }
         }
@@ -515,31 +515,31 @@ namespace SelreNia.Quik
             }
         }
 
-        public void RegisterTicks(string s)
+        public void RegisterTicks(string symbolId)
         {
             lock (registrationLock)
             {
-                if (registeredTicks.Contains(s))
+                if (registeredTicks.Contains(symbolId))
                 {
                     return;
                 }
 
-                var security = GetSymbol(s);
+                var security = GetSymbol(symbolId);
                 if (security != null)
                 {
                     storage.AddCommand(new QuikCommand(3, security));
-                    registeredTicks.Add(s);
+                    registeredTicks.Add(symbolId);
                 }
             }
         }
 
-        public void UnRegisterTicks(string s)
+        public void UnRegisterTicks(string symbolId)
         {
             lock (registrationLock)
             {
-                if (registeredTicks.Contains(s))
+                if (registeredTicks.Contains(symbolId))
                 {
-                    registeredTicks.Remove(s);
+                    registeredTicks.Remove(symbolId);
                 }
             }
         }
@@ -552,30 +552,30 @@ namespace SelreNia.Quik
             }
         }
 
-        public void RegisterQuotes(string s)
+        public void RegisterQuotes(string symbolId)
         {
             lock (registrationLock)
             {
-                if (registeredQuotes.Contains(s))
+                if (registeredQuotes.Contains(symbolId))
                 {
                     return;
                 }
 
-                var security = GetSymbol(s);
+                var security = GetSymbol(symbolId);
                 if (security != null)
                 {
                     storage.AddCommand(new QuikCommand(2, security));
-                    registeredQuotes.Add(s);
+                    registeredQuotes.Add(symbolId);
                 }
             }
         }
-        public void UnRegisterQuotes(string s)
+        public void UnRegisterQuotes(string symbolId)
         {
             lock (registrationLock)
             {
-                if (registeredQuotes.Contains(s))
+                if (registeredQuotes.Contains(symbolId))
                 {
-                    registeredQuotes.Remove(s);
+                    registeredQuotes.Remove(symbolId);
                 }
             }
         }

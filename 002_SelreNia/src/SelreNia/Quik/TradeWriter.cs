@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using GeE;
 
 namespace SelreNia.Quik
 {
@@ -16,7 +15,7 @@ namespace SelreNia.Quik
 
 		private int _lastVolume;
 
-		private int _lastValue;
+		private int _lastOpenInterest;
 
 		private string _lastSide;
 
@@ -104,12 +103,12 @@ namespace SelreNia.Quik
 		/// <returns>
 		///   <c>true</c> Если сделка была добавлена, <c>false</c> Если сделка не добавлена.
 		/// </returns>
-		public bool AddTrade(GeD trade)
+		public bool AddTrade(QuikTick trade)
 		{
 			if (_tickSize <= 0) return false;
 
 			TradeWriter.TradeFlags flags = 0;
-			var ticks = trade.Ge3.Ticks;
+			var ticks = trade.Time.Ticks;
 
 			// Time must not go backwards, since time deltas are written as they come; older trades
 			// are dropped.
@@ -125,24 +124,24 @@ namespace SelreNia.Quik
 
 			// The price is stored as a whole number of tick steps. With a tick of 0.5, the price
 			// 101.5 becomes 203.
-			var price = (int) Math.Round(trade.Ge5/_tickSize);
+			var price = (int) Math.Round(trade.Price/_tickSize);
 
 			if (_lastPrice != price)
 			{
 				flags |= TradeWriter.TradeFlags.Price;
 			}
 
-			if (_lastVolume != trade.Gei)
+			if (_lastVolume != trade.Size)
 			{
 				flags |= TradeWriter.TradeFlags.Volume;
 			}
 
-			if (_lastValue != trade.GeU)
+			if (_lastOpenInterest != trade.OpenInterest)
 			{
 				flags |= TradeWriter.TradeFlags.Value;
 			}
 
-			var side = trade.Gep == 0 ? "B" : "S";
+			var side = trade.Side == 0 ? "B" : "S";
 
 			if (_lastSide != side)
 			{
@@ -169,14 +168,14 @@ namespace SelreNia.Quik
 			{
 				// Volume is written in full, unlike time, price and value, which are deltas from
 				// the previous trade.
-				WriteVarLong(trade.Gei);
-				_lastVolume = trade.Gei;
+				WriteVarLong(trade.Size);
+				_lastVolume = trade.Size;
 			}
 
 			if ((flags & TradeWriter.TradeFlags.Value) != 0)
 			{
-				WriteVarLong(trade.GeU - _lastValue);
-				_lastValue = trade.GeU;
+				WriteVarLong(trade.OpenInterest - _lastOpenInterest);
+				_lastOpenInterest = trade.OpenInterest;
 			}
 
 			if ((flags & TradeWriter.TradeFlags.Side) != 0)

@@ -5,11 +5,11 @@ namespace SelreNia.Quik
 	/// </summary>
 	internal sealed class TransMessage
 	{
-		public const int MessageType1 = 1;
-		public const int MessageType2 = 2;
-		public const int MessageType3 = 3;
-		public const int MessageType4 = 4;
-		public const int MessageType5 = 5;
+		public const int TypeSendTransaction = 1;
+		public const int TypeRegisterQuotes = 2;
+		public const int TypeRegisterTicks = 3;
+		public const int TypeRegisterSecurity = 4;
+		public const int TypeRequestData = 5;
 
 		private readonly int _type;
 

@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using Quik.Models;
 
-namespace Rwb
+namespace Quik.Bridge
 {
     /// <summary>
     /// Thread-safe cache: symbols and requests lock on their own collections, while tick history
@@ -11,11 +12,11 @@ namespace Rwb
     {
         private readonly Dictionary<string, QuikSymbol> symbols = new Dictionary<string, QuikSymbol>();
 
-        private readonly Dictionary<string, RwV> tickHistories = new Dictionary<string, RwV>();
+        private readonly Dictionary<string, TickEncoder> tickHistories = new Dictionary<string, TickEncoder>();
 
         private readonly Dictionary<string, double> priceSteps = new Dictionary<string, double>();
 
-        private readonly List<RwH> requests = new List<RwH>();
+        private readonly List<QuikEvent> requests = new List<QuikEvent>();
 
         private readonly object syncRoot = new object();
 
@@ -55,21 +56,21 @@ namespace Rwb
             {
                 if (this.tickHistories.ContainsKey(tick.SymbolId))
                 {
-                    added = this.tickHistories[tick.SymbolId].RwZ(tick);
+                    added = this.tickHistories[tick.SymbolId].AppendTick(tick);
                     return added;
                 }
                 // History is created only for symbols with a known price step; ticks arriving
                 // earlier are dropped and the method returns false.
                 if (this.priceSteps.ContainsKey(tick.SymbolId))
                 {
-                    this.tickHistories.Add(tick.SymbolId, new RwV(this.priceSteps[tick.SymbolId]));
-                    added = this.tickHistories[tick.SymbolId].RwZ(tick);
+                    this.tickHistories.Add(tick.SymbolId, new TickEncoder(this.priceSteps[tick.SymbolId]));
+                    added = this.tickHistories[tick.SymbolId].AppendTick(tick);
                 }
             }
             return added;
         }
 
-        public void AddRequest(RwH request)
+        public void AddRequest(QuikEvent request)
         {
             lock (this.requests)
             {
@@ -77,14 +78,14 @@ namespace Rwb
             }
         }
 
-        public List<RwH> TakeRequests()
+        public List<QuikEvent> TakeRequests()
         {
-            List<RwH> result;
+            List<QuikEvent> result;
             lock (this.requests)
             {
                 // Returns a snapshot and empties the queue in one lock, so each request is handed
                 // out exactly once.
-                result = this.requests.ToList<RwH>();
+                result = this.requests.ToList<QuikEvent>();
                 this.requests.Clear();
             }
             return result;
@@ -116,7 +117,7 @@ namespace Rwb
             lock (this.syncRoot)
             {
                 // Null when the symbol has no history yet.
-                result = (this.tickHistories.ContainsKey(symbolId) ? this.tickHistories[symbolId].Rwe() : null);
+                result = (this.tickHistories.ContainsKey(symbolId) ? this.tickHistories[symbolId].GetBytes() : null);
             }
             return result;
         }

@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Quik.Models;
 
-namespace Rwb
+namespace Quik.Bridge
 {
     /// <summary>
     /// Contract name and namespace must match the service for the order book to deserialize.
@@ -11,7 +12,7 @@ namespace Rwb
     {
         private string symbolId;
 
-        private List<Rwy> quotes;
+        private List<QuoteLevel> quotes;
 
         [DataMember(Name = "SymbolID")]
         public string SymbolId
@@ -27,7 +28,7 @@ namespace Rwb
         }
 
         [DataMember(Name = "Quotes")]
-        public List<Rwy> Quotes
+        public List<QuoteLevel> Quotes
         {
             get
             {
@@ -45,7 +46,7 @@ namespace Rwb
         /// </summary>
         public QuikDom()
         {
-            this.Quotes = new List<Rwy>();
+            this.Quotes = new List<QuoteLevel>();
         }
     }
 }

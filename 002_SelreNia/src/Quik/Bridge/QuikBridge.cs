@@ -2,18 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using System.Threading.Tasks;
+using Quik.Models;
 
-namespace Rwb
+namespace Quik.Bridge
 {
     /// <summary>
     /// Duplex client to the pipe service: this object is the callback target, and every push to the
     /// channel is gated on the last ping result.
     /// </summary>
-    internal sealed class QuikBridge : Rwk, IDisposable
+    internal sealed class QuikBridge : QuikCallbackBase, IDisposable
     {
         private static QuikBridge instance;
 
-        private Rwo channel;
+        private IQuikService channel;
 
         private string sessionName;
 
@@ -25,7 +26,7 @@ namespace Rwb
 
         private int loopId;
 
-        private DuplexChannelFactory<Rwo> channelFactory;
+        private DuplexChannelFactory<IQuikService> channelFactory;
 
         public static QuikBridge Instance { get => instance; set => instance = value; }
 
@@ -79,7 +80,7 @@ namespace Rwb
                 {
                     // Message and buffer limits are raised to int.MaxValue so large symbol lists
                     // or tick history blobs are not rejected by the default size cap.
-                    channelFactory = new DuplexChannelFactory<Rwo>(this, new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, MaxBufferSize = int.MaxValue }, new EndpointAddress("net.pipe://localhost/SelreNiaPipeQuik"));
+                    channelFactory = new DuplexChannelFactory<IQuikService>(this, new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, MaxBufferSize = int.MaxValue }, new EndpointAddress("net.pipe://localhost/SelreNiaPipeQuik"));
                 }
                 if (channel == null)
                 {
@@ -300,11 +301,11 @@ namespace Rwb
             }
         }
 
-        public void OnSecurity(Rwn security)
+        public void OnSecurity(SecurityInfo security)
         {
             try
             {
-                if (this.isAlive && this.IsSecurityRegistered(security.Rwe))
+                if (this.isAlive && this.IsSecurityRegistered(security.SymbolId))
                 {
                     this.channel.OnSecurity(security);
                 }
@@ -315,7 +316,7 @@ namespace Rwb
             }
         }
 
-        public void OnTrade(RwM trade)
+        public void OnTrade(Trade trade)
         {
             try
             {
@@ -330,7 +331,7 @@ namespace Rwb
             }
         }
 
-        public void OnOrder(Rwh order)
+        public void OnOrder(Order order)
         {
             try
             {
@@ -348,7 +349,7 @@ namespace Rwb
         /// <summary>
         /// Stop orders go through the same channel call as regular orders.
         /// </summary>
-        public void OnStopOrder(Rwh order)
+        public void OnStopOrder(Order order)
         {
             try
             {
@@ -363,7 +364,7 @@ namespace Rwb
             }
         }
 
-        public void OnPosition(RwS position)
+        public void OnPosition(Position position)
         {
             try
             {
@@ -378,7 +379,7 @@ namespace Rwb
             }
         }
 
-        public void OnPortfolio(Rwi portfolio)
+        public void OnPortfolio(Portfolio portfolio)
         {
             try
             {
@@ -393,7 +394,7 @@ namespace Rwb
             }
         }
 
-        public void OnTransReply(RwR reply)
+        public void OnTransReply(TransReply reply)
         {
             try
             {
@@ -410,9 +411,8 @@ namespace Rwb
 
         public void RequestData()
         {
-            // Queued for the terminal side to pick up through TakeRequests; the request code and
-            // payload meaning are defined by RwH.
-            this.dataStore.AddRequest(new RwH(5, null));
+            // Queued for the terminal side to pick up through TakeRequests.
+            this.dataStore.AddRequest(new QuikEvent(QuikEvent.KindRequestData, null));
         }
 
         public void OnRequestDataFinish()
@@ -427,11 +427,11 @@ namespace Rwb
             }
         }
 
-        public void RequestTicks(string s)
+        public void RequestTicks(string symbolId)
         {
             // Runs on a pool thread so the caller is not blocked while the history is serialized
             // and sent.
-            Task.Factory.StartNew(() => this.SendTicks(s));
+            Task.Factory.StartNew(() => this.SendTicks(symbolId));
         }
 
         private void SendTicks(string symbolId)
@@ -447,36 +447,36 @@ namespace Rwb
             }
         }
 
-        public void SendTrans(Rw1 s)
+        public void SendTrans(QuikTransaction transaction)
         {
-                this.dataStore.AddRequest(new RwH(1, s));
+                this.dataStore.AddRequest(new QuikEvent(QuikEvent.KindSendTransaction, transaction));
         }
 
         /// <summary>
         /// The first registration queues a request for the terminal; repeats are ignored. An unknown
         /// symbol queues nothing and is not recorded, so a later call can queue it.
         /// </summary>
-        public void RegisterSecurity(string s)
+        public void RegisterSecurity(string symbolId)
         {
             lock (this.subscriptionLock)
             {
-                if (this.securitySubscriptions.Contains(s)) return;
-                QuikSymbol work = this.GetSymbol(s);
-                if (work != null)
+                if (this.securitySubscriptions.Contains(symbolId)) return;
+                QuikSymbol symbol = this.GetSymbol(symbolId);
+                if (symbol != null)
                 {
-                    this.dataStore.AddRequest(new RwH(4, work));
-                    this.securitySubscriptions.Add(s);
+                    this.dataStore.AddRequest(new QuikEvent(QuikEvent.KindRegisterSecurity, symbol));
+                    this.securitySubscriptions.Add(symbolId);
                 }
             }
         }
 
-        public void UnRegisterSecurity(string s)
+        public void UnRegisterSecurity(string symbolId)
         {
             lock (this.subscriptionLock)
             {
-                if (this.securitySubscriptions.Contains(s))
+                if (this.securitySubscriptions.Contains(symbolId))
                 {
-                    this.securitySubscriptions.Remove(s);
+                    this.securitySubscriptions.Remove(symbolId);
                 }
             }
         }
@@ -489,16 +489,16 @@ namespace Rwb
             }
         }
 
-        public void RegisterTicks(string s)
+        public void RegisterTicks(string symbolId)
         {
             lock (this.subscriptionLock)
             {
-                if (this.tickSubscriptions.Contains(s)) return;
-                QuikSymbol work = this.GetSymbol(s);
-                if (work != null)
+                if (this.tickSubscriptions.Contains(symbolId)) return;
+                QuikSymbol symbol = this.GetSymbol(symbolId);
+                if (symbol != null)
                 {
-                    this.dataStore.AddRequest(new RwH(3, work));
-                    this.tickSubscriptions.Add(s);
+                    this.dataStore.AddRequest(new QuikEvent(QuikEvent.KindRegisterTicks, symbol));
+                    this.tickSubscriptions.Add(symbolId);
                 }
             }
         }
@@ -506,13 +506,13 @@ namespace Rwb
         /// <summary>
         /// Removing only stops forwarding here; no request is queued to tell the terminal side.
         /// </summary>
-        public void UnRegisterTicks(string s)
+        public void UnRegisterTicks(string symbolId)
         {
             lock (this.subscriptionLock)
             {
-                if (this.tickSubscriptions.Contains(s))
+                if (this.tickSubscriptions.Contains(symbolId))
                 {
-                    this.tickSubscriptions.Remove(s);
+                    this.tickSubscriptions.Remove(symbolId);
                 }
             }
         }
@@ -525,27 +525,27 @@ namespace Rwb
             }
         }
 
-        public void RegisterQuotes(string s)
+        public void RegisterQuotes(string symbolId)
         {
             lock (this.subscriptionLock)
             {
-                if (this.quoteSubscriptions.Contains(s)) return;
-                QuikSymbol work = this.GetSymbol(s);
-                if (work != null)
+                if (this.quoteSubscriptions.Contains(symbolId)) return;
+                QuikSymbol symbol = this.GetSymbol(symbolId);
+                if (symbol != null)
                 {
-                    this.dataStore.AddRequest(new RwH(2, work));
-                    this.quoteSubscriptions.Add(s);
+                    this.dataStore.AddRequest(new QuikEvent(QuikEvent.KindRegisterQuotes, symbol));
+                    this.quoteSubscriptions.Add(symbolId);
                 }
             }
         }
 
-        public void UnRegisterQuotes(string s)
+        public void UnRegisterQuotes(string symbolId)
         {
             lock (this.subscriptionLock)
             {
-                if (this.quoteSubscriptions.Contains(s))
+                if (this.quoteSubscriptions.Contains(symbolId))
                 {
-                    this.quoteSubscriptions.Remove(s);
+                    this.quoteSubscriptions.Remove(symbolId);
                 }
             }
         }
@@ -573,7 +573,7 @@ namespace Rwb
             return this.dataStore.GetSymbol(symbolId);
         }
 
-        public List<RwH> TakeRequests()
+        public List<QuikEvent> TakeRequests()
         {
             return this.dataStore.TakeRequests();
         }
@@ -583,7 +583,7 @@ namespace Rwb
             // Channel faults are expected while the service is down and the loop recovers, so they
             // are not logged.
             if (ex is CommunicationObjectFaultedException || ex is CommunicationException) return;
-            RwE.RwZ(ex);
+            Logger.LogError(ex);
         }
     }
 }

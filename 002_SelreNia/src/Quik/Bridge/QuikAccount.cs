@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 
-namespace Rwb
+namespace Quik.Bridge
 {
     /// <summary>
     /// Contract name and namespace are part of the wire format shared with the service.

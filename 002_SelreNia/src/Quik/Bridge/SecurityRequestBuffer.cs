@@ -1,17 +1,18 @@
 using System.Collections.Generic;
 using System.Linq;
+using Quik.Models;
 
-namespace Rwb
+namespace Quik.Bridge
 {
     /// <summary>
     /// Collects distinct pairs from any thread until a consumer drains them; duplicates collapse
-    /// through Rwe equality in the set.
+    /// through StringPair equality in the set.
     /// </summary>
     internal class SecurityRequestBuffer
     {
         private readonly object syncRoot = new object();
 
-        private readonly HashSet<Rwe> items = new HashSet<Rwe>();
+        private readonly HashSet<StringPair> items = new HashSet<StringPair>();
 
         public void Add(string first, string second)
         {
@@ -19,19 +20,19 @@ namespace Rwb
             if (string.IsNullOrEmpty(first) || string.IsNullOrEmpty(second)) return;
             lock (this.syncRoot)
             {
-                Rwe item = new Rwe(first, second);
+                StringPair item = new StringPair(first, second);
 
                 this.items.Add(item);
             }
         }
 
-        public Rwe[] TakeAll()
+        public StringPair[] TakeAll()
         {
             lock (this.syncRoot)
             {
                 // Copy and clear happen under one lock, so an Add racing with TakeAll lands either
                 // in this batch or the next, never lost.
-                Rwe[] result = this.items.ToArray();
+                StringPair[] result = this.items.ToArray();
 
                 this.items.Clear();
 

@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 
-namespace Rwb
+namespace Quik.Bridge
 {
     /// <summary>
     /// Name and namespace must match the service contract or the peer will not deserialize it.

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace Rwb
+namespace Quik.Bridge
 {
     /// <summary>
     /// Wire contract with the service; renaming a DataMember breaks deserialization on the other

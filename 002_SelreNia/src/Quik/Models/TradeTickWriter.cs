@@ -1,11 +1,7 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using System.Runtime.CompilerServices;
-using lp5;
-using ln6;
 
-namespace lp5
+namespace Quik.Models
 {
 	internal sealed class TradeTickWriter
 	{
@@ -19,7 +15,7 @@ namespace lp5
 
 		private int _lastVolume;
 
-		private int _lastNumber;
+		private int _lastOpenInterest;
 
 		private string _lastSide;
 
@@ -60,14 +56,14 @@ namespace lp5
 			}
 		}
 
-		public bool TryWrite(l99 trade)
+		public bool TryWrite(MarketTick trade)
 		{
 			if (_tickSize <= 0d)
 			{
 				return false;
 			}
 			TradeFields fields = TradeFields.None;
-			long ticks = trade.l9M.Ticks;
+			long ticks = trade.Time.Ticks;
 			// Trades must arrive in non-decreasing time order; an older trade is refused so time
 			// deltas never go negative.
 			if (ticks < _lastTicks)
@@ -79,20 +75,20 @@ namespace lp5
 				fields |= TradeFields.Time;
 			}
 			// Price is stored as a whole number of ticks, e.g. 101.37 with tick 0.01 gives 10137.
-			int price = (int)Math.Round(trade.l9p / _tickSize);
+			int price = (int)Math.Round(trade.Price / _tickSize);
 			if (_lastPrice != price)
 			{
 				fields |= TradeFields.Price;
 			}
-			if (_lastVolume != trade.l9e)
+			if (_lastVolume != trade.Size)
 			{
 				fields |= TradeFields.Volume;
 			}
-			if (_lastNumber != trade.l9V)
+			if (_lastOpenInterest != trade.OpenInterest)
 			{
 				fields |= TradeFields.Number;
 			}
-			string side = trade.l9y == 0 ? "B" : "S";
+			string side = trade.Side == 0 ? "B" : "S";
 			if (_lastSide != side)
 			{
 				fields |= TradeFields.Side;
@@ -114,13 +110,13 @@ namespace lp5
 			{
 				// Volume is written as its full value rather than as a delta against the previous
 				// trade.
-				WriteSignedVarInt(trade.l9e);
-				_lastVolume = trade.l9e;
+				WriteSignedVarInt(trade.Size);
+				_lastVolume = trade.Size;
 			}
 			if ((fields & TradeFields.Number) != 0)
 			{
-				WriteSignedVarInt(trade.l9V - _lastNumber);
-				_lastNumber = trade.l9V;
+				WriteSignedVarInt(trade.OpenInterest - _lastOpenInterest);
+				_lastOpenInterest = trade.OpenInterest;
 			}
 			if ((fields & TradeFields.Side) != 0)
 			{
