@@ -7,7 +7,6 @@ using System.ServiceModel;
 using System.Timers;
 using System.Text;
 using RGiesecke.DllExport;
-using Mt5Bridge;
 
 namespace Mt5Bridge
 {
@@ -216,7 +215,7 @@ namespace Mt5Bridge
         }
 
         /// <summary>
-        /// Get trans reply
+        /// Takes the next trade request
         /// </summary>
         /// <param name="signal">Symbol</param>
         /// <param name="transId">Trans id</param>
@@ -259,16 +258,16 @@ namespace Mt5Bridge
         /// <param name="ticket">Ticket ID</param>
         /// <param name="transId">Trans ID</param>
         /// <param name="success">Trans status</param>
-        /// <param name="error">Error Text</param>
+        /// <param name="message">Error Text</param>
         [DllExport("SetTransReply", CallingConvention.StdCall)]
-        public static void ReportTransReply(long ticket, long transId, [MarshalAs(UnmanagedType.U1)]bool success, [MarshalAs(UnmanagedType.LPWStr)]string error)
+        public static void ReportTransReply(long ticket, long transId, [MarshalAs(UnmanagedType.U1)]bool success, [MarshalAs(UnmanagedType.LPWStr)]string message)
         {
             var reply = new TransReply
             {
                 OrderID = ticket,
                 TransID = transId,
                 Error = !success,
-                Msg = error
+                Msg = message
             };
 
             TradeClient.Instance.PublishTransReply(reply);
@@ -358,7 +357,7 @@ namespace Mt5Bridge
                     break;
             }
 
-            var isBuy = orderType == 0 || orderType == 2 || orderType == 4 || orderType == 6 ? 0 : 1;
+            var side = orderType == 0 || orderType == 2 || orderType == 4 || orderType == 6 ? Order.Buy : Order.Sell;
 
             var order = new Order
             {
@@ -369,10 +368,10 @@ namespace Mt5Bridge
                 Type = type,
                 Quantity = quantity,
                 Price = price,
-                Side = isBuy
+                Side = side
             };
 
-            if (order.Type == 2 || order.Type == 3)
+            if (order.Type == Order.Stop || order.Type == Order.StopLimit)
             {
                 order.Price = stopLimitPrice;
                 order.StopPrice = price;
@@ -382,7 +381,7 @@ namespace Mt5Bridge
         }
 
         /// <summary>
-        /// Try get next order to send
+        /// Takes the next subscription
         /// </summary>
         [DllExport("NextOrder", CallingConvention.StdCall)]
         public static bool TryGetSubscription([Out, MarshalAs(UnmanagedType.LPWStr)]StringBuilder symbol, [In, Out, MarshalAs(UnmanagedType.U1)]ref bool ticks, [In, Out, MarshalAs(UnmanagedType.U1)]ref bool dom, [In, Out, MarshalAs(UnmanagedType.U1)]ref bool security)
@@ -403,7 +402,7 @@ namespace Mt5Bridge
         }
 
         /// <summary>
-        /// Add ticks order data to pool
+        /// Publishes a tick
         /// </summary>
         [DllExport("AddTicksData", CallingConvention.StdCall)]
         public static void ReportTick([MarshalAs(UnmanagedType.LPWStr)]string symbol, long time, double price, long volume, double bid, double ask, long flags, long id)
@@ -438,7 +437,7 @@ namespace Mt5Bridge
         }
 
         /// <summary>
-        /// Add security order data to pool
+        /// Publishes an order book
         /// </summary>
         [DllExport("AddOrderBook", CallingConvention.StdCall)]
         public static void ReportDom([MarshalAs(UnmanagedType.LPWStr)]string symbol, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 3)]double[] prices, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 3)]long[] sizes, long count)
@@ -601,7 +600,7 @@ namespace Mt5Bridge
             try
             {
                 if (factory == null)
-                    factory = new DuplexChannelFactory<ITradeServer>(this, new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { MaxReceivedMessageSize = 2147483647, MaxBufferSize = 2147483647 }, new EndpointAddress("net.pipe://localhost/SelreNiaPipeMt5"));
+                    factory = new DuplexChannelFactory<ITradeServer>(this, new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, MaxBufferSize = int.MaxValue }, new EndpointAddress("net.pipe://localhost/SelreNiaPipeMt5"));
 
                 if (server == null)
                     server = factory.CreateChannel();
@@ -1105,7 +1104,7 @@ namespace Mt5Bridge
 
         private static void HandleError(Exception exception)
         {
-            if (exception is CommunicationObjectFaultedException || exception is CommunicationException)
+            if (exception is CommunicationException)
                 return;
 
             Logger.Error(exception);

@@ -391,10 +391,10 @@ namespace Mt5Bridge {
         /// Keeps the first account registered under a key and ignores later ones. A null key makes
         /// Dictionary.Add throw.
         /// </summary>
-        public void AddAccount(Mt5Account p) {
+        public void AddAccount(Mt5Account account) {
             lock(this.accounts) {
-                if ((this.accounts.ContainsKey(p.Account) == false)) {
-                    this.accounts.Add(p.Account, p);
+                if (!this.accounts.ContainsKey(account.Account)) {
+                    this.accounts.Add(account.Account, account);
                 }
             }
         }
@@ -403,33 +403,33 @@ namespace Mt5Bridge {
         /// The first symbol stored under a name wins. Later calls with the same name change neither
         /// the symbol nor its contract size.
         /// </summary>
-        public void AddSymbol(Mt5Symbol p) {
+        public void AddSymbol(Mt5Symbol symbol) {
             lock(this.symbols) {
-                if ((this.symbols.ContainsKey(p.Symbol) == false)) {
-                    this.symbols.Add(p.Symbol, p);
+                if (!this.symbols.ContainsKey(symbol.Symbol)) {
+                    this.symbols.Add(symbol.Symbol, symbol);
                 }
             }
             lock(this.encoderLock) {
-                if ((contractSizes.ContainsKey(p.Symbol) == false)) {
-                    contractSizes.Add(p.Symbol, p.ContractSize);
+                if (!contractSizes.ContainsKey(symbol.Symbol)) {
+                    contractSizes.Add(symbol.Symbol, symbol.ContractSize);
                 }
             }
         }
         
-        public bool AddTick(Tick p) {
+        public bool AddTick(Tick tick) {
             bool result = false;
             // Encoders and contract sizes share one lock because an encoder is created from the
             // contract size recorded by AddSymbol.
             lock(this.encoderLock) {
-                if (this.encoders.ContainsKey(p.Symbol)) {
-                    result = this.encoders[p.Symbol].Encode(p);
+                if (this.encoders.ContainsKey(tick.Symbol)) {
+                    result = this.encoders[tick.Symbol].Encode(tick);
                 }
                 else {
                     // Ticks for a symbol not yet stored return false and are dropped. The encoder
                     // is created lazily on the first tick after AddSymbol.
-                    if (this.contractSizes.ContainsKey(p.Symbol)) {
-                        this.encoders.Add(p.Symbol, new DeltaEncoder(this.contractSizes[p.Symbol]));
-                        result = this.encoders[p.Symbol].Encode(p);
+                    if (this.contractSizes.ContainsKey(tick.Symbol)) {
+                        this.encoders.Add(tick.Symbol, new DeltaEncoder(this.contractSizes[tick.Symbol]));
+                        result = this.encoders[tick.Symbol].Encode(tick);
                     }
                 }
             }
@@ -439,48 +439,48 @@ namespace Mt5Bridge {
         /// <summary>
         /// Replaces any trade with the same Id, so the last write wins.
         /// </summary>
-        public void AddTrade(Trade p) {
+        public void AddTrade(Trade trade) {
             lock(this.trades) {
-                if (this.trades.ContainsKey(p.TradeID)) {
-                    this.trades.Remove(p.TradeID);
+                if (this.trades.ContainsKey(trade.TradeID)) {
+                    this.trades.Remove(trade.TradeID);
                 }
-                this.trades.Add(p.TradeID, p);
+                this.trades.Add(trade.TradeID, trade);
             }
         }
         
         /// <summary>
         /// Replaces any order with the same Id, so the last write wins.
         /// </summary>
-        public void AddOrder(Order p) {
+        public void AddOrder(Order order) {
             lock(this.orders) {
-                if (this.orders.ContainsKey(p.OrderID)) {
-                    this.orders.Remove(p.OrderID);
+                if (this.orders.ContainsKey(order.OrderID)) {
+                    this.orders.Remove(order.OrderID);
                 }
-                this.orders.Add(p.OrderID, p);
+                this.orders.Add(order.OrderID, order);
             }
         }
         
         /// <summary>
         /// Keyed by symbol, so only one position per symbol is kept and the last write wins.
         /// </summary>
-        public void AddPosition(Position p) {
+        public void AddPosition(Position position) {
             lock(this.positions) {
-                if (this.positions.ContainsKey(p.Symbol)) {
-                    this.positions.Remove(p.Symbol);
+                if (this.positions.ContainsKey(position.Symbol)) {
+                    this.positions.Remove(position.Symbol);
                 }
-                this.positions.Add(p.Symbol, p);
+                this.positions.Add(position.Symbol, position);
             }
         }
         
-        public void AddTradeRequest(TradeRequest p) {
+        public void AddTradeRequest(TradeRequest request) {
             lock(this.transactions) {
-                this.transactions.Enqueue(p);
+                this.transactions.Enqueue(request);
             }
         }
         
-        public void AddSubscription(Subscription p) {
+        public void AddSubscription(Subscription subscription) {
             lock(this.subscriptions) {
-                this.subscriptions.Enqueue(p);
+                this.subscriptions.Enqueue(subscription);
             }
         }
         
@@ -503,10 +503,10 @@ namespace Mt5Bridge {
         /// <summary>
         /// Returns null when no tick has yet created an encoder for the symbol.
         /// </summary>
-        public byte[] GetTicks(string p) {
+        public byte[] GetTicks(string symbol) {
             lock(this.encoderLock) {
-                if (this.encoders.ContainsKey(p)) {
-                    return this.encoders[p].GetBytes();
+                if (this.encoders.ContainsKey(symbol)) {
+                    return this.encoders[symbol].GetBytes();
                 }
             }
             return null;
@@ -588,15 +588,15 @@ namespace Mt5Bridge {
         /// </summary>
         private long lastTime;
         
-        private long lastBidCount;
+        private long lastBid;
         
-        private long lastVolume;
+        private long lastSize;
         
-        private long lastAskCount;
+        private long lastAsk;
         
-        private long lastBidDepth;
+        private long lastPrice;
         
-        private long lastAskDepth;
+        private long lastOpenInt;
         
         private string lastSide;
         
@@ -634,14 +634,14 @@ namespace Mt5Bridge {
         /// Starts the stream with a 4-byte int 2 and then the 8-byte contract size. For a size of
         /// zero or less, no writer and no header are created, and GetBytes returns null.
         /// </summary>
-        public DeltaEncoder(double p) {
-            this.contractSize = p;
-            if ((p <= 0)) {
+        public DeltaEncoder(double contractSize) {
+            this.contractSize = contractSize;
+            if ((contractSize <= 0)) {
                 return;
             }
             this.writer = new System.IO.BinaryWriter(new System.IO.MemoryStream());
-            this.writer.Write(((int)(2)));
-            this.writer.Write(p);
+            this.writer.Write(2);
+            this.writer.Write(contractSize);
         }
         
         /// <summary>
@@ -650,15 +650,15 @@ namespace Mt5Bridge {
         /// 63 gives 0x3F; 64 gives 0xC0 0x00, because a lone 0x40 would read back as negative; -1
         /// gives 0x7F; -65 gives 0xBF 0x7F.
         /// </summary>
-        private void WriteSigned(long p) {
+        private void WriteSigned(long value) {
             // The two loops differ only in their stop test. Non-negative values stop once the rest
             // is 0 and bit 6 is clear. Negative values stop once the rest is -1 and bit 6 is set.
             // The shift is arithmetic, so a negative value never reaches 0.
-            if ((0 <= p)) {
+            if ((0 <= value)) {
                 for (; ; ) {
-                    int chunk = ((int)((p & ((long)(127)))));
-                    p = (p >> 7);
-                    if (((p == 0) 
+                    int chunk = ((int)((value & 127)));
+                    value = (value >> 7);
+                    if (((value == 0) 
                                 && ((chunk & 64) == 0))) {
                         this.writer.BaseStream.WriteByte(((byte)(chunk)));
                         return;
@@ -667,9 +667,9 @@ namespace Mt5Bridge {
                 }
             }
             for (; ; ) {
-                int negativeChunk = ((int)((p & ((long)(127)))));
-                p = (p >> 7);
-                if (((p == -1) 
+                int negativeChunk = ((int)((value & 127)));
+                value = (value >> 7);
+                if (((value == -1) 
                             && ((negativeChunk & 64) != 0))) {
                     this.writer.BaseStream.WriteByte(((byte)(negativeChunk)));
                     return;
@@ -684,14 +684,13 @@ namespace Mt5Bridge {
         /// reader depends on that order, so don't reorder the blocks below. Returns false and
         /// writes nothing when the contract size is zero or the tick is older than the last one.
         /// </summary>
-        public bool Encode(Tick p) {
+        public bool Encode(Tick tick) {
             if ((0 == this.contractSize)) {
                 return false;
             }
             DeltaEncoder.ChangeFlags flags = DeltaEncoder.ChangeFlags.None;
-            // Time is scaled by 10000 and truncated by the cast, so 1.5 becomes 15000. Two ticks
-            // closer than 1/10000 of a unit share a time and carry no Time delta.
-            long time = ((long)((p.Time * 10000)));
+            // Time is scaled by 10000.
+            long time = (tick.Time * 10000);
             // A tick older than the last accepted one is dropped, so every written time delta is
             // zero or positive.
             if ((time < this.lastTime)) {
@@ -700,30 +699,30 @@ namespace Mt5Bridge {
             if ((this.lastTime != time)) {
                 flags = (flags | DeltaEncoder.ChangeFlags.Time);
             }
-            // Counts and bid depth are stored in contracts, using Math.Round's default
+            // Bid, ask and price are stored in contracts, using Math.Round's default
             // round-half-to-even. With a contract size of 100, 250 becomes 2 and 350 becomes 4.
             // Changes smaller than half a contract raise no flag.
-            long bidCount = ((long)(System.Math.Round((p.BidPrice / this.contractSize))));
-            if ((this.lastBidCount != bidCount)) {
+            long bid = ((long)(System.Math.Round((tick.BidPrice / this.contractSize))));
+            if ((this.lastBid != bid)) {
                 flags = (flags | DeltaEncoder.ChangeFlags.BidCount);
             }
-            if ((this.lastVolume != p.Size)) {
+            if ((this.lastSize != tick.Size)) {
                 flags = (flags | DeltaEncoder.ChangeFlags.Volume);
             }
-            long askCount = ((long)(System.Math.Round((p.AskPrice / this.contractSize))));
-            if ((this.lastAskCount != askCount)) {
+            long ask = ((long)(System.Math.Round((tick.AskPrice / this.contractSize))));
+            if ((this.lastAsk != ask)) {
                 flags = (flags | DeltaEncoder.ChangeFlags.AskCount);
             }
-            long bidDepth = ((long)(System.Math.Round((p.Price / this.contractSize))));
-            if ((this.lastBidDepth != bidDepth)) {
+            long price = ((long)(System.Math.Round((tick.Price / this.contractSize))));
+            if ((this.lastPrice != price)) {
                 flags = (flags | DeltaEncoder.ChangeFlags.BidDepth);
             }
-            if ((this.lastAskDepth != p.OpenInt)) {
+            if ((this.lastOpenInt != tick.OpenInt)) {
                 flags = (flags | DeltaEncoder.ChangeFlags.AskDepth);
             }
             // Side 0 maps to "B" and any other value to "S". lastSide starts null, so the first
             // tick from this encoder always writes the side.
-            string side = ((p.Side == 0) 
+            string side = ((tick.Side == Tick.Bid) 
                         ? "B" : "S");
             if ((this.lastSide != side)) {
                 flags = (flags | DeltaEncoder.ChangeFlags.Side);
@@ -738,30 +737,30 @@ namespace Mt5Bridge {
             }
             if (((flags & DeltaEncoder.ChangeFlags.BidCount) 
                         != 0)) {
-                this.WriteSigned((bidCount - this.lastBidCount));
-                this.lastBidCount = bidCount;
+                this.WriteSigned((bid - this.lastBid));
+                this.lastBid = bid;
             }
             if (((flags & DeltaEncoder.ChangeFlags.Volume) 
                         != 0)) {
-                // Volume is written as its full value, while the other numeric fields are written
+                // Size is written as its full value, while the other numeric fields are written
                 // as the difference from the last stored value.
-                this.WriteSigned(p.Size);
-                this.lastVolume = p.Size;
+                this.WriteSigned(tick.Size);
+                this.lastSize = tick.Size;
             }
             if (((flags & DeltaEncoder.ChangeFlags.AskCount) 
                         != 0)) {
-                this.WriteSigned((askCount - this.lastAskCount));
-                this.lastAskCount = askCount;
+                this.WriteSigned((ask - this.lastAsk));
+                this.lastAsk = ask;
             }
             if (((flags & DeltaEncoder.ChangeFlags.BidDepth) 
                         != 0)) {
-                this.WriteSigned((bidDepth - this.lastBidDepth));
-                this.lastBidDepth = bidDepth;
+                this.WriteSigned((price - this.lastPrice));
+                this.lastPrice = price;
             }
             if (((flags & DeltaEncoder.ChangeFlags.AskDepth) 
                         != 0)) {
-                this.WriteSigned((p.OpenInt - this.lastAskDepth));
-                this.lastAskDepth = p.OpenInt;
+                this.WriteSigned((tick.OpenInt - this.lastOpenInt));
+                this.lastOpenInt = tick.OpenInt;
             }
             if (((flags & DeltaEncoder.ChangeFlags.Side) 
                         != 0)) {
@@ -779,8 +778,7 @@ namespace Mt5Bridge {
         /// </summary>
         public byte[] GetBytes() {
             if ((0 < this.contractSize)) {
-                System.IO.MemoryStream stream = (this.writer.BaseStream as System.IO.MemoryStream);
-                return stream?.ToArray();
+                return (this.writer.BaseStream as System.IO.MemoryStream)?.ToArray();
             }
             return null;
         }
