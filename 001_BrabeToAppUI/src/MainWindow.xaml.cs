@@ -17,7 +17,7 @@ namespace BrabeTo.App.UI
             // below.
             viewModel.Hwnd = new WindowInteropHelper(this).EnsureHandle();
             this.InitializeComponent();
-            this.Closing += (e, @as) => 
+            this.Closing += (sender, e) => 
             {
                 // Kill the bootstrap without installing anything
                 viewModel.Model.Bootstrapper.Dispatcher.InvokeShutdown();

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Mt5Bridge.Tests
 {
-    /// <summary>The rules the jobs rest on.</summary>
+    /// <summary>The rules of the encoder, the store and the exports.</summary>
     public class RuleTests
     {
         static Tick Tick(double time, double bid, long size, double ask, double price, long openInt, int side)

@@ -12,7 +12,7 @@ using Quik;
 
 namespace SelreNiaQuik.Lua.Tests
 {
-    /// <summary>The rules the jobs rest on, each group in one test.</summary>
+    /// <summary>The plug-in's rules, each group in one test.</summary>
     public class RuleTests
     {
         static object Call(string method, params object[] arguments) =>

@@ -76,7 +76,7 @@ namespace SelreNiaQuik.Tests
         }
 
         [Fact]
-        public void DataCacheKeepsTheFirstPriceOfASymbol()
+        public void DataCacheKeepsTheFirstPriceStepOfASymbol()
         {
             var cache = new QuikDataCache();
             cache.StorePriceStep(new SymbolInfo { SymbolId = "SBER_TQBR", PriceStep = 0.05 });

@@ -32,8 +32,7 @@ namespace Keys
         {
             if (obj is StringPairKey key)
             {
-                StringPairKey other = key;
-                return Equals(other);
+                return Equals(key);
             }
 
             return false;

@@ -158,7 +158,7 @@ namespace Quik.Models
     /// </summary>
     private System.Nullable<double> CalcPnl() {
       if (AvgPrice <= 0) {
-        return default(System.Nullable<double>);
+        return null;
       }
       return (CurrentPrice - AvgPrice) * Quantity;
     }
@@ -169,7 +169,7 @@ namespace Quik.Models
     /// </summary>
     private System.Nullable<double> CalcFuturesPnl(double priceStep, double stepCost) {
       if (AvgPrice <= 0 || priceStep <= 0) {
-        return default(System.Nullable<double>);
+        return null;
       }
       return (CurrentPrice - AvgPrice) / priceStep * stepCost * Quantity;
     }

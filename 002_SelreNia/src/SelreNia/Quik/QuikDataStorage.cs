@@ -49,7 +49,7 @@ namespace SelreNia.Quik
 
         public bool AddTick(QuikTick tick)
         {
-            var rv = false;
+            var added = false;
 
             lock (syncRoot)
             {
@@ -57,16 +57,16 @@ namespace SelreNia.Quik
                 // is dropped and the method returns false.
                 if (tickHistories.ContainsKey(tick.SymbolId))
                 {
-                    rv = tickHistories[tick.SymbolId].Add(tick);
+                    added = tickHistories[tick.SymbolId].Add(tick);
                 }
                 else if (priceSteps.ContainsKey(tick.SymbolId))
                 {
                     tickHistories.Add(tick.SymbolId, new TickHistory(priceSteps[tick.SymbolId]));
-                    rv = tickHistories[tick.SymbolId].Add(tick);
+                    added = tickHistories[tick.SymbolId].Add(tick);
                 }
             }
 
-            return rv;
+            return added;
         }
 
         public void AddCommand(QuikCommand command)
@@ -83,9 +83,9 @@ namespace SelreNia.Quik
             {
                 // Copying then clearing under one lock hands every queued command to exactly one
                 // caller.
-                var rv = commands.ToList();
+                var result = commands.ToList();
                 commands.Clear();
-                return rv;
+                return result;
             }
         }
 

@@ -66,33 +66,33 @@ namespace SelreNia.Quik
 			{
 				while (true)
 				{
-					var v = (int) (value & 127L);
+					var chunk = (int) (value & 127L);
 					value >>= 7;
 
-					if (value == 0 && (v & 0x40) == 0)
+					if (value == 0 && (chunk & 0x40) == 0)
 					{
-						_writer.BaseStream.WriteByte((byte) v);
+						_writer.BaseStream.WriteByte((byte) chunk);
 						return;
 					}
 
-					_writer.BaseStream.WriteByte((byte) (v | 0x80));
+					_writer.BaseStream.WriteByte((byte) (chunk | 0x80));
 				}
 			}
 
 			while (true)
 			{
-				var w = (int) (value & 127L);
+				var chunk = (int) (value & 127L);
 				value >>= 7;
 
 				// For negatives, stop once the rest is all ones and the sign bit is set; -1
 				// encodes as the single byte 0x7F.
-				if (value == -1 && (w & 0x40) != 0)
+				if (value == -1 && (chunk & 0x40) != 0)
 				{
-					_writer.BaseStream.WriteByte((byte) w);
+					_writer.BaseStream.WriteByte((byte) chunk);
 					return;
 				}
 
-				_writer.BaseStream.WriteByte((byte) (w | 0x80));
+				_writer.BaseStream.WriteByte((byte) (chunk | 0x80));
 			}
 		}
 
@@ -107,7 +107,7 @@ namespace SelreNia.Quik
 		{
 			if (_tickSize <= 0) return false;
 
-			TradeWriter.TradeFlags flags = 0;
+			TradeWriter.TradeFlags flags = TradeWriter.TradeFlags.None;
 			var ticks = trade.Time.Ticks;
 
 			// Time must not go backwards, since time deltas are written as they come; older trades

@@ -7,8 +7,8 @@ using Xunit;
 
 namespace SelreNiaQuik.Lua.Tests
 {
-    /// <summary>One test a job, through the plug-in's luaopen export on a real Lua state; the events fired are sample.lua's.</summary>
-    public class JobTests
+    /// <summary>The plug-in through its luaopen export on a real Lua state; the events fired are sample.lua's.</summary>
+    public class PluginTests
     {
         [Fact]
         public void LoadConnectsWithTheTerminalsFolderAndStopEndsMain()

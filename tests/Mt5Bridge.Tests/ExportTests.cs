@@ -7,8 +7,8 @@ using Xunit;
 
 namespace Mt5Bridge.Tests
 {
-    /// <summary>One test a job: the exports called as the expert calls them, the test as the platform.</summary>
-    public class JobTests
+    /// <summary>The exports called as the expert calls them, the test as the platform.</summary>
+    public class ExportTests
     {
         [Fact]
         public void InitializeStartsTheSessionAndDeinitializeStopsIt()
